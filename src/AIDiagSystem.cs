@@ -394,7 +394,7 @@ namespace AI.DiagSystem
             workerInput = new WorkerInputBatchImages($"{diagId}" ,
                                                      diagId       , image,
                                                      isCropped    , enableLesionSeg        , enableDescription,
-                                                     scanPart   , inferWorkName          , isAsyn: false);
+                                                     scanPart   , inferWorkName          , copy: false);
 
             // 완료 Event 초기화
             ManualResetEvent diagFinishEvent = new ManualResetEvent(false);
@@ -475,12 +475,12 @@ namespace AI.DiagSystem
 
             // Inference의 최소 기본 수행 단위인 WorkerInputBatchImages 객체 생성
             WorkerInputBatchImages workerInput;
-            // isAsyn true and no wait event; the caller collects the result from NotifyDiagFinish
-            // by the returned key.
+            // copy true (the caller keeps its own image) and no wait event; the caller collects
+            // the result from NotifyDiagFinish by the returned key.
             workerInput = new WorkerInputBatchImages($"{diagId}" ,
                                                      diagId       , image,
                                                      isCropped    , enableLesionSeg        , enableDescription,
-                                                     scanPart   , inferWorkName          , isAsyn: true);
+                                                     scanPart   , inferWorkName          , copy: true);
 
 			// AI Inference 요청 수행
             lock (_workerLocker)
@@ -530,7 +530,7 @@ namespace AI.DiagSystem
             workerInput = new WorkerInputBatchImages($"{diagId}" ,
                                                          diagId   , images,
                                                          isCropped, enableLesionSeg        , enableDescription,
-                                                         scanPart , inferWorkName          , isAsyn: false);
+                                                         scanPart , inferWorkName          , copy: false);
 
             // 완료 Event 초기화
             var diagFinishEvent = new ManualResetEvent(false);
@@ -603,7 +603,7 @@ namespace AI.DiagSystem
             workerInput = new WorkerInputBatchImages($"{diagId}" ,
                                                          diagId   , images,
                                                          isCropped, enableLesionSeg        , enableDescription,
-                                                         scanPart , inferWorkName          , isAsyn: true);
+                                                         scanPart , inferWorkName          , copy: true);
 
 			// AI Inference 요청 수행
             lock (_workerLocker)
@@ -694,7 +694,7 @@ namespace AI.DiagSystem
             workerInput = new WorkerInputBatchImages(diagId,
                                                      inferId    , images,
                                                      isCropped  , enableLesionSeg        , enableDescription,
-                                                     scanPart   , inferWorkName          , isAsyn: true);
+                                                     scanPart   , inferWorkName          , copy: true);
 
             lock (_workerLocker)
             {

@@ -3,7 +3,6 @@ using AI.DiagSystem.Workers.TaskInputs;
 using AI.DiagSystem.Workers.TaskResults;
 using AI.DiagSystem.Workers.Tasks;
 using AI.Common;
-using AI.Common.Event;
 
 namespace AI.DiagSystem
 {

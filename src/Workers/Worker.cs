@@ -288,9 +288,9 @@ namespace AI.DiagSystem.Workers
         /// <returns></returns>
         public List<EnumInferenceNetworkNames> GetInferNetNamesFromInferWorkName(EnumInferWorkName inferWorkName)
         {
-            // NotSpecified is rejected with ArgumentNullException, not an out-of-range error. The
+            // Default is rejected with ArgumentNullException, not an out-of-range error. The
             // default branch below does the same.
-            if(inferWorkName == EnumInferWorkName.NotSpecified)
+            if(inferWorkName == EnumInferWorkName.Default)
             {
                 throw new ArgumentNullException("inferWorkName", @"Unexpected infer work name:" + inferWorkName.ToString() + @".");
             }
@@ -833,10 +833,10 @@ namespace AI.DiagSystem.Workers
                     Dictionary<String, Int32> taskInferTimes = new Dictionary<String, Int32>();
                     LogHelper.InfoLog(nameof(Worker) + "." + nameof(DoTasks) + ":", "DiagId:" + diagId, "InferId:" + inferId);
                     var inferWorkName = input.InferWorkName;
-                    // An input can switch the chain to another work. NotSpecified keeps the
+                    // An input can switch the chain to another work. Default keeps the
                     // current one. The switch runs outside the try, so a failure here ends the
                     // thread without an error event.
-                    if (inferWorkName != EnumInferWorkName.NotSpecified && inferWorkName != _inferWorkName)
+                    if (inferWorkName != EnumInferWorkName.Default && inferWorkName != _inferWorkName)
                     {
                         var tasks = GetTaskListFromInferWorkName(input.InferWorkName);
                         SetTasks(tasks);
@@ -1163,7 +1163,7 @@ namespace AI.DiagSystem.Workers
         /// <returns></returns>
         private List<ITask> GetTaskListFromInferWorkName(EnumInferWorkName inferWorkName)
         {
-            if(inferWorkName == EnumInferWorkName.NotSpecified)
+            if(inferWorkName == EnumInferWorkName.Default)
             {
                 throw new ArgumentNullException("inferWorkName", @"Unexpected infer work name:" + inferWorkName.ToString() + @".");
             }

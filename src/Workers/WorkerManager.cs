@@ -67,8 +67,8 @@ namespace AI.DiagSystem.Workers
             EnumInferWorkName inferTaskName,
             Dictionary<EnumInferWorkName, List<ITask>> userDefineInferWorks = null)
         {
-            // None falls back to the combined breast, liver and thyroid work.
-            if (inferTaskName == EnumInferWorkName.None)
+            // Default falls back to the combined breast, liver and thyroid work.
+            if (inferTaskName == EnumInferWorkName.Default)
             {
                 inferTaskName = EnumInferWorkName.BreastYOLO_LiverYOLO_ThyroidYOLO;
             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using AI.Common;
-using AI.Common.Image.JPEG;
 using AI.Common.Log;
 
 namespace AI.DiagSystem.Utils.LesionCompare

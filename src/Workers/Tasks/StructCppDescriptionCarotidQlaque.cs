@@ -1,4 +1,4 @@
-using AI.Common.InferenceNetworkUtils;
+using static AI.Common.InferenceNetworkUtils;
 
 namespace AI.DiagSystem.Workers.Tasks
 {

@@ -185,7 +185,7 @@ namespace AI.DiagSystem.Workers.Tasks
                     var lesionRoi = ilesionGt.BoundingBox;
                     var lesionRoi2 = CorrectRoi(imgRoi, lesionRoi);
                     Point2D[][] contours = new Point2D[0][];
-                    if (segMethodName == EnumLesionSegMethodNames.ConSegMethodEdgeDetectionBreast)
+                    if (segMethodName == EnumLesionSegMethodNames.BreastLesionSegBLS)
                     {
                         this.ContourDetectBLS(
                             img.Image,

@@ -116,7 +116,7 @@ namespace AI.DiagSystem.Workers.Tasks
                         }
                         switch (cropMethod)
                         {
-                            case EnumCropMethodName.CV:
+                            case EnumCropMethodName.CvCoreDll:
                                 UsImageRegionSegHelper.CropWithCvCore(img, ref region);
                                 break;
                             default:
@@ -215,7 +215,7 @@ namespace AI.DiagSystem.Workers.Tasks
             }
             switch (cropMethod)
             {
-                case EnumCropMethodName.CV:
+                case EnumCropMethodName.CvCoreDll:
                     UsImageRegionSegHelper.CropWithCvCore(img.Image, ref region);
                     break;
                 default:

@@ -175,7 +175,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             // Used only when no lesion is kept; its priority weight 0.1 is scaled by the image
             // confidence.
             _defaultLabelInfo = new LabelInfo(EnumLabelType.ImageLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen, EnumOrgans.Liver, 0, 0, 0.1f, 0.05f, 0.1f);
-            _confidenceInfo = new ConfidenceInfo(thres: 0.5f, slope1: 1.0f, slope2: 0.5f, bound: 0.9f);
+            _confidenceInfo = new ConfidenceInfo(0.5f, 1.0f, 0.5f, 0.9f);
             #endregion Post-process Parameters
         }
     }
