@@ -107,7 +107,7 @@ namespace AI.DiagSystem.Workers.Tasks
                     }
                     else
                     {
-                        // Any crop method other than CV leaves this all-zero rectangle as the
+                        // Any crop method other than CvCoreDll leaves this all-zero rectangle as the
                         // result for the frame.
                         Rect region = new Rect(0, 0, 0, 0);
                         if (!_cropMethodNames.TryGetValue(taskCrop.ScanPart, out EnumCropMethodName cropMethod))
