@@ -403,19 +403,19 @@ namespace AI.DiagSystem
             // full timeout.
             m_waitingDiagFinishEvents.TryAdd(diagId, diagFinishEvent);
 
-			// AI Inference 요청 수행
-            lock (_workerLocker)
-            {
-                // The request is queued before the aggregator learns of the diag, so the
-                // aggregator has to accept a result that arrives before AddNewDiag.
-                _workerManager.AddInferRequest(workerInput);
-            }
-
             // 결과 집계 및 1:1 mapping에 대한 초기화
             lock (_resultLocker)
             {
                 _resultAggregator.AddNewDiag(diagId, 1, isCropped, enableLesionSeg, enableDescription, scanPart, inferWorkName);
                 _resultAggregator.AddNewInfer(diagId, diagId, 1);
+            }
+
+			// AI Inference 요청 수행
+            lock (_workerLocker)
+            {
+                // The diag is registered before the request is queued, so a result that
+                // arrives at once finds it in the aggregator.
+                _workerManager.AddInferRequest(workerInput);
             }
 
             AIDiagResultPerImg resultPerImage = null;
@@ -482,17 +482,17 @@ namespace AI.DiagSystem
                                                      isCropped    , enableLesionSeg        , enableDescription,
                                                      scanPart   , inferWorkName          , copy: true);
 
-			// AI Inference 요청 수행
-            lock (_workerLocker)
-            {
-                _workerManager.AddInferRequest(workerInput);
-            }
-
             // 결과 집계 및 1:1 mapping에 대한 초기화
             lock (_resultLocker)
             {
                 _resultAggregator.AddNewDiag(diagId, 1, isCropped, enableLesionSeg, enableDescription, scanPart, inferWorkName);
                 _resultAggregator.AddNewInfer(diagId, diagId, 1);
+            }
+
+			// AI Inference 요청 수행
+            lock (_workerLocker)
+            {
+                _workerManager.AddInferRequest(workerInput);
             }
 
             return diagId;
@@ -536,12 +536,6 @@ namespace AI.DiagSystem
             var diagFinishEvent = new ManualResetEvent(false);
             m_waitingDiagFinishEvents.TryAdd(diagId, diagFinishEvent);
 
-            // AI Inference 요청 수행
-            lock (_workerLocker)
-            {
-                _workerManager.AddInferRequest(workerInput);
-            }
-
             // 결과 집계 및 1:1 mapping에 대한 초기화
             int num_images = images.Count;
 
@@ -549,6 +543,12 @@ namespace AI.DiagSystem
             {
                 _resultAggregator.AddNewDiag(diagId, num_images, isCropped, enableLesionSeg, enableDescription, scanPart, inferWorkName);
                 _resultAggregator.AddNewInfer(diagId, diagId, num_images);
+            }
+
+            // AI Inference 요청 수행
+            lock (_workerLocker)
+            {
+                _workerManager.AddInferRequest(workerInput);
             }
 
             Dictionary<int, AIDiagResultPerImg> resultsPerImage = new Dictionary<int, AIDiagResultPerImg>();
@@ -605,12 +605,6 @@ namespace AI.DiagSystem
                                                          isCropped, enableLesionSeg        , enableDescription,
                                                          scanPart , inferWorkName          , copy: true);
 
-			// AI Inference 요청 수행
-            lock (_workerLocker)
-            {
-                _workerManager.AddInferRequest(workerInput);
-            }
-
             // 결과 집계 및 1:1 mapping에 대한 초기화
             int num_images = images.Count;
 
@@ -618,6 +612,12 @@ namespace AI.DiagSystem
             {
                 _resultAggregator.AddNewDiag(diagId, num_images, isCropped, enableLesionSeg, enableDescription, scanPart, inferWorkName);
                 _resultAggregator.AddNewInfer(diagId, diagId, num_images);
+            }
+
+			// AI Inference 요청 수행
+            lock (_workerLocker)
+            {
+                _workerManager.AddInferRequest(workerInput);
             }
 
             return diagId;
@@ -696,17 +696,18 @@ namespace AI.DiagSystem
                                                      isCropped  , enableLesionSeg        , enableDescription,
                                                      scanPart   , inferWorkName          , copy: true);
 
-            lock (_workerLocker)
-            {
-                _workerManager.AddInferRequest(workerInput);
-            }
-
             // 결과 집계 및 1:1 mapping에 대한 초기화
             lock (_resultLocker)
             {
-                // The unit is registered after the request is queued; the count checked by
-                // GetEvaluations… grows by images.Count.
+                // The unit is registered before the request is queued, so its result always
+                // finds it and an over-push throws before anything is queued; the count checked
+                // by GetEvaluations… grows by images.Count.
                 _resultAggregator.AddNewInfer(diagId, inferId, images.Count);
+            }
+
+            lock (_workerLocker)
+            {
+                _workerManager.AddInferRequest(workerInput);
             }
         }
 

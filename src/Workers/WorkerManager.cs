@@ -75,7 +75,7 @@ namespace AI.DiagSystem.Workers
 
             // Core config is global, so the last manager built decides this setting for all
             // managers.
-            _inferenceCore.SetConfig(EnumInferCoreConfigKey.UseCPU, modelCpu.ToString(), EnumDeviceType.GPU);
+            _inferenceCore.SetConfig(EnumInferCoreConfigKey.UseCPU, modelCpu.ToString(), EnumDeviceType.CPU);
             _calCPU = calCpu;
             _quequeMaxSize = queueMaxSize;
 

@@ -48,14 +48,16 @@ namespace AI.DiagSystem.Workers.Tasks {
 		}
 
 		/// <summary>
-		/// Throws while a previous run is still busy. Indexes are queued before _busing is set, and
-		/// feeding starts only if no feed loop is already running.
+		/// Throws while a previous run is still busy. The results of the previous run are dropped,
+		/// indexes are queued before _busing is set, and feeding starts only if no feed loop is
+		/// already running.
 		/// </summary>
 		public void Run( List<T> inputs ) {
 			if( _busing ) {
 				throw new Exception( "CalCore busing." );
 			}
 			_inputs = inputs;
+			_results.Clear();
 			for( int i=0 ; i<inputs.Count ; i++ ) {
 				_waitingIndexs.Enqueue( i );
 			}
