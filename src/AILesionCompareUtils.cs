@@ -285,9 +285,6 @@ namespace AI.DiagSystem
                             if (!selectExceed.Contains(noneLabel))
                             {
                                 hasAllLabels = false;
-                                // This break leaves the whole scan of candidates, not only the
-                                // current image, so later images are not checked in this pass.
-                                break;
                             }
                         }
 
