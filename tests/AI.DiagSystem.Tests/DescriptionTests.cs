@@ -100,12 +100,17 @@ namespace AI.DiagSystem.Tests
         }
 
         [Fact]
-        public void FramesOfOneLesionKeepItAndItsSize()
+        public void FramesOfOneLesionKeepItsSizeAndTheDescriptionsItWasGiven()
         {
-            var frames = Enumerable.Range(0, 4).Select(i => new DrawnImages().Rectangle(new Rect(120, 80, 400, 320), 60).Ellipse(300 + 2 * i, 220, 30, 20, 200)).ToArray();
+            // A BI-RADS 1 lesion (gray 184): the description task writes its echo in one
+            // vocabulary, the frame correction reads and rewrites it in the other.
+            var frames = Enumerable.Range(0, 4).Select(i => new DrawnImages().Rectangle(new Rect(120, 80, 400, 320), 60).Ellipse(300 + 2 * i, 220, 30, 20, 184)).ToArray();
             foreach (var result in Diagnose(EnumInferWorkName.BreastYOLO, true, true, frames))
             {
-                var size = Value<DescriptionLesionSize>(Lesion(result, EnumOrgans.Breast)).Value;
+                var lesion = Lesion(result, EnumOrgans.Breast);
+                Assert.Equal(1, lesion.Label);
+                Assert.Equal(EnumDesEchoPatternValue.Heterogeneous, Value<DescriptionEchoPattern>(lesion).Value);
+                var size = Value<DescriptionLesionSize>(lesion).Value;
                 Assert.InRange(size.HorizontalLengthInPixel, 56, 64);
                 Assert.InRange(size.VerticalLengthInPixel, 36, 44);
             }
