@@ -37,11 +37,8 @@ namespace AI.Common.InferenceNetworks
         /// </summary>
         public Point2D NetToImage(float u, float v)
         {
-            int x = (int)Math.Round(SourceRect.Left + (u - OffsetX) / ScaleX);
-            int y = (int)Math.Round(SourceRect.Top + (v - OffsetY) / ScaleY);
-            x = Math.Min(Math.Max(x, ImageRegion.Left), Math.Max(ImageRegion.Right - 1, ImageRegion.Left));
-            y = Math.Min(Math.Max(y, ImageRegion.Top), Math.Max(ImageRegion.Bottom - 1, ImageRegion.Top));
-            return new Point2D(x, y);
+            return new Point2D(Clamp(SourceRect.Left + (u - OffsetX) / ScaleX, ImageRegion.Left, ImageRegion.Right - 1),
+                Clamp(SourceRect.Top + (v - OffsetY) / ScaleY, ImageRegion.Top, ImageRegion.Bottom - 1));
         }
 
         /// <summary>

@@ -67,16 +67,13 @@ namespace AI.Common
         /// </summary>
         public RawImage CropRect(Rect rect)
         {
-            int left = Math.Max(rect.Left, 0);
-            int top = Math.Max(rect.Top, 0);
-            int width = Math.Max(Math.Min(rect.Right, Width) - left, 0);
-            int height = Math.Max(Math.Min(rect.Bottom, Height) - top, 0);
-            var data = new byte[width * height * BytesPerPixel];
-            for (int y = 0; y < height; y++)
+            Rect clipped = ContourHelper.Intersect(rect, new Rect(0, 0, Width, Height));
+            var data = new byte[clipped.Area * BytesPerPixel];
+            for (int y = 0; y < clipped.Height; y++)
             {
-                Buffer.BlockCopy(DataBuffer, ((top + y) * Width + left) * BytesPerPixel, data, y * width * BytesPerPixel, width * BytesPerPixel);
+                Buffer.BlockCopy(DataBuffer, ((clipped.Top + y) * Width + clipped.Left) * BytesPerPixel, data, y * clipped.Width * BytesPerPixel, clipped.Width * BytesPerPixel);
             }
-            return new RawImage(data, width, height, ColorType);
+            return new RawImage(data, clipped.Width, clipped.Height, ColorType);
         }
 
         /// <summary>
