@@ -65,7 +65,17 @@ namespace AI.DiagSystem.Example
                 }
             }
 
-            var engine = new AIDiagSystem(performance, models, work, cropped, seg, desc, scanPart);
+            AIDiagSystem engine;
+            try
+            {
+                engine = new AIDiagSystem(performance, models, work, cropped, seg, desc, scanPart);
+            }
+            catch (Exception ex)
+            {
+                // The engine refuses to start, e.g. for a work it has no chain for or a missing model file.
+                Console.Error.WriteLine($"the engine did not start: {ex.Message}");
+                return 1;
+            }
             engine.NotifyError += (sender, e) => Console.Error.WriteLine($"error: {e.GetException().Message}");
             try
             {

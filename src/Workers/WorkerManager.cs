@@ -447,18 +447,19 @@ namespace AI.DiagSystem.Workers
                         }
                         InferFinishEventArgs errorFeedBackArgs = new InferFinishEventArgs(result, innerOrderId, batchSize);
 
+                        // The feeder is marked idle before the caller is released, so any
+                        // request from then on (also from the finish handler) wakes it again.
+                        _feedingStatus.Set();
+                        _waitFeederAwakeEvent.Reset();
+
                         // The caller still gets a finish notification marked unsuccessful, so it
                         // is not left waiting for this input.
                         NotifyInferFinish?.Invoke(this, errorFeedBackArgs);
-
-                        // 任务调度器出错停止
-                        _feedingStatus.Set();
-                        _waitFeederAwakeEvent.Reset();
                         NotifyError?.Invoke(this, new ErrorEventArgs(ex));
-                        
-                        // Any dispatch error ends the feeder thread; it is restarted by the next
-                        // request or worker finish that finds it idle.
-                        return;
+
+                        // The feeder thread goes on and parks until the next request or worker
+                        // finish wakes it.
+                        continue;
                         #endregion
                     }
                     // Releases blocked producers once a slot frees up.

@@ -165,6 +165,28 @@ namespace AI.DiagSystem.Tests
         }
 
         [Fact]
+        public void ARequestFromTheFinishHandlerOfAFailedDispatchIsAnswered()
+        {
+            var system = new AIDiagSystem(EnumPerformance.Low, _networks, EnumInferWorkName.BreastYOLO);
+            var finished = new BlockingCollection<IAIDiagResult>();
+            int asked = 0;
+            system.NotifyDiagFinish += r =>
+            {
+                finished.Add(r);
+                if (Interlocked.Exchange(ref asked, 1) == 0)
+                {
+                    system.EvaluateOneImageAsync(DrawnImages.Breast().ToImage());
+                }
+            };
+
+            system.EvaluateOneImageAsync(DrawnImages.Breast().ToImage(), false, false, false, EnumScanParts.NotSpecified, EnumInferWorkName.BreastDSOD);
+            Assert.True(finished.TryTake(out _, 10000));
+            Assert.True(finished.TryTake(out IAIDiagResult next, 10000));
+            BreastLesion(((AIDiagResultBatchImages)next).DiagResult[0]);
+            system.Dispose();
+        }
+
+        [Fact]
         public void DebugSwitchesWriteTheLogAndTheInputImages()
         {
             string logs = Path.Combine(AppContext.BaseDirectory, "Logs");
