@@ -96,9 +96,10 @@ namespace AI.DiagSystem
         }
 
         /// <summary>
-        /// The range check and the index assignment read _numExistedInferUnits without a lock, so
-        /// concurrent AddInfer calls on one diagnosis can compute overlapping indexes.
+        /// Synchronized, so concurrent AddInfer calls on one diagnosis check the range and take their
+        /// indexes one after another and never overlap.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void AddInfer(string inferId, int inferSize)
         {
             if(_numExistedInferUnits + inferSize > _numInferUnits)

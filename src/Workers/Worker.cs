@@ -833,18 +833,17 @@ namespace AI.DiagSystem.Workers
                     Dictionary<String, Int32> taskInferTimes = new Dictionary<String, Int32>();
                     LogHelper.InfoLog(nameof(Worker) + "." + nameof(DoTasks) + ":", "DiagId:" + diagId, "InferId:" + inferId);
                     var inferWorkName = input.InferWorkName;
-                    // An input can switch the chain to another work. Default keeps the
-                    // current one. The switch runs outside the try, so a failure here ends the
-                    // thread without an error event.
-                    if (inferWorkName != EnumInferWorkName.Default && inferWorkName != _inferWorkName)
-                    {
-                        var tasks = GetTaskListFromInferWorkName(input.InferWorkName);
-                        SetTasks(tasks);
-                        _inferWorkName = inferWorkName;
-                    }
 
                     try
                     {
+                        // An input can switch the chain to another work. Default keeps the
+                        // current one. A failed switch fails the batch like any task does.
+                        if (inferWorkName != EnumInferWorkName.Default && inferWorkName != _inferWorkName)
+                        {
+                            var tasks = GetTaskListFromInferWorkName(input.InferWorkName);
+                            SetTasks(tasks);
+                            _inferWorkName = inferWorkName;
+                        }
                         var taskResults = new List<ITaskResult>();
                         List<RawImage> images = new List<RawImage>();
                         Dictionary<Int32, Dictionary<String, Int32>> imagesInfos = new Dictionary<int, Dictionary<string, int>>();

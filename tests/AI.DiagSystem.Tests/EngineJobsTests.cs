@@ -96,8 +96,10 @@ namespace AI.DiagSystem.Tests
         public void BatchBlockingAndNotBlocking()
         {
             var system = new AIDiagSystem(EnumPerformance.Low, _networks, EnumInferWorkName.OrganIdentification);
-            var frames = new List<RawImage> { DrawnImages.Abdomen().ToImage(), DrawnImages.Neck().ToImage(), DrawnImages.Breast().ToImage() };
+            var frames = new List<RawImage> { DrawnImages.Abdomen().ToImage(), DrawnImages.Neck().ToImage(), DrawnImages.Breast().ToImage().Clone(EnumColorType.Bgr) };
             var results = system.EvaluateBatchOfImages(frames);
+            // The caller's own RGB frames are left to it; only the RGB copy of the last is freed.
+            Assert.Equal(DrawnImages.Width, frames[0].Width);
             Assert.Equal(new[] { EnumOrgans.Liver }, Organs(results[0]));
             Assert.Equal(new[] { EnumOrgans.Thyroid, EnumOrgans.CarotidArtery }, Organs(results[1]));
             Assert.Equal(new[] { EnumOrgans.Breast }, Organs(results[2]));
@@ -159,9 +161,23 @@ namespace AI.DiagSystem.Tests
             Assert.Empty(evaluate(EnumScanParts.NotSpecified, EnumInferWorkName.BreastDSOD).DiagResultsForEachOrgan);
             Assert.True(errors.TryTake(out _, 1000));
 
+            // A work whose network file is missing fails the switch on the worker, and comes back
+            // the same way.
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            foreach (string file in Directory.GetFiles(_networks).Where(f => !f.Contains("Thyroid")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            system.Dispose();
+            system = new AIDiagSystem(EnumPerformance.Low, folder, EnumInferWorkName.BreastYOLO);
+            system.NotifyError += (s, e) => errors.Add(e);
+            Assert.Empty(evaluate(EnumScanParts.NotSpecified, EnumInferWorkName.ThyroidYOLO).DiagResultsForEachOrgan);
+            Assert.True(errors.TryTake(out _, 1000));
+
             // A frame that is not Bgr is only a warning.
             Assert.Contains(logs, l => l.LogType == EnumLogType.WARN && l.Msg.Contains("Bgr"));
             system.Dispose();
+            Directory.Delete(folder, true);
         }
 
         [Fact]
@@ -242,6 +258,15 @@ namespace AI.DiagSystem.Tests
             var organs = first.WorkerResult[0].DiagResultsForEachOrgan;
             Assert.Contains(organs.Single(o => o.Organ == EnumOrgans.Liver).DetectedObjects, l => l.Label >= 1 && l.Label <= 4);
             Assert.Single(organs, o => o.Organ == EnumOrgans.Cholecyst);
+
+            // The result goes through the data contract serializer as its attributes declare.
+            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(WorkerResultBatchImages));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, first);
+            stream.Position = 0;
+            var copied = (WorkerResultBatchImages)serializer.ReadObject(stream);
+            Assert.Equal(organs.Select(o => o.Organ), copied.WorkerResult[0].DiagResultsForEachOrgan.Select(o => o.Organ));
+            Assert.Equal(first.ImagesInfos[0]["Width"], copied.ImagesInfos[0]["Width"]);
 
             manager.AddInferRequest(new WorkerInputBatchImages("b", "b", DrawnImages.Carotid().ToImage(), false, false, false, EnumScanParts.NotSpecified, EnumInferWorkName.UserDefine2));
             Assert.True(finished.TryTake(out var second, 30000));

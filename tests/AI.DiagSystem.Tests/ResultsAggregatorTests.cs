@@ -60,5 +60,20 @@ namespace AI.DiagSystem.Tests
             Assert.Equal(1, aggregator.GetNumExistedInferUnits("d"));
             Assert.Equal(EnumScanParts.Neck, aggregator.GetScanPart("d"));
         }
+
+        [Fact]
+        public void ConcurrentPushesGetTheirOwnImageIndexes()
+        {
+            var aggregator = new ResultsAggregator(false, -1);
+            var finished = new List<IAIDiagResult>();
+            aggregator.NotifyDiagFinish += r => finished.Add(r);
+            aggregator.AddNewDiag("d", 20000, false, false, false, EnumScanParts.NotSpecified, EnumInferWorkName.BreastYOLO);
+            System.Threading.Tasks.Parallel.For(0, 20000, i => aggregator.AddNewInfer("d", i.ToString(), 1));
+            for (int i = 0; i < 20000; i++)
+            {
+                aggregator.AddInferResult(Result("d", i.ToString(), 1, i));
+            }
+            Assert.Equal(20000, ((AIDiagResultBatchImages)Assert.Single(finished)).DiagResult.Count);
+        }
     }
 }

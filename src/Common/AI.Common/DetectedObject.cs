@@ -1,3 +1,5 @@
+using System.Runtime.Serialization;
+
 namespace AI.Common
 {
     /// <summary>
@@ -15,6 +17,7 @@ namespace AI.Common
     /// A plain detected object: label, confidence, box in image pixels, contours (each an
     /// ordered closed polygon) and the descriptions of the object.
     /// </summary>
+    [DataContract]
     public class DetectedObject : IDetectedObject
     {
         public DetectedObject(int label, float confidence, Rect boundingBox, Point2D[][] contours)
@@ -31,10 +34,15 @@ namespace AI.Common
             Descriptions = descriptions ?? new IDescription[0];
         }
 
-        public int Label { get; }
-        public float Confidence { get; }
-        public Rect BoundingBox { get; }
-        public Point2D[][] Contours { get; }
-        public IDescription[] Descriptions { get; }
+        [DataMember]
+        public int Label { get; private set; }
+        [DataMember]
+        public float Confidence { get; private set; }
+        [DataMember]
+        public Rect BoundingBox { get; private set; }
+        [DataMember]
+        public Point2D[][] Contours { get; private set; }
+        [DataMember]
+        public IDescription[] Descriptions { get; private set; }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace AI.Common
 {
@@ -6,6 +7,7 @@ namespace AI.Common
     /// An axis-aligned rectangle in integer image pixels. Right and Bottom are exclusive:
     /// Right = Left + Width, Bottom = Top + Height.
     /// </summary>
+    [DataContract]
     public struct Rect
     {
         public Rect(int left, int top, int width, int height)
@@ -16,10 +18,14 @@ namespace AI.Common
             Height = height;
         }
 
-        public int Left { get; }
-        public int Top { get; }
-        public int Width { get; }
-        public int Height { get; }
+        [DataMember]
+        public int Left { get; private set; }
+        [DataMember]
+        public int Top { get; private set; }
+        [DataMember]
+        public int Width { get; private set; }
+        [DataMember]
+        public int Height { get; private set; }
         public int Right => Left + Width;
         public int Bottom => Top + Height;
         public int Area => Width * Height;

@@ -21,9 +21,9 @@ namespace AI.DiagSystem.Workers.WorkerInputs
         private EnumScanParts _scanPart;
         private EnumInferWorkName _inferWorkName;
         /// <summary>
-        /// Set whenever this object made its own RGB copy, so Dispose frees only those copies.
+        /// The RGB copies this object made itself, so Dispose frees only those copies.
         /// </summary>
-        private bool _inputImgNeedDispose = false;
+        private readonly HashSet<RawImage> _inputImgNeedDispose = new HashSet<RawImage>();
 
         public List<RawImage> Inputs
         {
@@ -87,18 +87,17 @@ namespace AI.DiagSystem.Workers.WorkerInputs
             {
                 RawImage img = image.Clone(EnumColorType.RGB);
                 _inputs.Add(img);
-                _inputImgNeedDispose = true;
+                _inputImgNeedDispose.Add(img);
             }
             else if (image.ColorType != EnumColorType.RGB)
             {
                 RawImage img = image.Clone(EnumColorType.RGB);
                 _inputs.Add(img);
-                _inputImgNeedDispose = true;
+                _inputImgNeedDispose.Add(img);
             }
             else
             {
                 _inputs.Add(image);
-                _inputImgNeedDispose = false;
             }
 
             _isCropped = isCropped;
@@ -127,20 +126,19 @@ namespace AI.DiagSystem.Workers.WorkerInputs
                 {
                     RawImage img = image.Clone(EnumColorType.RGB);
                     _inputs.Add(img);
-                    // One flag covers the whole list and the last image decides it, so a mixed
-                    // list of caller images and clones is disposed all or nothing.
-                    _inputImgNeedDispose = true;
+                    // Each copy is recorded on its own, so a mixed list of caller images and
+                    // copies frees only the copies.
+                    _inputImgNeedDispose.Add(img);
                 }
                 else if (image.ColorType != EnumColorType.RGB)
                 {
                     RawImage img = image.Clone(EnumColorType.RGB);
                     _inputs.Add(img);
-                    _inputImgNeedDispose = true;
+                    _inputImgNeedDispose.Add(img);
                 }
                 else
                 {
                     _inputs.Add(image);
-                    _inputImgNeedDispose = false;
                 }
             }
 
@@ -167,7 +165,7 @@ namespace AI.DiagSystem.Workers.WorkerInputs
             {
                 foreach (RawImage image in _inputs)
                 {
-                    if (_inputImgNeedDispose)
+                    if (_inputImgNeedDispose.Contains(image))
                     {
                         image?.Dispose();
                     }

@@ -32,6 +32,7 @@ namespace AI.DiagSystem.Workers.WorkerResults
         public Dictionary<int, AIDiagResultPerImg> WorkerResult
         {
             get { return _workerResult; }
+            private set { _workerResult = value; }
         }
 
         // key 0: index of img
@@ -39,6 +40,7 @@ namespace AI.DiagSystem.Workers.WorkerResults
         public Dictionary<int, Dictionary<string, int>> ImagesInfos
         {
             get { return _imagesInfos; }
+            private set { _imagesInfos = value; }
         }
 
         public bool Succeed
