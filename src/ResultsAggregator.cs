@@ -160,8 +160,8 @@ namespace AI.DiagSystem
                 }
 
                 IAIDiagResult results = diagInfo.DiagResults;
-                // A failed TryAdd means a result under this id is still cached; the new result is
-                // then neither cached nor announced.
+                // A failed TryAdd means a result under this id is still cached; the new result
+                // then takes its place, keeps its place in the eviction queue and is announced.
                 if(_finishedDiagResults.TryAdd(diagId, results))
                 {
                     // Eviction runs before this id is enqueued, so the newest result is never the
@@ -188,6 +188,8 @@ namespace AI.DiagSystem
                 }
                 else
                 {
+                    _finishedDiagResults[diagId] = results;
+                    this.NotifyDiagFinish?.Invoke(results);
                     return;
                 }
                 // Enqueued only after a successful TryAdd, so every queued id has a cached result

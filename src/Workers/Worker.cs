@@ -260,20 +260,20 @@ namespace AI.DiagSystem.Workers
         }
 
         /// <summary>
-        /// Marks the worker as executing. The wake event is reset, so when the queue is empty the
-        /// loop blocks in WaitOne instead of polling.
+        /// Marks the worker as free (not executing). The wake event is reset, so the loop blocks
+        /// in WaitOne instead of polling.
         /// </summary>
         public void SetStatus()
         {
-            // SetStatus must come before inputs can be processed; DoTasks skips the queue while
+            // ResetStatus must come before inputs can be processed; DoTasks skips the queue while
             // Executing is false.
             _workerStatus.Set();
             _waitWorkerAwakeEvent.Reset();
         }
 
         /// <summary>
-        /// Clears executing and sets the wake event. The loop then stops blocking and spins with a
-        /// 1 ms sleep until disposal, without dequeuing.
+        /// Marks the worker as executing and sets the wake event, so the loop takes the queue,
+        /// with a 1 ms sleep between passes, until SetStatus.
         /// </summary>
         public void ResetStatus()
         {
@@ -425,9 +425,11 @@ namespace AI.DiagSystem.Workers
             }
             else
             {
-                // TryAdd leaves an existing entry in place, and the clone made for it is then
-                // neither stored nor disposed.
-                _publicLoadedNets.TryAdd(netName, net.Clone(EnumCloneMethod.DeepCloneIncludeModel));
+                // An existing entry stays in place, and no clone is made for it.
+                if (!_publicLoadedNets.ContainsKey(netName))
+                {
+                    _publicLoadedNets.TryAdd(netName, net.Clone(EnumCloneMethod.DeepCloneIncludeModel));
+                }
             }
         }
 
@@ -488,11 +490,14 @@ namespace AI.DiagSystem.Workers
                     // remove excessive nets
                     if (oldNetsCount > newNetsCount)
                     {
-                        // Instances beyond what the new list needs are disposed even when the name
-                        // is shared, unlike the unused-name branch above.
+                        // Instances beyond what the new list needs are disposed, except the one
+                        // held in the shared map, which other workers or tasks may still use.
                         for(var index = newNetsCount; index < oldNetsCount; index++)
                         {
-                            oldNets[index]?.Dispose();
+                            if (!_publicLoadedNets.Values.Contains(oldNets[index]))
+                            {
+                                oldNets[index]?.Dispose();
+                            }
                         }
                     }
                     else
@@ -648,11 +653,11 @@ namespace AI.DiagSystem.Workers
                 _tasks.Clear();
             }
 
-            // Queued inputs are dropped without Dispose. Only processed inputs are disposed in
-            // DoTasks.
+            // Queued inputs that never ran are disposed here, like processed ones in DoTasks.
             while(_inputs.Count > 0)
             {
                 _inputs.TryDequeue(out var input);
+                input?.Dispose();
             }
             if(_publicLoadedNets.Count > 0)
             {
@@ -820,13 +825,16 @@ namespace AI.DiagSystem.Workers
             while(!_disposing)
             {
                 // When the queue is empty, or the worker is not executing, the loop blocks on the
-                // wake event. The event is set only in ResetStatus or on dispose, so a worker that
-                // is set to executing sleeps until one of those.
+                // wake event. The event is set only in ResetStatus or on dispose, so a free worker
+                // sleeps until one of those.
                 if(_inputs.Count > 0 && _workerStatus.Executing)
                 {
                     // Only this thread dequeues, so after the count check TryDequeue gets an item
-                    // unless dispose has cleared the queue in the meantime.
-                    _inputs.TryDequeue(out var input);
+                    // unless dispose has cleared the queue in the meantime; the loop then goes on.
+                    if (!_inputs.TryDequeue(out var input))
+                    {
+                        continue;
+                    }
                     var diagId = input.DiagId;
                     var inferId = input.InferId;
                     var batchSize = input.BatchSize;

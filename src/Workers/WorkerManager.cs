@@ -220,6 +220,8 @@ namespace AI.DiagSystem.Workers
                 }
 
                 _nextWorkerInd = 0;
+                // Producers still waiting for room in the queue are let go.
+                _waitInputQueueValidEvent.Set();
             }
         }
         #endregion
@@ -392,6 +394,7 @@ namespace AI.DiagSystem.Workers
                         continue;
                     }
 
+                    Worker fittedWorker = null;
                     try
                     {
                         #region 找到合适的可用worker
@@ -405,7 +408,7 @@ namespace AI.DiagSystem.Workers
                         List<EnumInferenceNetworkNames> inferNetNamesNeeded = worker.GetInferNetNamesFromInferWorkName(input.InferWorkName);
                         int fittedWorkerInd = SelectBestMatchWorker(inferNetNamesNeeded, bestMatchWorkerInd);
 
-                        if (!_workers.TryGetValue(fittedWorkerInd, out Worker fittedWorker))
+                        if (!_workers.TryGetValue(fittedWorkerInd, out fittedWorker))
                         {
                             throw new ArgumentOutOfRangeException("_worker", "index: " + fittedWorkerInd.ToString() + " is out of the range of 0 to " + _numWorkers.ToString() + ".");
                         }
@@ -446,11 +449,16 @@ namespace AI.DiagSystem.Workers
                             result = new WorkerResultBatchImages(false, diagId, inferId, resultPerImgs, imgInfos);
                         }
                         InferFinishEventArgs errorFeedBackArgs = new InferFinishEventArgs(result, innerOrderId, batchSize);
+                        input.Dispose();
+                        // A worker already marked busy for this input is marked free again.
+                        fittedWorker?.SetStatus();
 
                         // The feeder is marked idle before the caller is released, so any
-                        // request from then on (also from the finish handler) wakes it again.
+                        // request from then on (also from the finish handler) wakes it again;
+                        // producers waiting for room in the queue are let in.
                         _feedingStatus.Set();
                         _waitFeederAwakeEvent.Reset();
+                        _waitInputQueueValidEvent.Set();
 
                         // The caller still gets a finish notification marked unsuccessful, so it
                         // is not left waiting for this input.
@@ -472,6 +480,13 @@ namespace AI.DiagSystem.Workers
                     {
                         _feedingStatus.Set();
                         _waitFeederAwakeEvent.Reset();
+                        // A producer that enqueued while the feeder still looked busy did not
+                        // wake it, so the queue is checked once more after marking idle.
+                        if (_inputs.Count > 0)
+                        {
+                            _feedingStatus.Reset();
+                            _waitFeederAwakeEvent.Set();
+                        }
                     }
                 }
                 else

@@ -203,6 +203,41 @@ namespace AI.DiagSystem.Tests
         }
 
         [Fact]
+        public void ProducersWaitingForRoomInAFullQueueAreLetIn()
+        {
+            Func<string, EnumInferWorkName, WorkerInputBatchImages> input = (id, work) => new WorkerInputBatchImages(id, id, DrawnImages.Breast().ToImage(), false, false, false, EnumScanParts.NotSpecified, work);
+
+            // A queue of one: a request behind a failed dispatch is let in and answered.
+            var manager = new WorkerManager(1, 1, 1, 1, _networks, EnumInferWorkName.BreastYOLO);
+            var finished = new BlockingCollection<IWorkerResult>();
+            manager.NotifyInferFinish += (s, e) => finished.Add(e.WorkerResult);
+            manager.AddInferRequest(input("a", EnumInferWorkName.BreastDSOD));
+            Assert.True(Task.Run(() => manager.AddInferRequest(input("b", EnumInferWorkName.BreastYOLO))).Wait(10000));
+            Assert.True(finished.TryTake(out _, 10000));
+            Assert.True(finished.TryTake(out IWorkerResult answered, 10000));
+            Assert.True(((WorkerResultBatchImages)answered).Succeed);
+            manager.Dispose();
+
+            // While the worker is busy and the queue is full, disposing lets the waiting request go.
+            var gate = new ManualResetEventSlim();
+            manager = new WorkerManager(1, 1, 1, 1, _networks, EnumInferWorkName.BreastYOLO);
+            manager.NotifyInferFinish += (s, e) => gate.Wait();
+            var pushes = Task.Run(() =>
+            {
+                foreach (string id in new[] { "a", "b", "c" })
+                {
+                    manager.AddInferRequest(input(id, EnumInferWorkName.BreastYOLO));
+                }
+            });
+            Assert.False(pushes.Wait(1000));
+            var dispose = Task.Run(() => manager.Dispose());
+            Assert.True(SpinWait.SpinUntil(() => (bool)Field(manager, "_disposing"), 10000));
+            gate.Set();
+            Assert.True(dispose.Wait(10000));
+            Assert.True(pushes.Wait(10000));
+        }
+
+        [Fact]
         public void DebugSwitchesWriteTheLogAndTheInputImages()
         {
             string logs = Path.Combine(AppContext.BaseDirectory, "Logs");
