@@ -90,6 +90,7 @@ namespace AI.Common.InferenceNetworks
                 throw new ArgumentOutOfRangeException(nameof(device), "The expected type of device is:" + EnumDeviceType.CPU + ",but got:" + device + ".");
             }
             int numThreads = Convert.ToInt32(core.GetConfig(EnumInferCoreConfigKey.NumThreads, device));
+            _sessionOption?.Dispose();
             _sessionOption = new SessionOptions { InterOpNumThreads = numThreads, IntraOpNumThreads = numThreads };
             lock (_modelLocker)
             {

@@ -124,16 +124,16 @@ namespace AI.DiagSystem.Workers.InferenceNetworks
         {
             // DefaultLabel is not rejected outright; only the pairing of DefaultLabel with
             // FocalLesion throws.
-            if (labelType == EnumLabelType.DefaultLabel && lesionType == EnumLesionType.FocalLesion) throw new ArgumentException(nameof(lesionType), "LesionType should not be FocalLesion while labelType is DefaultLabel");
-            if (labelType == EnumLabelType.ImageLabel && lesionType == EnumLesionType.FocalLesion) throw new ArgumentException(nameof(lesionType), "LesionType should not be FocalLesion while labelType is ImageLabel");
+            if (labelType == EnumLabelType.DefaultLabel && lesionType == EnumLesionType.FocalLesion) throw new ArgumentException("LesionType should not be FocalLesion while labelType is DefaultLabel", nameof(lesionType));
+            if (labelType == EnumLabelType.ImageLabel && lesionType == EnumLesionType.FocalLesion) throw new ArgumentException("LesionType should not be FocalLesion while labelType is ImageLabel", nameof(lesionType));
             // Only RoiLabel may use FocalLesion, and OrganLabel must use NoObviousAbnormality;
             // ImageLabel may use any other lesion type.
-            if (labelType == EnumLabelType.RoiLabel && lesionType != EnumLesionType.FocalLesion) throw new ArgumentException(nameof(lesionType), "LesionType should be FocalLesion while labelType is RoiLabel");
-            if (labelType == EnumLabelType.OrganLabel && lesionType != EnumLesionType.NoObviousAbnormality) throw new ArgumentException(nameof(lesionType), "LesionType should be NoObviousAbnormality while labelType is OrganLabel");
+            if (labelType == EnumLabelType.RoiLabel && lesionType != EnumLesionType.FocalLesion) throw new ArgumentException("LesionType should be FocalLesion while labelType is RoiLabel", nameof(lesionType));
+            if (labelType == EnumLabelType.OrganLabel && lesionType != EnumLesionType.NoObviousAbnormality) throw new ArgumentException("LesionType should be NoObviousAbnormality while labelType is OrganLabel", nameof(lesionType));
             // This passes the literal text "scanPart" rather than nameof(scanpart), whose spelling
             // differs.
-            if (scanpart == EnumScanParts.Null) throw new ArgumentException("scanPart", "ScanPart should not be Null in the constructor of a LabelInfo instance.");
-            if (organ == EnumOrgans.Null) throw new ArgumentException(nameof(organ), "Organ should not be Null in the constructor of a LabelInfo instance.");
+            if (scanpart == EnumScanParts.Null) throw new ArgumentException("ScanPart should not be Null in the constructor of a LabelInfo instance.", "scanPart");
+            if (organ == EnumOrgans.Null) throw new ArgumentException("Organ should not be Null in the constructor of a LabelInfo instance.", nameof(organ));
             // A weight of zero is allowed.
             if (priorityWeight < 0) throw new ArgumentOutOfRangeException(nameof(priorityWeight), "PriorityWeight should be no less than 0.");
             // The minimum must be strictly positive, but priorityLevel itself is not checked

@@ -48,6 +48,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             // The same thread count is used for inter-op and intra-op parallelism. It is read from
             // the core config, so a missing or non-numeric value fails here.
             int threadNum = System.Convert.ToInt32(core.GetConfig(EnumInferCoreConfigKey.OnnxRuntimeNumThreads, device));
+            _sessionOption?.Dispose();
             _sessionOption = new SessionOptions
             {
                 InterOpNumThreads = threadNum,

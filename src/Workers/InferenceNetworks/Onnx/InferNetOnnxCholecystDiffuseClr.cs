@@ -65,6 +65,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
 
             // 构建新会话对象，配置运行参数（CPU多核运行）
             int cpuNumThreads = Convert.ToInt32(core.GetConfig(EnumInferCoreConfigKey.CPUMultiThreadsNumber, device));
+            this._sessionOption?.Dispose();
             this._sessionOption = new SessionOptions();
             this._sessionOption.InterOpNumThreads = cpuNumThreads;
             this._sessionOption.IntraOpNumThreads = cpuNumThreads;

@@ -98,13 +98,13 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             var models = ModelFileHelper.DeserializeModelDatas(trainedNetwork);
             if (models.Count != 2)
             {
-                throw new ArgumentException(nameof(trainedNetwork),
+                throw new ArgumentException(
                     "The expected trainedNetwork is a combination of 2 subNet, but got " + models.Count.ToString() +
-                    ".");
+                    ".", nameof(trainedNetwork));
             }
             if (models[0].Length == models[1].Length)
             {
-                throw new ArgumentException("modelSize", "The subNet size should be diffrent from each other.");
+                throw new ArgumentException("The subNet size should be diffrent from each other.", "modelSize");
             }
 
             byte[] model1, model2;

@@ -68,6 +68,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             // The session thread counts come from the inference core's config for this device. The
             // same count is used for both inter-op and intra-op threads.
             int numThreads = Convert.ToInt32(core.GetConfig(EnumInferCoreConfigKey.NumThreads, device));
+            _sessionOption?.Dispose();
             _sessionOption = new SessionOptions();
             _sessionOption.InterOpNumThreads = numThreads;
             _sessionOption.IntraOpNumThreads = numThreads;

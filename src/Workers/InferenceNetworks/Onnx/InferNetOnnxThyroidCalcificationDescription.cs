@@ -78,6 +78,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             }
 
             int num_threads = Convert.ToInt32(core.GetConfig(EnumInferCoreConfigKey.CPUCoreNums, device));
+            _sessionOption?.Dispose();
             _sessionOption = new SessionOptions();
             _sessionOption.InterOpNumThreads = num_threads;
             _sessionOption.IntraOpNumThreads = num_threads;
@@ -401,7 +402,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
 
             lock (_modelLocker)
             {
-                _inferSession = new InferenceSession(trainedModel, sessionOption);
+                _inferSession = new InferenceSession(trainedModel, _sessionOption);
             }
 
             _inputTensorNames = new string[] { _inputVariableName };
