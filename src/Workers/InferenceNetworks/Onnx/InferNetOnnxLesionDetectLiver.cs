@@ -57,13 +57,13 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             // The package must contain exactly two sub-models.
             if (modelDatas.Count != 2)
             {
-                throw new ArgumentException("trainedNetwork", "The expected trainedNetwork is a combination of 2 subNet, but got " + modelDatas.Count.ToString() + ".");
+                throw new ArgumentException("The expected trainedNetwork is a combination of 2 subNet, but got " + modelDatas.Count.ToString() + ".", "trainedNetwork");
             }
             // The sub-models are told apart only by size, so equal sizes cannot be resolved and
             // are rejected.
             if (modelDatas[0].Length == modelDatas[1].Length)
             {
-                throw new ArgumentException("modelSize", "The subNet size should be diffrent from each other.");
+                throw new ArgumentException("The subNet size should be diffrent from each other.", "modelSize");
             }
 
             // In both branches, the focal segmenter receives the larger blob and the diffuse
