@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AI.Common;
+using AI.DiagSystem.Workers.InferenceNetworks;
+using AI.DiagSystem.Workers.TaskInputs;
+using AI.DiagSystem.Workers.TaskResults;
+using AI.DiagSystem.Workers.Tasks;
 using Xunit;
 
 namespace AI.DiagSystem.Tests
@@ -10,7 +14,8 @@ namespace AI.DiagSystem.Tests
     /// Descriptions and measuring lines, computed by the native libraries through
     /// TaskLesionDescription and TaskFrameSimilarityBasedCorrect as the engine joins them. The
     /// engine corrects a frame by the frames before it, so each drawn scene gets its own engine
-    /// unless the test is about a run of frames.
+    /// unless the test is about a run of frames. Inputs the stand-ins never give are handed to the
+    /// task itself.
     /// </summary>
     public class DescriptionTests
     {
@@ -36,6 +41,11 @@ namespace AI.DiagSystem.Tests
         private static DetectedObject Lesion(AIDiagResultPerImg result, EnumOrgans organ)
         {
             return result.DiagResultsForEachOrgan.Single(o => o.Organ == organ).DetectedObjects.Single();
+        }
+
+        private static Point2D[][] Outline(Rect box)
+        {
+            return new[] { new[] { new Point2D(box.Left, box.Top), new Point2D(box.Right, box.Top), new Point2D(box.Right, box.Bottom), new Point2D(box.Left, box.Bottom) } };
         }
 
         private static T Value<T>(DetectedObject lesion) where T : IDescription
@@ -114,6 +124,58 @@ namespace AI.DiagSystem.Tests
                 Assert.InRange(size.HorizontalLengthInPixel, 56, 64);
                 Assert.InRange(size.VerticalLengthInPixel, 36, 44);
             }
+        }
+
+        [Fact]
+        public void CarotidEntriesWithoutContoursDoNotFailTheStenosisPass()
+        {
+            var task = new TaskLesionDescription(new Dictionary<EnumOrgans, EnumInferenceNetworkNames>(), 15, 45, 0.15, "");
+            Rect vessel = new Rect(150, 200, 340, 70), plaqueBox = new Rect(280, 238, 81, 25);
+            Func<int, Point2D[][], DetectedLesion> lesion = (label, contours) => new DetectedLesion(EnumScanParts.Neck, EnumOrgans.CarotidArtery,
+                label == 0 ? EnumLesionType.NoObviousAbnormality : EnumLesionType.FocalLesion, label, 0.9f, 0.5f, 0f, 1f, label == 0 ? vessel : plaqueBox, contours);
+            Func<Point2D[][], DetectedLesion[], List<DetectedLesionWithDescription>> describe = (vessels, lesions) =>
+            {
+                var organ = new DetectedOrgan(EnumScanParts.Neck, EnumOrgans.CarotidArtery, 0.9f, vessel, vessels);
+                var input = new TaskInputLesionDescription(new List<RawImage> { DrawnImages.Carotid().ToImage() }, new List<Rect> { DrawnImages.Picture },
+                    new List<Dictionary<DetectedOrgan, List<DetectedLesion>>> { new Dictionary<DetectedOrgan, List<DetectedLesion>> { { organ, lesions.ToList() } } }, true);
+                return ((TaskResultLesionDescription)task.Process(input)).TaskResult[0][organ];
+            };
+
+            // One vessel, with a plaque and an entry without contours beside it.
+            var described = describe(Outline(vessel), new[] { lesion(1, Outline(plaqueBox)), lesion(0, new Point2D[0][]) });
+            Assert.InRange(described[0].Descriptions.OfType<DescriptionCarotidRateOfStenosis>().Single().Value, 0.1f, 0.9f);
+            // A vessel without contours, and two vessels with a plaque without contours.
+            Assert.Single(describe(new Point2D[0][], new[] { lesion(1, Outline(plaqueBox)) }));
+            Assert.Single(describe(Outline(vessel).Concat(Outline(new Rect(150, 300, 340, 60))).ToArray(), new[] { lesion(1, new Point2D[0][]) }));
+        }
+
+        [Fact]
+        public void FrameCorrectionDropsANewLesionAndTheNoAbnormalityEntriesBesideAFocalOne()
+        {
+            var liverSettings = new FramesNumBasedCorrect { FocalNum = 3, FocalMethodBasedCorrect = EnumMethodBasedCorrect.modify, DiffuseNum = 5, DiffuseMethodBasedCorrect = EnumMethodBasedCorrect.modify, DescriptionCorrectSign = true };
+            var task = new TaskFrameSimilarityBasedCorrect(new Dictionary<EnumScanParts, TaskFrameSimilarityBasedCorrectInfo> { { EnumScanParts.Abdomen, new TaskFrameSimilarityBasedCorrectInfo {
+                CorrectBasedSimilarityThreshold = new CorrectBasedSimilarityThreshold { DissimilarThresh = 0.3f, SimilarThresh = 0.95f },
+                FramesNumBasedCorrectInfo = new Dictionary<EnumOrgans, FramesNumBasedCorrect> { { EnumOrgans.Liver, liverSettings } } } } });
+            Rect seen = new Rect(270, 200, 61, 41), added = new Rect(380, 260, 61, 41);
+            Func<Rect, EnumLesionType, IDescription[], DetectedLesionWithDescription> lesion = (box, type, descriptions) => new DetectedLesionWithDescription(
+                new DetectedLesion(EnumScanParts.Abdomen, EnumOrgans.Liver, type, type == EnumLesionType.FocalLesion ? 2 : 0, 0.9f, 0.5f, 0f, 1f, box, Outline(box)), descriptions);
+            var size = new DescriptionLesionSize(new LesionSize(new Point2D(270, 220), new Point2D(330, 220), new Point2D(300, 200), new Point2D(300, 240)));
+            var liver = new DetectedOrgan(EnumScanParts.Abdomen, EnumOrgans.Liver, 0.9f, new Rect(140, 100, 361, 281));
+            Func<byte, DetectedLesionWithDescription[], List<DetectedLesionWithDescription>> correct = (liverGray, lesions) =>
+            {
+                var input = new TaskInputFrameSimilarityBasedCorrect(new List<RawImage> { DrawnImages.Abdomen(true, liverGray).ToImage() },
+                    new List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>> { new Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> { { liver, lesions.ToList() } } }, true, true);
+                return ((TaskResultFrameSimilarityBasedCorrect)task.Process(input)).TaskResultWithDescription[0][liver];
+            };
+            Func<DetectedLesionWithDescription> noAbnormality = () => lesion(liver.BoundingBox, EnumLesionType.NoObviousAbnormality, new IDescription[0]);
+
+            // The model's no-abnormality entry and the one added for the focal lesion both go.
+            Assert.Equal(new[] { seen }, correct(90, new[] { lesion(seen, EnumLesionType.FocalLesion, new IDescription[] { size }), noAbnormality() }).Select(l => l.BoundingBox));
+            correct(100, new[] { lesion(seen, EnumLesionType.FocalLesion, new IDescription[] { size }), noAbnormality() });
+            // A lesion seen in one frame only, ahead of one seen in three, is dropped; the other keeps its size.
+            var third = correct(90, new[] { lesion(added, EnumLesionType.FocalLesion, new IDescription[0]), lesion(seen, EnumLesionType.FocalLesion, new IDescription[] { size }), noAbnormality() });
+            Assert.Equal(new[] { seen }, third.Select(l => l.BoundingBox));
+            Assert.InRange(third[0].Descriptions.OfType<DescriptionLesionSize>().Single().Value.HorizontalLengthInPixel, 56, 64);
         }
     }
 }

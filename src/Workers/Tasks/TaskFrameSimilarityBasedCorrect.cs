@@ -641,16 +641,15 @@ namespace AI.DiagSystem.Workers.Tasks
                         roiVec.Width = currentProcessedResults.BoundingBox.Width;
                         roiVec.Height = currentProcessedResults.BoundingBox.Height;
 
-                        // Only as many points as the first contour has are read from every
-                        // contour. lesionPts holds exactly that many points, so this assumes a
-                        // single contour.
-                        Int32 lesionPointNum = currentProcessedResults.Contours[0].Length;
+                        // The points of all contours are passed one after another, so lesionPts
+                        // holds the points of every contour.
+                        Int32 lesionPointNum = currentProcessedResults.Contours.Sum(c => c.Length);
                         StructCppPoint[] lesionPts = new StructCppPoint[lesionPointNum];
 
                         Int32 numTmp = 0;
                         for (Int32 i = 0; i < currentProcessedResults.Contours.Length; i++)
                         {
-                            for (Int32 j = 0; j < lesionPointNum; j++)
+                            for (Int32 j = 0; j < currentProcessedResults.Contours[i].Length; j++)
                             {
                                 lesionPts[numTmp] = new StructCppPoint()
                                 {
@@ -742,10 +741,9 @@ namespace AI.DiagSystem.Workers.Tasks
                         // written back to the buffer below.
                         returnLesionSize = currentLesionSize;
                     }
-                    preFrameIndex = consecutiveLesionInfos[0].imageIndex;
-                    preDetectedOrgan = consecutiveLesionInfos[0].detectedOrgan;
-                    preLesionIndex = consecutiveLesionInfos[0].lesionIndex;
-                    _dataBufferInfos[preFrameIndex].TaskResult[preDetectedOrgan][preLesionIndex].Descriptions[lesoionSizeIndex] = new DescriptionLesionSize(returnLesionSize);
+                    // The current lesion shares its description array with its buffered entry,
+                    // also when label correction has dropped lesions before it from the list.
+                    currentProcessedResults.Descriptions[lesoionSizeIndex] = new DescriptionLesionSize(returnLesionSize);
                 }
             }
             return returnLesionSize;
@@ -830,7 +828,8 @@ namespace AI.DiagSystem.Workers.Tasks
 
                     if (flagFocalLesion && flagNoObviousAbnormality)
                     {
-                        for (Int32 lesionIndex = 0; lesionIndex < currentFrameLesionList.Count; lesionIndex++)
+                        // Walked from the end, so a removal does not skip the entry after it.
+                        for (Int32 lesionIndex = currentFrameLesionList.Count - 1; lesionIndex >= 0; lesionIndex--)
                         {
                             if (currentFrameLesionList[lesionIndex].Lesion.LesionType == EnumLesionType.NoObviousAbnormality)
                             {

@@ -1983,8 +1983,9 @@ namespace AI.DiagSystem.Workers.Tasks
                                 center_point_map_organ[center_point] = detectedOrgan;
                             }
                         }
-                        // Only plaques with label 1 take part in the stenosis computation.
-                        if (lesion_tmp.Label == 1)
+                        // Only plaques with label 1 and a contour take part in the stenosis
+                        // computation.
+                        if (lesion_tmp.Label == 1 && lesion_tmp.Contours.Length != 0)
                         {
                             removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
                             List<int> lesionCenter = new List<int>();
@@ -2043,9 +2044,13 @@ namespace AI.DiagSystem.Workers.Tasks
                     if (organ.Organ == EnumOrgans.CarotidArtery)
                     {
                         // The lesion contour is filtered even when the plaque is not used.
-                        // Filtering twice gives the same result.
-                        removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
-                        if (lesion_tmp.Label == 1)
+                        // Filtering twice gives the same result. Entries without a contour have
+                        // nothing to filter and are not used.
+                        if (lesion_tmp.Contours.Length != 0)
+                        {
+                            removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
+                        }
+                        if (lesion_tmp.Label == 1 && lesion_tmp.Contours.Length != 0)
                         {
                             removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
                             tempLesions.Add(new DetectedLesion(EnumScanParts.Neck, EnumOrgans.Neck,
@@ -2055,8 +2060,12 @@ namespace AI.DiagSystem.Workers.Tasks
                                 lesion_tmp.Contours));
                         }
                         // Every carotid organ key maps to the same list instance, which
-                        // accumulates all label 1 plaques seen so far.
-                        total_organ_lesion_map[organ] = tempLesions;
+                        // accumulates all label 1 plaques seen so far. An organ without a vessel
+                        // contour is left out.
+                        if (organ.Contours.Length != 0)
+                        {
+                            total_organ_lesion_map[organ] = tempLesions;
+                        }
 
                     }
                 }
