@@ -10,6 +10,8 @@ using AI.Common;
 using AI.Common.Log;
 using AI.DiagSystem.Workers;
 using AI.DiagSystem.Workers.InferenceNetworks;
+using AI.DiagSystem.Workers.TaskInputs;
+using AI.DiagSystem.Workers.TaskResults;
 using AI.DiagSystem.Workers.Tasks;
 using AI.DiagSystem.Workers.WorkerInputs;
 using AI.DiagSystem.Workers.WorkerResults;
@@ -338,6 +340,41 @@ namespace AI.DiagSystem.Tests
             Assert.InRange(box.Left, 50, 53);
             Assert.InRange(box.Bottom, 237, 240);
             manager.Dispose();
+        }
+
+        [Fact]
+        public void AFailedComputationIsReportedAtOnceAndNotAsAnOverrun()
+        {
+            var core = new CalCore<string, int>(int.Parse);
+            var errors = new BlockingCollection<ErrorEventArgs>();
+            int overruns = 0;
+            core.NotifyError += (s, e) => errors.Add(e);
+            core.NotifyOverTime += (s, e) => overruns++;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            core.Run(0, "not a number", 3000);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+            Assert.True(errors.TryTake(out _, 1000));
+            Assert.Equal(0, overruns);
+        }
+
+        [Fact]
+        public void ContourSegmentationKeepsALesionItFindsNothingInAndOutlivesADisposedClone()
+        {
+            var netName = EnumInferenceNetworkNames.InferNetONNXLesionContourSegBreast;
+            var task = new TaskLesionContourSegmentation(new Dictionary<EnumOrgans, EnumInferenceNetworkNames> { { EnumOrgans.Breast, netName } }, new Dictionary<EnumOrgans, EnumLesionSegMethodNames>(), 15, 45, 0.15);
+            var net = task.GetInferNetFromName(netName);
+            net.LoadNetwork(new InferenceCore(), EnumDeviceType.CPU, InferenceNetworkUtils.ReadNetworkDataFromFile(_networks, net.NetworkName, net.HashCode));
+            task.Clone(EnumCloneMethod.DeepCloneIncludeModel).Dispose();
+
+            var breast = new DetectedOrgan(EnumScanParts.Breast, EnumOrgans.Breast, 0.9f, DrawnImages.Picture);
+            Rect lesion = new Rect(270, 200, 61, 41), plainTissue = new Rect(150, 120, 60, 40);
+            var lesions = new[] { lesion, plainTissue }.Select(box => new DetectedLesion(EnumScanParts.Breast, EnumOrgans.Breast, EnumLesionType.FocalLesion, 3, 0.9f, 0.5f, 0f, 1f, box)).ToList();
+            var input = new TaskInputLesionContourSegmentation(new List<RawImage> { DrawnImages.Breast().ToImage() }, new List<Rect> { DrawnImages.Picture },
+                new List<Dictionary<DetectedOrgan, List<DetectedLesion>>> { new Dictionary<DetectedOrgan, List<DetectedLesion>> { { breast, lesions } } }, true);
+            var segmented = ((TaskResultLesionContourSegmentation)task.Process(input)).TaskResult[0][breast];
+            Assert.Equal(new[] { 1, 0 }, segmented.Select(l => l.Contours.Length));
+            Assert.Equal(plainTissue, segmented[1].BoundingBox);
+            task.Dispose();
         }
     }
 }

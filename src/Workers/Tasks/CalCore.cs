@@ -58,7 +58,8 @@ namespace AI.DiagSystem.Workers.Tasks
 
         public void Run(int index, T input, int timeOutTicks)
         {
-            // Created per run and never disposed.
+            // Created per run. Disposed once signalled; after a timeout the thread may still set
+            // it, so it is left to finalization then.
             ManualResetEvent wait = new ManualResetEvent(false);
             bool runOK = false;
             _currentIndex = index;
@@ -82,6 +83,12 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
                 catch (Exception e)//抛出错误
                 {
+                    // A failed computation releases the waiting caller at once. After a result
+                    // the handle was already set, and may be disposed.
+                    if (!runOK)
+                    {
+                        wait.Set();
+                    }
                     NotifyError?.Invoke(this, new ErrorEventArgs(e));
                 }
             })
@@ -89,11 +96,12 @@ namespace AI.DiagSystem.Workers.Tasks
             _currentRunThread.Start();
             // The argument is milliseconds. On timeout the thread keeps running and may still
             // raise its finish or error event after the overrun event.
-            wait.WaitOne(timeOutTicks);
-            if (!runOK)
+            if (wait.WaitOne(timeOutTicks))
             {
-                // Also fires when the method threw, since runOK stays false and the wait runs to
-                // the full timeout.
+                wait.Dispose();
+            }
+            else
+            {
                 NotifyOverTime?.Invoke(this, EventArgs.Empty);
             }
         }

@@ -23,6 +23,7 @@ namespace AI.DiagSystem.Workers.Tasks {
 		private ConcurrentQueue<int> _waitingIndexs = new ConcurrentQueue<int>();
 		private int _nextCalCoreInd;
 		private volatile ExecutingStatus _feedingStatus = new ExecutingStatus();
+		private readonly object _feedingLocker = new object();
 		private ConcurrentDictionary<int,TResult> _results = new ConcurrentDictionary<int, TResult>();
 
 		public event EventHandler<ErrorEventArgs> NotifyError;
@@ -63,9 +64,11 @@ namespace AI.DiagSystem.Workers.Tasks {
 			}
 			_busing = true;
 			LogHelper.InfoLog( nameof(CalCore<T,TResult>) + " Run" );
-			if(!_feedingStatus.Executing) {
-				_feedingStatus.Reset();
-				FeedCalCore();
+			lock( _feedingLocker ) {
+				if(!_feedingStatus.Executing) {
+					_feedingStatus.Reset();
+					FeedCalCore();
+				}
 			}
 		}
 
@@ -205,9 +208,13 @@ namespace AI.DiagSystem.Workers.Tasks {
 			CalCore<T,TResult> worker = (CalCore<T,TResult>)sender;
 			worker.SetStatus();
 			if( _waitingIndexs.Count>0 ) {
-				if( !_feedingStatus.Executing && !_disposing ) {
-					_feedingStatus.Reset();
-					FeedCalCore();
+				// Checked and set under the lock, so two workers finishing together start one feed
+				// loop, not two.
+				lock( _feedingLocker ) {
+					if( !_feedingStatus.Executing && !_disposing ) {
+						_feedingStatus.Reset();
+						FeedCalCore();
+					}
 				}
 			} else {
 				bool stillRuning = false;
@@ -247,9 +254,11 @@ namespace AI.DiagSystem.Workers.Tasks {
 			// The timed-out index goes back in the queue and is computed again on a free worker.
 			_waitingIndexs.Enqueue( failedWorker.CurrentIndex );
 			failedWorker.SetStatus();
-			if(!_feedingStatus.Executing ) {
-				_feedingStatus.Reset();
-				FeedCalCore();
+			lock( _feedingLocker ) {
+				if(!_feedingStatus.Executing ) {
+					_feedingStatus.Reset();
+					FeedCalCore();
+				}
 			}
 		}
 

@@ -149,7 +149,13 @@ namespace AI.DiagSystem.Workers.Tasks
 
                     // The network may return several objects for one lesion; each one becomes a
                     // separate output lesion that keeps the original lesion's labels and scores.
+                    // A lesion it returns nothing for is output as it came, unless the edge
+                    // detection below outputs it.
                     var iobjs = localInferNetwork.Process(info.Image);
+                    if (iobjs.Length == 0 && !_segMethodNames.ContainsKey(detectedOrgan.Organ))
+                    {
+                        outLesions[iBatch][detectedOrgan].Add(lesionGt);
+                    }
                     foreach (var iobj in iobjs)
                     {
                         var smartLesion = new DetectedLesion(
@@ -246,8 +252,8 @@ namespace AI.DiagSystem.Workers.Tasks
         }
         public ITask Clone(EnumCloneMethod cloneMethod)
         {
-            // Networks are cloned one by one, but the organ and method maps are shared by
-            // reference with the clone.
+            // Networks are cloned one by one, and the clone gets its own copies of the organ and
+            // method maps, since Dispose clears them.
             ConcurrentDictionary<EnumInferenceNetworkNames, IInferenceNetwork> clonedNets = new ConcurrentDictionary<EnumInferenceNetworkNames, IInferenceNetwork>();
             foreach (EnumInferenceNetworkNames key in _inferNetworks.Keys)
             {
@@ -262,7 +268,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
             }
 
-            return new TaskLesionContourSegmentation(clonedNets, _netNames, _segMethodNames, _numThreads, _boundBoxOffsetMin, _boundBoxOffsetMax, _boundBoxOffsetConst, _boundBoxOffsetRatio, _useConstBoundBox);
+            return new TaskLesionContourSegmentation(clonedNets, new ConcurrentDictionary<EnumOrgans, EnumInferenceNetworkNames>(_netNames), new ConcurrentDictionary<EnumOrgans, EnumLesionSegMethodNames>(_segMethodNames), _numThreads, _boundBoxOffsetMin, _boundBoxOffsetMax, _boundBoxOffsetConst, _boundBoxOffsetRatio, _useConstBoundBox);
         }
         #endregion
 
@@ -532,23 +538,29 @@ namespace AI.DiagSystem.Workers.Tasks
                 var contourptr = handle2.AddrOfPinnedObject();
 
                 // The return value is the number of contour points written; zero or a negative
-                // value means no contour was found.
-                var ptSize = ContourDetectBLS(
-                    dataptr, 
-                    image.BytesPerPixel, 
-                    image.Width, 
-                    image.Height,
-                    roiRect,
-                    contourptr);
-
-                if (handle1.IsAllocated)
+                // value means no contour was found. The handles are freed even if the call throws.
+                int ptSize;
+                try
                 {
-                    handle1.Free();
+                    ptSize = ContourDetectBLS(
+                        dataptr, 
+                        image.BytesPerPixel, 
+                        image.Width, 
+                        image.Height,
+                        roiRect,
+                        contourptr);
                 }
-
-                if (handle2.IsAllocated)
+                finally
                 {
-                    handle2.Free();
+                    if (handle1.IsAllocated)
+                    {
+                        handle1.Free();
+                    }
+
+                    if (handle2.IsAllocated)
+                    {
+                        handle2.Free();
+                    }
                 }
 
                 // Only the first ptSize entries of contourPtsArray are valid; the rest of the

@@ -19,8 +19,7 @@ namespace AI.DiagSystem.Workers.Tasks
     {
         /// <summary>
         /// Stays 1 unless SetCalCore changes it. The worker pool in _calCore is built in the
-        /// constructor with this starting value, so a later change only picks the branch in
-        /// Process.
+        /// constructor with this starting value, and built again by SetCalCore with the new one.
         /// </summary>
         private int _numThreads = 1;
         /// <summary>
@@ -175,11 +174,15 @@ namespace AI.DiagSystem.Workers.Tasks
         }
 
         /// <summary>
-        /// Logs through NotifyLog only when a handler is attached.
+        /// Builds the worker pool again with calCPU workers. Logs through NotifyLog only when a
+        /// handler is attached.
         /// </summary>
         public void SetCalCore(int calCPU)
         {
             _numThreads = calCPU;
+            DoDispose();
+            _calCore = new ParallelCalCore<CropCoreInputInfo, Rect>(_numThreads, DoCropCalCore, _parallelTimeOutTicks);
+            _calCore.NotifyError += OnErrorOccur;
             NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.LogInfo, new string[]
             {
                 "Set number of thread:" + calCPU.ToString() + " at TaskUltrasonicImageRegionSegmentation."
