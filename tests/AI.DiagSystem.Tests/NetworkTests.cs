@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using AI.Common;
 using AI.DiagSystem.Workers.InferenceNetworks.Onnx;
 using AI.DiagSystem.Workers.TaskResults;
@@ -128,6 +129,20 @@ namespace AI.DiagSystem.Tests
             Assert.False(source.ModelLoaded);
             var actual = run(clone);
             Assert.Equal(expected.Select(l => (l.Label, l.BoundingBox)), actual.Select(l => (l.Label, l.BoundingBox)));
+        }
+
+        [Fact]
+        public void ResultsWithoutContoursStillHaveNoneAfterADataContractRoundTrip()
+        {
+            var scanPart = Loaded<InferNetOnnxScanPartClrBreastAbdomenNeck>().Process(new InferenceNetworkInputImage(DrawnImages.Breast().ToImage(), DrawnImages.Picture, 1f)).Single();
+            foreach (var result in new IDetectedObject[] { scanPart, new DetectedUltrasonicRegion(DrawnImages.Picture) })
+            {
+                var serializer = new DataContractSerializer(result.GetType());
+                var stream = new MemoryStream();
+                serializer.WriteObject(stream, result);
+                stream.Position = 0;
+                Assert.Empty(((IDetectedObject)serializer.ReadObject(stream)).Contours);
+            }
         }
     }
 }

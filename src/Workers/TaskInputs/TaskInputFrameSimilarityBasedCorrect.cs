@@ -90,7 +90,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
             // check, and the images list is kept as given rather than copied.
             if (images.Count != lesions.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images, rois and lesions per image must match, but got images(" + images.Count + ") lesions(" + lesions.Count + ").");
+                throw new ArgumentException("The number of images, rois and lesions per image must match, but got images(" + images.Count + ") lesions(" + lesions.Count + ").", nameof(images));
             }
 
             // Each incoming lesion is wrapped with an empty description array, so later steps can
@@ -138,7 +138,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
             // the caller and this instance share the same dictionaries.
             if (images.Count != lesionsWithDescription.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images, rois and lesions per image must match, but got images(" + images.Count + ") lesions(" + lesionsWithDescription.Count + ").");
+                throw new ArgumentException("The number of images, rois and lesions per image must match, but got images(" + images.Count + ") lesions(" + lesionsWithDescription.Count + ").", nameof(images));
             }
             this._images = images;
             this._lesionsWithDescription = lesionsWithDescription;

@@ -198,7 +198,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
             // lesions, adds no entries.
             if (images.Count != lesions.Count || images.Count != rois.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images, rois and lesions per image must match, but got images(" + images.Count + ") rois(" + rois.Count + ") lesions(" + lesions.Count + ").");
+                throw new ArgumentException("The number of images, rois and lesions per image must match, but got images(" + images.Count + ") rois(" + rois.Count + ") lesions(" + lesions.Count + ").", nameof(images));
             }
             // There is one entry for each lesion across all images and organs, so ImageInfos.Count
             // can differ from BatchSize. For example, two images with 3 and 0 lesions give 3

@@ -197,7 +197,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
             // adds nothing to ImageInfos.
             if (images.Count != lesions.Count || images.Count != rois.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images, rois and lesions per image must match, but got images(" + images.Count + ") rois(" + rois.Count + ") lesions(" + lesions.Count + ").");
+                throw new ArgumentException("The number of images, rois and lesions per image must match, but got images(" + images.Count + ") rois(" + rois.Count + ") lesions(" + lesions.Count + ").", nameof(images));
             }
             // There is one entry for each lesion, so ImageInfos.Count can differ from BatchSize,
             // which counts images. For example, two images with 1 and 4 lesions give 5 entries and

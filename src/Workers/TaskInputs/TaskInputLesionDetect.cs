@@ -161,7 +161,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
             // image adds no entries.
             if (images.Count != organs.Count || images.Count != rois.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images, organs and rois should be the same, but got images(" + images.Count + ") organs(" + organs.Count + ") rois(" + rois.Count + ").");
+                throw new ArgumentException("The number of images, organs and rois should be the same, but got images(" + images.Count + ") organs(" + organs.Count + ") rois(" + rois.Count + ").", nameof(images));
             }
             // There is one entry for each detected organ, so ImageInfos.Count is the number of
             // organs, not BatchSize. For example, images with 2 and 3 organs give 5 entries and a

@@ -80,7 +80,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
         {
             if (images.Count != scanparts.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images and scanparts must match, but got images(" + images.Count + ") scanparts(" + scanparts.Count + ").");
+                throw new ArgumentException("The number of images and scanparts must match, but got images(" + images.Count + ") scanparts(" + scanparts.Count + ").", nameof(images));
             }
             // There is exactly one input image and one scan part for each raw image, kept in
             // matching positions.

@@ -80,7 +80,7 @@ namespace AI.DiagSystem.Workers.TaskInputs
             // Each image must have its own ROI; one ScanPart value applies to the whole batch.
             if (images.Count != rois.Count)
             {
-                throw new ArgumentException(nameof(images), "The number of images and rois must match, but got images(" + images.Count + ")and rois(" + rois.Count + ")");
+                throw new ArgumentException("The number of images and rois must match, but got images(" + images.Count + ")and rois(" + rois.Count + ")", nameof(images));
             }
             this._images = new List<InferenceNetworkInputImage>();
             for (int imageIndex = 0; imageIndex < images.Count; imageIndex++)

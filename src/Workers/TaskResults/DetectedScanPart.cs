@@ -61,12 +61,14 @@ namespace AI.DiagSystem.Workers.TaskResults
             }
         }
 
+        [DataMember]
         public Point2D[][] Contours
         {
             get { return _contours; }
+            private set { _contours = value; }
         }
         /// <summary>
-        /// Always empty. There is no setter and Contours is not serialized.
+        /// Always empty. Only deserialization sets it, with the empty array that was serialized.
         /// </summary>
         private Point2D[][] _contours = new Point2D[0][];
         #endregion properties

@@ -45,9 +45,11 @@ namespace AI.DiagSystem.Workers.TaskResults
             }
         }
 
+        [DataMember]
         public Point2D[][] Contours
         {
             get { return _contours; }
+            private set { _contours = value; }
         }
 
         private Point2D[][] _contours = new Point2D[0][];
