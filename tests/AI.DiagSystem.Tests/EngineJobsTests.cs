@@ -333,6 +333,11 @@ namespace AI.DiagSystem.Tests
             Assert.True(finished.TryTake(out var firstResult, 30000));
             Assert.InRange(firstResult.WorkerResult[1].DiagResultsForEachOrgan[0].OrganBoundBox.Width, DrawnImages.Picture.Width - 3, DrawnImages.Picture.Width);
 
+            // A scan part with no crop method fails its batch only.
+            manager.AddInferRequest(new WorkerInputBatchImages("h", "h", first, false, false, false, EnumScanParts.Heart, EnumInferWorkName.UserDefine1));
+            Assert.True(finished.TryTake(out var failed, 30000));
+            Assert.False(failed.Succeed);
+
             var smaller = new DrawnImages(false).Rectangle(new Rect(50, 40, 300, 200), 60).ToImage();
             manager.AddInferRequest(new WorkerInputBatchImages("b", "b", smaller, false, false, false, EnumScanParts.NotSpecified, EnumInferWorkName.UserDefine1));
             Assert.True(finished.TryTake(out var secondResult, 30000));

@@ -29,6 +29,10 @@ namespace AI.DiagSystem.Workers.Tasks
         private ConcurrentDictionary<EnumScanParts, EnumCropMethodName> _cropMethodNames;
         private readonly int _parallelTimeOutTicks = 500;
         private ParallelCalCore<CropCoreInputInfo, Rect> _calCore;
+        /// <summary>
+        /// The first error of the pool in the current Process call, thrown there again.
+        /// </summary>
+        private volatile Exception _calCoreError;
 
         public EnumTaskType TaskType
         {
@@ -54,7 +58,7 @@ namespace AI.DiagSystem.Workers.Tasks
             }
             _cropMethodNames = conCropMethodNames;
             // The pool calls DoCropCalCore once for each queued input. Its errors go to
-            // OnErrorOccur, which throws them again.
+            // OnErrorOccur, which keeps them for Process.
             _calCore = new ParallelCalCore<CropCoreInputInfo, Rect>(_numThreads, DoCropCalCore, _parallelTimeOutTicks);
             _calCore.NotifyError += OnErrorOccur;
 
@@ -83,12 +87,21 @@ namespace AI.DiagSystem.Workers.Tasks
                 {
                     inputs.Add(new CropCoreInputInfo(taskCrop.Images[iImgIndex], taskCrop.IsCropped, taskCrop.ScanPart));
                 }
+                _calCoreError = null;
                 _calCore.Run(inputs);
-                // Polls every 5 ms until the pool finishes. GetResults is expected to keep the
-                // same order as inputs.
-                while (_calCore.Busing)
+                // Polls every 5 ms until the pool finishes or fails. GetResults is expected to
+                // keep the same order as inputs.
+                while (_calCore.Busing && _calCoreError == null)
                 {
                     Thread.Sleep(5);
+                }
+                Exception error = _calCoreError;
+                if (error != null)
+                {
+                    // The pool stays busy with the failed input, so it is built again before the
+                    // error goes to the caller.
+                    SetCalCore(_numThreads);
+                    throw error;
                 }
                 cropRects = _calCore.GetResults();
             }
@@ -229,9 +242,9 @@ namespace AI.DiagSystem.Workers.Tasks
 
         private void OnErrorOccur(object sender, System.IO.ErrorEventArgs e)
         {
-            // Throws again on the thread that raised the event, not on the thread that called
-            // Process.
-            throw e.GetException();
+            // Kept for Process, which throws it on its own thread; throwing here would end the
+            // pool's thread and the process.
+            _calCoreError = e.GetException();
         }
     }
 }
