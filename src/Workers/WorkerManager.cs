@@ -458,7 +458,10 @@ namespace AI.DiagSystem.Workers
                         // producers waiting for room in the queue are let in.
                         _feedingStatus.Set();
                         _waitFeederAwakeEvent.Reset();
-                        _waitInputQueueValidEvent.Set();
+                        if (_inputs.Count < _quequeMaxSize)
+                        {
+                            _waitInputQueueValidEvent.Set();
+                        }
 
                         // The caller still gets a finish notification marked unsuccessful, so it
                         // is not left waiting for this input.
