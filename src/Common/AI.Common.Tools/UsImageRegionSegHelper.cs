@@ -37,7 +37,7 @@ namespace AI.Common.Tools
             }
 
             var best = new Rect(0, 0, image.Width, image.Height);
-            int[] regions = ContourHelper.LabelRegions(classes, gridW, gridH, out List<int> sizes, out List<int> seeds);
+            int[] regions = ContourHelper.LabelRegions(classes, gridW, gridH, out List<int> sizes, out _);
             if (sizes.Count > 0)
             {
                 // The box of the largest 8-connected bright area, in frame pixels.

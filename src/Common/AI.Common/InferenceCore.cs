@@ -51,8 +51,7 @@ namespace AI.Common
         /// </summary>
         public string GetConfig(EnumInferCoreConfigKey key, EnumDeviceType device)
         {
-            string value;
-            return _configs.TryGetValue((key, device), out value) ? value : null;
+            return _configs.TryGetValue((key, device), out string value) ? value : null;
         }
     }
 
