@@ -705,8 +705,7 @@ namespace AI.DiagSystem.Workers
             // entry per image, in input order.
             if(frameSimilarityCorrectIndex != -1)
             {
-                var taskResultFrameSimilarityBasedCorrect = taskResults[frameSimilarityCorrectIndex];
-                var realTaskResultFrameSimilarityBasedCorrect = (TaskResultFrameSimilarityBasedCorrect)taskResultFrameSimilarityBasedCorrect;
+                var realTaskResultFrameSimilarityBasedCorrect = (TaskResultFrameSimilarityBasedCorrect)taskResults[frameSimilarityCorrectIndex];
                 List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>> detectedLesionPerImages = realTaskResultFrameSimilarityBasedCorrect.TaskResultWithDescription;
                 for (var index = 0; index < detectedLesionPerImages.Count; index++)
                 {
@@ -723,8 +722,7 @@ namespace AI.DiagSystem.Workers
                 });
                 if (lesionDescriptionIndex != -1)
                 {
-                    var taskResultLesionDescription = taskResults[lesionDescriptionIndex];
-                    var realTaskResultLesionDescription = (TaskResultLesionDescription)taskResultLesionDescription;
+                    var realTaskResultLesionDescription = (TaskResultLesionDescription)taskResults[lesionDescriptionIndex];
                     List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>> detectedLesionPerImages = realTaskResultLesionDescription.TaskResult;
                     for (var index = 0; index < detectedLesionPerImages.Count; index++)
                     {
@@ -740,8 +738,7 @@ namespace AI.DiagSystem.Workers
                     });
                     if (lesionDetectionIndex != -1)
                     {
-                        var taskResultLesionDetection = taskResults[lesionDetectionIndex];
-                        var realTaskResultLesionDetection = (TaskResultLesionDetection)taskResultLesionDetection;
+                        var realTaskResultLesionDetection = (TaskResultLesionDetection)taskResults[lesionDetectionIndex];
                         List<Dictionary<DetectedOrgan, List<DetectedLesion>>> detectedLesionPerImages = realTaskResultLesionDetection.TaskResult;
                         for (var index = 0; index < detectedLesionPerImages.Count; index++)
                         {
@@ -757,8 +754,7 @@ namespace AI.DiagSystem.Workers
                         });
                         if (organDetectionIndex != -1)
                         {
-                            var taskResultOrganDetection = taskResults[organDetectionIndex];
-                            var realTaskResultOrganDetection = (TaskResultOrganDetection)taskResultOrganDetection;
+                            var realTaskResultOrganDetection = (TaskResultOrganDetection)taskResults[organDetectionIndex];
                             List<List<DetectedOrgan>> detectedOrganPerImages = realTaskResultOrganDetection.TaskResult;
                             for (var index = 0; index < detectedOrganPerImages.Count; index++)
                             {
@@ -774,8 +770,7 @@ namespace AI.DiagSystem.Workers
                             });
                             if (scanPartClassificationIndex != -1)
                             {
-                                var taskResultScanPartClassification = taskResults[scanPartClassificationIndex];
-                                var realTaskResultScanPartClassification = (TaskResultScanPartClassification)taskResultScanPartClassification;
+                                var realTaskResultScanPartClassification = (TaskResultScanPartClassification)taskResults[scanPartClassificationIndex];
                                 List<DetectedScanPart> detectedScanPartPerImages = realTaskResultScanPartClassification.TaskResult;
                                 for (var index = 0; index < detectedScanPartPerImages.Count; index++)
                                 {
@@ -1335,24 +1330,24 @@ namespace AI.DiagSystem.Workers
             #endregion//task:lesion detection
 
             #region task:lesion contour segmentation
-            var inferNetNameWithDescription = new Dictionary<EnumOrgans, EnumInferenceNetworkNames>();
+            var contourSegNetNames = new Dictionary<EnumOrgans, EnumInferenceNetworkNames>();
             var lesionSegMethodNames = new Dictionary<EnumOrgans, EnumLesionSegMethodNames>();
             if(enableBreast)
             {
-                inferNetNameWithDescription.Add(EnumOrgans.Breast, EnumInferenceNetworkNames.InferNetONNXLesionContourSegBreast);
+                contourSegNetNames.Add(EnumOrgans.Breast, EnumInferenceNetworkNames.InferNetONNXLesionContourSegBreast);
             }
             if(enableLiverLesion)
             {
-                inferNetNameWithDescription.Add(EnumOrgans.Liver, EnumInferenceNetworkNames.InferNetONNXLesionContourSegLiver);
+                contourSegNetNames.Add(EnumOrgans.Liver, EnumInferenceNetworkNames.InferNetONNXLesionContourSegLiver);
             }
             if(enableThyroid)
             {
-                inferNetNameWithDescription.Add(EnumOrgans.Thyroid, EnumInferenceNetworkNames.InferNetONNXLesionContourSegThyroid);
+                contourSegNetNames.Add(EnumOrgans.Thyroid, EnumInferenceNetworkNames.InferNetONNXLesionContourSegThyroid);
             }
             // The breast contour network is created here even though GetInferNetNamesFromTaskList
             // leaves it out. The numeric arguments 15, 45 and 0.15 match those given to
             // TaskLesionDescription.
-            TaskLesionContourSegmentation taskLesionContourSegmentation = new TaskLesionContourSegmentation(inferNetNameWithDescription, lesionSegMethodNames, 15, 45, 0.15);
+            TaskLesionContourSegmentation taskLesionContourSegmentation = new TaskLesionContourSegmentation(contourSegNetNames, lesionSegMethodNames, 15, 45, 0.15);
 
             tasks.Add(taskLesionContourSegmentation);
             #endregion//task: lesion contour segmentation

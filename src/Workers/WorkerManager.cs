@@ -247,10 +247,10 @@ namespace AI.DiagSystem.Workers
             if (!worker.HasValue)
             {
                 worker.SetStatus();
-                // True when the queue still holds work, despite the name.
-                bool notFeeding = _inputs.Count > 0;
+                // True when the queue still holds work.
+                bool hasQueuedInputs = _inputs.Count > 0;
 
-                if (!_feedingStatus.Executing && notFeeding && !_disposing)
+                if (!_feedingStatus.Executing && hasQueuedInputs && !_disposing)
                 {
                     _feedingStatus.Reset();
                     _waitFeederAwakeEvent.Set();
@@ -284,7 +284,7 @@ namespace AI.DiagSystem.Workers
             // other worker still lists that net.
             if (updatedNet == null)//某个Worker的推断网络不用了：如果所有的Worker都不用了，则清除共享的。
             {
-                bool ohtOtherWorkerCareThisNet = false;
+                bool otherWorkerUsesNet = false;
                 for (int index = 0; index < _numWorkers; index++)
                 {
                     if (index != workerInd)
@@ -298,13 +298,13 @@ namespace AI.DiagSystem.Workers
 
                         if (worker.InferNetNames.Contains(updatedNetName))
                         {
-                            ohtOtherWorkerCareThisNet = true;
+                            otherWorkerUsesNet = true;
                             break;
                         }
                     }
                 }
 
-                if (!ohtOtherWorkerCareThisNet)
+                if (!otherWorkerUsesNet)
                 {
                     for (int index = 0; index < _numWorkers; index++)
                     {
@@ -350,7 +350,7 @@ namespace AI.DiagSystem.Workers
             {
                 if (_inputs.Count > 0 && _feedingStatus.Executing)
                 {
-                    int bestMatchWorkerInd = -1;
+                    int freeWorkerInd = -1;
                     for (int ind = 0; ind < _numWorkers; ind++)
                     {
                         // Starts the search just after the worker last used, so work spreads
@@ -368,7 +368,7 @@ namespace AI.DiagSystem.Workers
 
                         if (!worker.Runing)
                         {
-                            bestMatchWorkerInd = workerInd;
+                            freeWorkerInd = workerInd;
                             // May equal _numWorkers; the modulo in the next search wraps it back
                             // to 0.
                             _nextWorkerInd = workerInd + 1;
@@ -378,7 +378,7 @@ namespace AI.DiagSystem.Workers
 
                     // All workers busy: mark idle and park until a worker finishes and wakes the
                     // feeder.
-                    if (bestMatchWorkerInd == -1)
+                    if (freeWorkerInd == -1)
                     {
                         _feedingStatus.Set();
                         _waitFeederAwakeEvent.Reset();
@@ -398,15 +398,15 @@ namespace AI.DiagSystem.Workers
                     try
                     {
                         #region 找到合适的可用worker
-                        if (!_workers.TryGetValue(bestMatchWorkerInd, out Worker worker))
+                        if (!_workers.TryGetValue(freeWorkerInd, out Worker worker))
                         {
-                            throw new ArgumentOutOfRangeException("_worker", "index: " + bestMatchWorkerInd.ToString() + " is out of the range of 0 to " + _numWorkers.ToString() + ".");
+                            throw new ArgumentOutOfRangeException("_worker", "index: " + freeWorkerInd.ToString() + " is out of the range of 0 to " + _numWorkers.ToString() + ".");
                         }
 
                         // Worker-to-work net mapping is read from the free worker; all workers
                         // come from one clone source, so any of them answers the same.
                         List<EnumInferenceNetworkNames> inferNetNamesNeeded = worker.GetInferNetNamesFromInferWorkName(input.InferWorkName);
-                        int fittedWorkerInd = SelectBestMatchWorker(inferNetNamesNeeded, bestMatchWorkerInd);
+                        int fittedWorkerInd = SelectBestMatchWorker(inferNetNamesNeeded, freeWorkerInd);
 
                         if (!_workers.TryGetValue(fittedWorkerInd, out fittedWorker))
                         {
@@ -432,7 +432,7 @@ namespace AI.DiagSystem.Workers
                         string diagId = input.DiagId;
                         string inferId = input.InferId;
                         int batchSize = input.BatchSize;
-                        Dictionary<string, int> innerOrderId = new Dictionary<string, int>();
+                        Dictionary<string, int> timeElapsed = new Dictionary<string, int>();
 
                         // Only batch-image inputs get a failure result with one empty entry per
                         // image; other input types are reported with a null result.
@@ -448,7 +448,7 @@ namespace AI.DiagSystem.Workers
 
                             result = new WorkerResultBatchImages(false, diagId, inferId, resultPerImgs, imgInfos);
                         }
-                        InferFinishEventArgs errorFeedBackArgs = new InferFinishEventArgs(result, innerOrderId, batchSize);
+                        InferFinishEventArgs errorFeedBackArgs = new InferFinishEventArgs(result, timeElapsed, batchSize);
                         input.Dispose();
                         // A worker already marked busy for this input is marked free again.
                         fittedWorker?.SetStatus();
@@ -619,9 +619,9 @@ namespace AI.DiagSystem.Workers
         public float CalcInferNetsDuplication(List<EnumInferenceNetworkNames> inferNets1, List<EnumInferenceNetworkNames> inferNets2)
         {
             float f1 = 0f;
-            foreach (EnumInferenceNetworkNames nets in inferNets1)
+            foreach (EnumInferenceNetworkNames netName in inferNets1)
             {
-                if (inferNets2.Contains(nets))
+                if (inferNets2.Contains(netName))
                 {
                     f1 += 1;
                 }
@@ -634,9 +634,9 @@ namespace AI.DiagSystem.Workers
 
 
             float f2 = 0f;
-            foreach (EnumInferenceNetworkNames nets in inferNets2)
+            foreach (EnumInferenceNetworkNames netName in inferNets2)
             {
-                if (inferNets1.Contains(nets))
+                if (inferNets1.Contains(netName))
                 {
                     f2 += 1;
                 }
