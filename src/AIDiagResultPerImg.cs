@@ -55,8 +55,8 @@ namespace AI.DiagSystem
             // Both start at zero, so a lesion only sets the band when its PriorityLevelMin is
             // above zero; with no such lesion the final cap is zero and the score ends at zero or
             // below.
-            float tmpMin = 0;
-            float tmpMax = 0;
+            float priorityLevelMin = 0;
+            float priorityLevelMax = 0;
             int i = 0;
             foreach (DetectedOrgan org in lesions.Keys)
             {
@@ -68,10 +68,10 @@ namespace AI.DiagSystem
                     priorityScore += les.PriorityScore;
                     // Strict greater-than keeps the first lesion met with the highest minimum; a
                     // later lesion with an equal minimum does not replace its maximum.
-                    if (les.PriorityLevelMin > tmpMin)
+                    if (les.PriorityLevelMin > priorityLevelMin)
                     {
-                        tmpMin = les.PriorityLevelMin;
-                        tmpMax = les.PriorityLevelMax;
+                        priorityLevelMin = les.PriorityLevelMin;
+                        priorityLevelMax = les.PriorityLevelMax;
                     }
                 }
                 i++;
@@ -79,10 +79,10 @@ namespace AI.DiagSystem
 
             // The band minimum is added after the loop, so a summed score of 0.5 and a band of 3
             // to 5 gives 3.5, capped at 5.
-            priorityScore += tmpMin;
+            priorityScore += priorityLevelMin;
             // The cap is the maximum of the band picked above, not the largest maximum seen, so a
             // lesion with a lower minimum but higher maximum does not raise it.
-            priorityScore = Math.Min(priorityScore, tmpMax);
+            priorityScore = Math.Min(priorityScore, priorityLevelMax);
 
             _priorityScore = priorityScore;
             _diagResultsForEachOrgan = diagResultsForEachOrgan;
@@ -97,8 +97,8 @@ namespace AI.DiagSystem
             int numberOfOrgans = lesions.Keys.Count;
             float priorityScore = 0.0f;
             AIDiagResultPerOrgan[] diagResultsForEachOrgan = new AIDiagResultPerOrgan[numberOfOrgans];
-            float tmpMin = 0;
-            float tmpMax = 0;
+            float priorityLevelMin = 0;
+            float priorityLevelMax = 0;
             int i = 0;
             foreach (DetectedOrgan org in lesions.Keys)
             {
@@ -107,17 +107,17 @@ namespace AI.DiagSystem
                 {
                     diagResultsForEachOrgan[i].AddDetectedObject(new DetectedObject(les.Label, les.Confidence, les.BoundingBox, les.Contours));
                     priorityScore += les.PriorityScore;
-                    if (les.PriorityLevelMin > tmpMin)
+                    if (les.PriorityLevelMin > priorityLevelMin)
                     {
-                        tmpMin = les.PriorityLevelMin;
-                        tmpMax = les.PriorityLevelMax;
+                        priorityLevelMin = les.PriorityLevelMin;
+                        priorityLevelMax = les.PriorityLevelMax;
                     }
                 }
                 i++;
             }
 
-            priorityScore += tmpMin;
-            priorityScore = Math.Min(priorityScore, tmpMax);
+            priorityScore += priorityLevelMin;
+            priorityScore = Math.Min(priorityScore, priorityLevelMax);
 
             _priorityScore = priorityScore;
             _diagResultsForEachOrgan = diagResultsForEachOrgan;

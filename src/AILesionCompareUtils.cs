@@ -228,7 +228,7 @@ namespace AI.DiagSystem
             List<LabelFreqInfosPerOrgan> selectExceed = new List<LabelFreqInfosPerOrgan>();
 
             //  check which image is the best image of all label
-            bool continueSeleting = allImageInfos.Count > 0 ? true : false; ;
+            bool continueSeleting = allImageInfos.Count > 0;
             while (continueSeleting)
             {
                 //  select first image and remove in the ori list
@@ -311,7 +311,7 @@ namespace AI.DiagSystem
                 RemoveSpecificIndexs(allImageInfos, removeSimilarityIndex);
 
                 //  check image count
-                continueSeleting = allImageInfos.Count > 0 ? true : false;
+                continueSeleting = allImageInfos.Count > 0;
 
             }  //  while-end
 
@@ -348,19 +348,19 @@ namespace AI.DiagSystem
                 {
                     foreach (DetectedObject lesion in diagResult.DiagResultsForEachOrgan[i].DetectedObjects)
                     {
-                        Rect _lesionBoundBox = lesion.BoundingBox;
+                        Rect lesionBoundBox = lesion.BoundingBox;
 
                         //  copy it instead of using the refrence directly
-                        Rect lesionBBox = new Rect(_lesionBoundBox.Left,
-                                                   _lesionBoundBox.Top,
-                                                   _lesionBoundBox.Width,
-                                                   _lesionBoundBox.Height);
+                        Rect lesionBBox = new Rect(lesionBoundBox.Left,
+                                                   lesionBoundBox.Top,
+                                                   lesionBoundBox.Width,
+                                                   lesionBoundBox.Height);
 
                         Rect imageSize = new Rect(0, 0, image.Width, image.Height);
                         Rect cropSize = ExpandRect(imageSize, lesionBBox, _lesionExpandSize);
-                        RawImage subImage1 = image.CropRect(cropSize);
+                        RawImage lesionCrop = image.CropRect(cropSize);
 
-                        ret.Add(subImage1);
+                        ret.Add(lesionCrop);
                     }
                 } //end of for i < diagResult.DiagResultsForEachOrgan.Length
             }
@@ -479,10 +479,10 @@ namespace AI.DiagSystem
                 {
                     continue;
                 }
-                EnumOrgans organTrans = organResult.Organ;
+                EnumOrgans organ = organResult.Organ;
 
                 //  collect the existed value if collected before
-                LabelFreqInfosPerOrgan existedValue = labelFreqInfosPerOrgans.Find(x => x.Organ == organTrans);
+                LabelFreqInfosPerOrgan existedValue = labelFreqInfosPerOrgans.Find(x => x.Organ == organ);
                 Dictionary<int, int> labelCounter = new Dictionary<int, int>();
                 if (existedValue != null)
                 {
@@ -499,13 +499,13 @@ namespace AI.DiagSystem
                 //  check for each label
                 foreach (DetectedObject detectedObject in organResult.DetectedObjects)
                 {
-                    int labelInfo = detectedObject.Label;
+                    int label = detectedObject.Label;
 
-                    if (!labelCounter.ContainsKey(labelInfo))
+                    if (!labelCounter.ContainsKey(label))
                     {
-                        labelCounter.Add(labelInfo, 0);
+                        labelCounter.Add(label, 0);
                     }
-                    labelCounter[labelInfo] += 1;
+                    labelCounter[label] += 1;
                 } //  checking for each Label-infos
 
                 //  summarize for this organ

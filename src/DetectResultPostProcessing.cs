@@ -32,8 +32,6 @@ namespace AI.DiagSystem
             SortedDictionary<int, AIDiagResultPerImg> sortedResults = new SortedDictionary<int, AIDiagResultPerImg>(results);
             SortedDictionary<int, Dictionary<string, int>> sortedImagesInfos = new SortedDictionary<int, Dictionary<string, int>>(imagesInfos);
 
-            int length = sortedResults.Count;
-
             // Statistics for the Liver
             Dictionary<int, int> livercategories = new Dictionary<int, int>();
             // Statistics for the Thyroid
@@ -107,11 +105,11 @@ namespace AI.DiagSystem
             int thyroidcategory = 0;
             if (thyroidcategories.Count > 0)
             {
-                var tmp = thyroidcategories.Aggregate((l, r) => l.Value > r.Value ? l : r);
-                thyroidcategory = tmp.Key;
+                var topThyroidCategory = thyroidcategories.Aggregate((l, r) => l.Value > r.Value ? l : r);
+                thyroidcategory = topThyroidCategory.Key;
                 // A non-zero thyroid category needs at least 60% of the votes. For example, 5 of 8
                 // gives 0.625 and is kept, while 4 of 7 gives 0.57 and falls back to 0.
-                if (thyroidcategory != 0 && (float)tmp.Value / thyroidcategories.Values.Sum() < 0.6f)
+                if (thyroidcategory != 0 && (float)topThyroidCategory.Value / thyroidcategories.Values.Sum() < 0.6f)
                     thyroidcategory = 0;
             }
             Dictionary<int, AIDiagResultPerImg> newresults = new Dictionary<int, AIDiagResultPerImg>();
@@ -146,15 +144,7 @@ namespace AI.DiagSystem
                         }
 
                         //Ensure classindex=0 is fully displayed
-                        bool havefatty = false;
-                        if (detectedObjectslist.Count != 0)
-                        {
-                            havefatty = true;
-                        }
-                        else
-                        {
-                            havefatty = false;
-                        }
+                        bool hasLesions = detectedObjectslist.Count != 0;
 
                         for (int i = 0; i < len; i++)
                         {
@@ -165,7 +155,7 @@ namespace AI.DiagSystem
                             // dropped instead.
                             if (classIndex == 0 || classIndex >= 5 && classIndex <= 8)
                             {
-                                if (!(livercategory == 0 & havefatty))
+                                if (!(livercategory == 0 & hasLesions))
                                 {
                                     // Class value
                                     detectedObjectslist.Add(new DetectedObject(livercategory,
@@ -208,15 +198,7 @@ namespace AI.DiagSystem
                         }
 
                         //Ensure classindex=0 is fully displayed
-                        bool havefatty = false;
-                        if (detectedObjectslist.Count != 0)
-                        {
-                            havefatty = true;
-                        }
-                        else
-                        {
-                            havefatty = false;
-                        }
+                        bool hasLesions = detectedObjectslist.Count != 0;
 
                         for (int i = 0; i < len; i++)
                         {
@@ -224,7 +206,7 @@ namespace AI.DiagSystem
                             int classIndex = detectedObject.Label;
                             if (classIndex == 0 || classIndex == 7)
                             {
-                                if (!(thyroidcategory == 0 & havefatty))
+                                if (!(thyroidcategory == 0 & hasLesions))
                                 {
                                     // Class value
                                     detectedObjectslist.Add(new DetectedObject(thyroidcategory,
