@@ -391,7 +391,7 @@ namespace AI.DiagSystem
             WorkerInputBatchImages workerInput;
             // For single calls the infer id equals the diag id, so the request is one diag with
             // one infer unit of one image.
-            workerInput = new WorkerInputBatchImages($"{diagId}" ,
+            workerInput = new WorkerInputBatchImages(diagId,
                                                      diagId       , image,
                                                      isCropped    , enableLesionSeg        , enableDescription,
                                                      scanPart   , inferWorkName          , copy: false);
@@ -477,7 +477,7 @@ namespace AI.DiagSystem
             WorkerInputBatchImages workerInput;
             // copy true (the caller keeps its own image) and no wait event; the caller collects
             // the result from NotifyDiagFinish by the returned key.
-            workerInput = new WorkerInputBatchImages($"{diagId}" ,
+            workerInput = new WorkerInputBatchImages(diagId,
                                                      diagId       , image,
                                                      isCropped    , enableLesionSeg        , enableDescription,
                                                      scanPart   , inferWorkName          , copy: true);
@@ -527,7 +527,7 @@ namespace AI.DiagSystem
 
             // The whole list goes to the workers as one infer unit whose infer id equals the diag
             // id.
-            workerInput = new WorkerInputBatchImages($"{diagId}" ,
+            workerInput = new WorkerInputBatchImages(diagId,
                                                          diagId   , images,
                                                          isCropped, enableLesionSeg        , enableDescription,
                                                          scanPart , inferWorkName          , copy: false);
@@ -600,7 +600,7 @@ namespace AI.DiagSystem
 
 			// Inference의 최소 기본 수행 단위인 WorkerInputBatchImages 객체 생성            
             WorkerInputBatchImages workerInput;
-            workerInput = new WorkerInputBatchImages($"{diagId}" ,
+            workerInput = new WorkerInputBatchImages(diagId,
                                                          diagId   , images,
                                                          isCropped, enableLesionSeg        , enableDescription,
                                                          scanPart , inferWorkName          , copy: true);
@@ -737,7 +737,7 @@ namespace AI.DiagSystem
             lock(_resultLocker)
             {
                 // Already-finished diags skip the wait entirely.
-                if (_resultAggregator.GetIsFinish(diagId) == true)
+                if (_resultAggregator.GetIsFinish(diagId))
                 {
                     isFinished = true;
                 }
@@ -759,7 +759,7 @@ namespace AI.DiagSystem
             }
 
             // 분석 결과가 획득될 때까지 진단 수행 Thread에 대한 Event Handling 수행
-            if (isFinished == false)
+            if (!isFinished)
             {
                 // AI 연산 시간 초과 시, Timeout 적용
                 int maxWaitTime = Math.Max(numTotalInferUnits * _maxWaitTimeForOneImage, _minWaitTimeForAllImages);
@@ -859,7 +859,7 @@ namespace AI.DiagSystem
                 ManualResetEvent ev;
                 // Only synchronous callers have a registered event; async keys skip straight to
                 // the notification.
-                if (m_waitingDiagFinishEvents.TryGetValue(result.DiagId, out ev) == true)
+                if (m_waitingDiagFinishEvents.TryGetValue(result.DiagId, out ev))
                 {
                     ev.Set();
                 }
@@ -878,7 +878,7 @@ namespace AI.DiagSystem
             // Check-then-set on a volatile flag; two concurrent disposers could both pass this
             // check, and the null checks below keep the second pass from acting on released
             // objects.
-            if (_disposing == false)
+            if (!_disposing)
             {
                 _disposing = true;
                 
