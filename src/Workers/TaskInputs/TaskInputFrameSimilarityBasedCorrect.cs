@@ -95,30 +95,30 @@ namespace AI.DiagSystem.Workers.TaskInputs
 
             // Each incoming lesion is wrapped with an empty description array, so later steps can
             // treat both constructors' output the same way and add descriptions afterwards.
-            List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>>  tmpLesions = new List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>>();
+            List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>>  lesionsWithDescription = new List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>>();
             for (int i = 0; i < lesions.Count; i++)
             {
-                Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> tmpLesionPerImage = new Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>();
+                Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> lesionsPerImage = new Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>();
                 // Organ keys are copied in the dictionary's own enumeration order, and each key
                 // maps to a new list, so changing the result never touches the caller's lesion
                 // lists.
                 foreach (DetectedOrgan organ in lesions[i].Keys)
                 {
                     
-                    List<DetectedLesionWithDescription> description = new List<DetectedLesionWithDescription>();
+                    List<DetectedLesionWithDescription> organLesions = new List<DetectedLesionWithDescription>();
                     foreach (DetectedLesion lesion in lesions[i][organ])
                     {
-                        description.Add(new DetectedLesionWithDescription(lesion, new IDescription[0]));
+                        organLesions.Add(new DetectedLesionWithDescription(lesion, new IDescription[0]));
                     }
                      
-                    tmpLesionPerImage.Add(organ, description);
+                    lesionsPerImage.Add(organ, organLesions);
                 }
                 
-                tmpLesions.Add(tmpLesionPerImage);
+                lesionsWithDescription.Add(lesionsPerImage);
             }
 
             this._images = images;
-            this._lesionsWithDescription = tmpLesions;
+            this._lesionsWithDescription = lesionsWithDescription;
             // BatchSize counts images, not lesions; an empty image list gives a batch size of
             // zero.
             this._batchSize = images.Count;

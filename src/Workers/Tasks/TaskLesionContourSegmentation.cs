@@ -186,16 +186,16 @@ namespace AI.DiagSystem.Workers.Tasks
                     var iBatch = info.ImageIndex;
                     var detectedOrgan = info.Organ;
                     var iLesion = info.LesionIndex;
-                    var ilesionGt = localTaskInput.Lesions[iBatch][detectedOrgan][iLesion];
+                    var lesionGt = localTaskInput.Lesions[iBatch][detectedOrgan][iLesion];
                     var imgRoi = img.ExtraBoundingBox;
-                    var lesionRoi = ilesionGt.BoundingBox;
-                    var lesionRoi2 = CorrectRoi(imgRoi, lesionRoi);
+                    var lesionRoi = lesionGt.BoundingBox;
+                    var correctedRoi = CorrectRoi(imgRoi, lesionRoi);
                     Point2D[][] contours = new Point2D[0][];
                     if (segMethodName == EnumLesionSegMethodNames.BreastLesionSegBLS)
                     {
                         this.ContourDetectBLS(
                             img.Image,
-                            lesionRoi2,
+                            correctedRoi,
                             out contours);
                     }
                     else
@@ -209,27 +209,27 @@ namespace AI.DiagSystem.Workers.Tasks
                     if (contours.Length > 0)
                     {
                         var ctrRoi = InferenceNetworkUtils.ContourBoundingBox(contours);
-                        var left = Math.Min(ctrRoi.Left, ilesionGt.BoundingBox.Left);
-                        var top = Math.Min(ctrRoi.Top, ilesionGt.BoundingBox.Top);
-                        var right = Math.Max(ctrRoi.Right, ilesionGt.BoundingBox.Right);
-                        var bottom = Math.Max(ctrRoi.Bottom, ilesionGt.BoundingBox.Bottom);
+                        var left = Math.Min(ctrRoi.Left, lesionGt.BoundingBox.Left);
+                        var top = Math.Min(ctrRoi.Top, lesionGt.BoundingBox.Top);
+                        var right = Math.Max(ctrRoi.Right, lesionGt.BoundingBox.Right);
+                        var bottom = Math.Max(ctrRoi.Bottom, lesionGt.BoundingBox.Bottom);
                         lesionRoiNew = new Rect(left, top, right - left, bottom - top);
                     }
                     else
                     {
-                        lesionRoiNew = ilesionGt.BoundingBox;
+                        lesionRoiNew = lesionGt.BoundingBox;
                     }
 
 
                     var smartLesion = new DetectedLesion(
-                        ilesionGt.Scanpart,
-                        ilesionGt.Organ,
-                        ilesionGt.LesionType,
-                        ilesionGt.Label,
-                        ilesionGt.Confidence,
-                        ilesionGt.PriorityScore,
-                        ilesionGt.PriorityLevelMin,
-                        ilesionGt.PriorityLevelMax,
+                        lesionGt.Scanpart,
+                        lesionGt.Organ,
+                        lesionGt.LesionType,
+                        lesionGt.Label,
+                        lesionGt.Confidence,
+                        lesionGt.PriorityScore,
+                        lesionGt.PriorityLevelMin,
+                        lesionGt.PriorityLevelMax,
                         lesionRoiNew,
                         contours);
                     outLesions[iBatch][detectedOrgan].Add(smartLesion);
@@ -531,11 +531,11 @@ namespace AI.DiagSystem.Workers.Tasks
 
                 // The image bytes and the output array are pinned so the garbage collector cannot
                 // move them while the native routine reads and writes through the raw pointers.
-                var handle1 = GCHandle.Alloc(image.DataBuffer, GCHandleType.Pinned);
-                var dataptr = handle1.AddrOfPinnedObject();
+                var imageHandle = GCHandle.Alloc(image.DataBuffer, GCHandleType.Pinned);
+                var dataptr = imageHandle.AddrOfPinnedObject();
 
-                var handle2 = GCHandle.Alloc(contourPtsArray, GCHandleType.Pinned);
-                var contourptr = handle2.AddrOfPinnedObject();
+                var contourHandle = GCHandle.Alloc(contourPtsArray, GCHandleType.Pinned);
+                var contourptr = contourHandle.AddrOfPinnedObject();
 
                 // The return value is the number of contour points written; zero or a negative
                 // value means no contour was found. The handles are freed even if the call throws.
@@ -552,14 +552,14 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
                 finally
                 {
-                    if (handle1.IsAllocated)
+                    if (imageHandle.IsAllocated)
                     {
-                        handle1.Free();
+                        imageHandle.Free();
                     }
 
-                    if (handle2.IsAllocated)
+                    if (contourHandle.IsAllocated)
                     {
-                        handle2.Free();
+                        contourHandle.Free();
                     }
                 }
 

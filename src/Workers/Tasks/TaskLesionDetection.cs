@@ -205,15 +205,15 @@ namespace AI.DiagSystem.Workers.Tasks
         }
       }
 
-      List<Dictionary<DetectedOrgan, List<DetectedLesion>>> list = new List<Dictionary<DetectedOrgan, List<DetectedLesion>>>();
+      List<Dictionary<DetectedOrgan, List<DetectedLesion>>> resultLesions = new List<Dictionary<DetectedOrgan, List<DetectedLesion>>>();
       // Only indices below BatchSize are returned. This throws if BatchSize exceeds Organs.Count,
       // and extra Organs entries beyond BatchSize are dropped.
       for (int n = 0; n < taskIn.BatchSize; ++n)
       {
-        list.Add(orgLisMap[n]);
+        resultLesions.Add(orgLisMap[n]);
       }
 
-      return new TaskResultLesionDetection(true, list);
+      return new TaskResultLesionDetection(true, resultLesions);
     }
 
     /// <summary>

@@ -237,10 +237,10 @@ namespace AI.DiagSystem.Workers.Tasks
                         // Results of the same organ for one image, whether from one network or
                         // several, are merged into the first entry for that organ instead of being
                         // listed twice.
-                        int tmpIndex = listOfListOfDetectedOrgan[index].FindIndex(x => x.Organ == detectedObTrans.Organ);
-                        if (tmpIndex != -1)
+                        int sameOrganIndex = listOfListOfDetectedOrgan[index].FindIndex(x => x.Organ == detectedObTrans.Organ);
+                        if (sameOrganIndex != -1)
                         {
-                            listOfListOfDetectedOrgan[index][tmpIndex].AddContours(detectedObTrans.Confidence, detectedObTrans.BoundingBox, detectedObTrans.Contours);
+                            listOfListOfDetectedOrgan[index][sameOrganIndex].AddContours(detectedObTrans.Confidence, detectedObTrans.BoundingBox, detectedObTrans.Contours);
                         }
                         else
                         {
@@ -321,14 +321,14 @@ namespace AI.DiagSystem.Workers.Tasks
 
                 // A new list means the clone's _netNames keys are new instances, not the same
                 // references as in the original.
-                List<EnumScanParts> list = new List<EnumScanParts>();
+                List<EnumScanParts> clonedScanParts = new List<EnumScanParts>();
                 foreach (EnumScanParts scanPart in scanParts)
                 {
-                    list.Add(scanPart);
+                    clonedScanParts.Add(scanPart);
                 }
-                if (!clonedNetNames.TryAdd(list, originalNetName))
+                if (!clonedNetNames.TryAdd(clonedScanParts, originalNetName))
                 {
-                    throw new ArgumentOutOfRangeException("clonedScanParts", "the clonedScanParts " + list?.ToString() + " is already in the dictionary of clonedNetNames.");
+                    throw new ArgumentOutOfRangeException("clonedScanParts", "the clonedScanParts " + clonedScanParts?.ToString() + " is already in the dictionary of clonedNetNames.");
                 }
             }
 

@@ -93,8 +93,8 @@ namespace AI.DiagSystem.Workers.Tasks
             // The whole batch shares one scan part, so one network serves all images.
             if (_netNames.TryGetValue(expectedTaskInput.ScanPart, out netName))
             {
-                IInferenceNetwork tmpNet;
-                if (!_inferNetworks.TryGetValue(netName, out tmpNet))
+                IInferenceNetwork inferNet;
+                if (!_inferNetworks.TryGetValue(netName, out inferNet))
                 {
                     throw new ArgumentOutOfRangeException("_inferenceNetworks", "the key " + netName.ToString() + " is not in the dictionary of _inferenceNetworks");
                 }
@@ -105,7 +105,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 int batchSize = netInputs.Count;
                 for (int i = 0; i < batchSize; i++)
                 {
-                    IDetectedObject[] netDetections = tmpNet.Process(netInputs[i]);
+                    IDetectedObject[] netDetections = inferNet.Process(netInputs[i]);
                     // The classifier must give exactly one result per image; any other count
                     // aborts the whole batch.
                     if (netDetections.Length != 1)

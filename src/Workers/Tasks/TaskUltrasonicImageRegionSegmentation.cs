@@ -218,21 +218,21 @@ namespace AI.DiagSystem.Workers.Tasks
         /// <summary>
         /// Pool-side copy of the single-thread loop body. Keep the two in step when either changes.
         /// </summary>
-        private Rect DoCropCalCore(CropCoreInputInfo img)
+        private Rect DoCropCalCore(CropCoreInputInfo input)
         {
-            if (img.IsCropped)
+            if (input.IsCropped)
             {
-                return new Rect(0, 0, img.Image.Width, img.Image.Height);
+                return new Rect(0, 0, input.Image.Width, input.Image.Height);
             }
             Rect region = new Rect(0, 0, 0, 0);
-            if (!_cropMethodNames.TryGetValue(img.ScanPart, out EnumCropMethodName cropMethod))
+            if (!_cropMethodNames.TryGetValue(input.ScanPart, out EnumCropMethodName cropMethod))
             {
-                throw new ArgumentOutOfRangeException("scanPart", "the scanPart of " + img.ScanPart.ToString() + " is not in the dictionary of _cropMethodNames");
+                throw new ArgumentOutOfRangeException("scanPart", "the scanPart of " + input.ScanPart.ToString() + " is not in the dictionary of _cropMethodNames");
             }
             switch (cropMethod)
             {
                 case EnumCropMethodName.CvCoreDll:
-                    UsImageRegionSegHelper.CropWithCvCore(img.Image, ref region);
+                    UsImageRegionSegHelper.CropWithCvCore(input.Image, ref region);
                     break;
                 default:
                     break;
