@@ -202,12 +202,8 @@ namespace AI.DiagSystem.Workers.TaskInputs
                     organsPerImage?.Clear();
                 }
 
-                // This repeats the null check already made just above.
-                if (_organs != null)
-                {
-                    _organs.Clear();
-                    _organs = null;
-                }        
+                _organs.Clear();
+                _organs = null;
                 
             }
             

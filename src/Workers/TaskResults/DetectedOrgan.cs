@@ -153,14 +153,14 @@ namespace AI.DiagSystem.Workers.TaskResults
             {
                 // When the organ has no contours yet, the incoming box replaces the current one
                 // instead of being joined with it.
-                Array.Resize<Point2D[]>(ref _contours, 1);
+                Array.Resize(ref _contours, 1);
                 _contours[0] = contour;
                 _boundingBox = boundingBox;
             }
             else
             {
                 int orignalLength = _contours.Length;
-                Array.Resize<Point2D[]>(ref _contours, 1 + orignalLength);
+                Array.Resize(ref _contours, 1 + orignalLength);
                 _contours[orignalLength] = contour;
                 int left = Math.Min(_boundingBox.Left, boundingBox.Left);
                 int right = Math.Max(_boundingBox.Right, boundingBox.Right);
@@ -180,7 +180,7 @@ namespace AI.DiagSystem.Workers.TaskResults
             int contourLength = contours.Length;
             if (_contours.Length == 0)
             {
-                Array.Resize<Point2D[]>(ref _contours, contourLength);
+                Array.Resize(ref _contours, contourLength);
                 for(int i = 0; i< contourLength; i++)
                 {
                     _contours[i] = contours[i];
@@ -190,7 +190,7 @@ namespace AI.DiagSystem.Workers.TaskResults
             else
             {
                 int orignalLength = _contours.Length;
-                Array.Resize<Point2D[]>(ref _contours, contourLength + orignalLength);
+                Array.Resize(ref _contours, contourLength + orignalLength);
                 for (int i = 0; i < contourLength; i++)
                 {
                     _contours[i + orignalLength] = contours[i];

@@ -141,7 +141,6 @@ namespace AI.DiagSystem.Workers.Tasks
                 for (int iData = 0; iData < localInputs.Count; ++iData)
                 {
                     var info = localInputs[iData];
-                    var img = info.Image;
                     var iBatch = info.ImageIndex;
                     var detectedOrgan = info.Organ;
                     var iLesion = info.LesionIndex;
@@ -282,7 +281,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 {
                     if (!inferNetNames.Contains(key))
                     {
-                        inferNetNames.Add((EnumInferenceNetworkNames)key);
+                        inferNetNames.Add(key);
                     }
                 }
                 return inferNetNames;
@@ -341,7 +340,7 @@ namespace AI.DiagSystem.Workers.Tasks
             _boundBoxOffsetMax = boundBoxOffsetMax;
             // Integer midpoint of min and max, used only when both are equal; then it equals that
             // shared value. Example: min 8, max 8 gives 8.
-            _boundBoxOffsetConst = (int)((boundBoxOffsetMin + boundBoxOffsetMax) / 2);
+            _boundBoxOffsetConst = (boundBoxOffsetMin + boundBoxOffsetMax) / 2;
             // Equal bounds make the ratio-based offset pointless, so CorrectRoi uses the constant
             // offset instead.
             if (boundBoxOffsetMin == boundBoxOffsetMax)
@@ -383,7 +382,7 @@ namespace AI.DiagSystem.Workers.Tasks
 
                     }
 
-                    if (!_inferNetworks.TryGetValue(netName, out IInferenceNetwork net2))
+                    if (!_inferNetworks.TryGetValue(netName, out _))
                     {
                         _inferNetworks.TryAdd(netName, net);
                     }

@@ -61,7 +61,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 break;
             case EnumInferenceNetworkNames.InferNetONNXLesionDetectThyroidYolo:
                 {
-                    inferNet = new Workers.InferenceNetworks.Onnx.InferNetOnnxLesionDetectThyroidYolo();
+                    inferNet = new InferNetOnnxLesionDetectThyroidYolo();
                 }break;
             default:
               // Network names outside the lesion-detection set are rejected, and construction
@@ -155,7 +155,7 @@ namespace AI.DiagSystem.Workers.Tasks
           // Only non-empty contour lists are written, so an image with no matching neighbour
           // organs keeps whatever ExtraContours it already had. The write goes into the shared
           // input object, so the caller sees it after Process returns.
-          if (extraCntList.ToArray().Length != 0)
+          if (extraCntList.Count != 0)
             taskIn.ImageInfos[l].Image.ExtraContours = extraCntList.ToArray();
           imgInfoListMap[netName].Add(taskIn.ImageInfos[l]);
         }
@@ -325,7 +325,7 @@ namespace AI.DiagSystem.Workers.Tasks
       }
       _netNames?.Clear();
       _netNames = null;
-      _extraContoursParams?.Clear();;
+      _extraContoursParams?.Clear();
       _extraContoursParams = null;
     }
     #endregion

@@ -162,8 +162,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 cropMethodNames.Add(scanPart, cropMethodName);
             }
 
-            ITask newTask = new TaskUltrasonicImageRegionSegmentation(cropMethodNames);
-            return newTask;
+            return new TaskUltrasonicImageRegionSegmentation(cropMethodNames);
         }
 
         public event EventHandler<LogEventArgs> NotifyLog;
