@@ -154,7 +154,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 // This is the square root of the bounding-box area over the image area. A 64x64
                 // box in a 256x256 image gives sqrt(4096/65536) = 0.25. Zero image width or height
                 // makes this divide by zero.
-                var xxxxx = (float)System.Math.Sqrt(detectedObject.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
+                var sizeFactor = (float)System.Math.Sqrt(detectedObject.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
                 if (_labelInfos.ContainsKey(label))
                 {
                     LabelInfo labelInfo = _labelInfos[label];
@@ -164,7 +164,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                     if (labelInfo.LabelType == EnumLabelType.RoiLabel)
                     {
                         result = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label, confidence,
-                         labelInfo.PriorityWeight * xxxxx, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox, contours);
+                         labelInfo.PriorityWeight * sizeFactor, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox, contours);
                     }
                     else
                     {
@@ -289,39 +289,39 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
 
             // Output dimensions set to 0 are left out, so the output tensor can have a lower rank.
             // With the values here the shape is 1x2x256x256.
-            List<int> tmp = new List<int>();
-            tmp.Add(1);
+            List<int> outputShape = new List<int>();
+            outputShape.Add(1);
             if (_outputAxisOrder == EnumAxisOrder.Chw)
             {
                 if (_modelOutputC != 0)
                 {
-                    tmp.Add(_modelOutputC);
+                    outputShape.Add(_modelOutputC);
                 }
                 if (_modelOutputH != 0)
                 {
-                    tmp.Add(_modelOutputH);
+                    outputShape.Add(_modelOutputH);
                 }
                 if (_modelOutputW != 0)
                 {
-                    tmp.Add(_modelOutputW);
+                    outputShape.Add(_modelOutputW);
                 }
             }
             else
             {
                 if (_modelOutputH != 0)
                 {
-                    tmp.Add(_modelOutputH);
+                    outputShape.Add(_modelOutputH);
                 }
                 if (_modelOutputW != 0)
                 {
-                    tmp.Add(_modelOutputW);
+                    outputShape.Add(_modelOutputW);
                 }
                 if (_modelOutputC != 0)
                 {
-                    tmp.Add(_modelOutputC);
+                    outputShape.Add(_modelOutputC);
                 }
             }
-            _outputVariableShape = tmp.ToArray();
+            _outputVariableShape = outputShape.ToArray();
         }
 
         /// <summary>

@@ -188,9 +188,9 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
 
             // This is a whole-image result: it uses the input ROI and contours, and its priority
             // is the weight times the winning score.
-            IDetectedObject detectedObjects = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label, maxConfidence, labelInfo.PriorityWeight * maxConfidence, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, image.ROI, image.Contours);
+            IDetectedObject detectedObject = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label, maxConfidence, labelInfo.PriorityWeight * maxConfidence, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, image.ROI, image.Contours);
 
-            return new IDetectedObject[1] { detectedObjects };
+            return new IDetectedObject[1] { detectedObject };
         }
 
         // Model cloning interface, create a new network instance for current model
@@ -288,27 +288,27 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 this._inputVariableShape = new int[] { 1, this._modelInputH, this._modelInputW, this._modelInputC };
             }
 
-            List<int> buffer = new List<int>();
-            buffer.Add(1);
+            List<int> outputShape = new List<int>();
+            outputShape.Add(1);
             if (_outputAxisOrder == EnumAxisOrder.NCHW)
             {
                 if (_modelOutputC != 0)
-                    buffer.Add(_modelOutputC);
+                    outputShape.Add(_modelOutputC);
                 if (_modelOutputH != 0)
-                    buffer.Add(_modelOutputH);
+                    outputShape.Add(_modelOutputH);
                 if (_modelOutputW != 0)
-                    buffer.Add(_modelOutputW);
+                    outputShape.Add(_modelOutputW);
             }
             else
             {
                 if (_modelOutputH != 0)
-                    buffer.Add(_modelOutputH);
+                    outputShape.Add(_modelOutputH);
                 if (_modelOutputW != 0)
-                    buffer.Add(_modelOutputW);
+                    outputShape.Add(_modelOutputW);
                 if (_modelOutputC != 0)
-                    buffer.Add(_modelOutputC);
+                    outputShape.Add(_modelOutputC);
             }
-            this._outputVariableShape = buffer.ToArray();
+            this._outputVariableShape = outputShape.ToArray();
         }
 
         protected override void ConstructClonedModelRelatedVariables(byte[] trainedModel, SessionOptions sessionOption)

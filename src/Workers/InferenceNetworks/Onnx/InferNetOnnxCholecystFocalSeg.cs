@@ -41,10 +41,10 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
         {
             // The base results are merged with the focal contours by label priority before they
             // are mapped to output labels.
-            List<IDetectedObject> routConfidenceROIConnect = InferenceNetworkUtils.SemanticSegmentationPostProcessForFocalContourMerge(new List<IDetectedObject>(base.PostProcess(image)), this._modelOutputC, this._imageMetas, this._labelPriorityLevel);
+            List<IDetectedObject> mergedObjects = InferenceNetworkUtils.SemanticSegmentationPostProcessForFocalContourMerge(new List<IDetectedObject>(base.PostProcess(image)), this._modelOutputC, this._imageMetas, this._labelPriorityLevel);
             List<IDetectedObject> detectedObjects = new List<IDetectedObject>();
 
-            foreach (IDetectedObject det in routConfidenceROIConnect)
+            foreach (IDetectedObject det in mergedObjects)
             {
                 int label = det.Label;
                 float confidence = det.Confidence;

@@ -65,7 +65,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 throw new ArgumentException("The subNet size should be diffrent from each other.", "modelSize");
             }
             // In both branches, the focal network receives the larger blob and the diffuse network
-            // the smaller one. The local variable names in the else branch do not reflect this.
+            // the smaller one.
             if ((_focalModelBiggerThanDiffuseModel && modelDatas[0].Length > modelDatas[1].Length) ||
                 (!_focalModelBiggerThanDiffuseModel && modelDatas[0].Length < modelDatas[1].Length))
             {
@@ -78,12 +78,12 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 _cholecystDiffuse.LoadNetwork(core, device, diffuseOnnxFlie);
             } else
             {
-                byte[] diffuseOnnxFlie = new byte[modelDatas[1].Length];
-                Buffer.BlockCopy(modelDatas[1], 0, diffuseOnnxFlie, 0, modelDatas[1].Length);
-                byte[] focalOnnxFlie = new byte[modelDatas[0].Length];
-                Buffer.BlockCopy(modelDatas[0], 0, focalOnnxFlie, 0, modelDatas[0].Length);
-                _cholecystFocal.LoadNetwork(core, device, diffuseOnnxFlie);
-                _cholecystDiffuse.LoadNetwork(core, device, focalOnnxFlie);
+                byte[] focalOnnxFlie = new byte[modelDatas[1].Length];
+                Buffer.BlockCopy(modelDatas[1], 0, focalOnnxFlie, 0, modelDatas[1].Length);
+                byte[] diffuseOnnxFlie = new byte[modelDatas[0].Length];
+                Buffer.BlockCopy(modelDatas[0], 0, diffuseOnnxFlie, 0, modelDatas[0].Length);
+                _cholecystFocal.LoadNetwork(core, device, focalOnnxFlie);
+                _cholecystDiffuse.LoadNetwork(core, device, diffuseOnnxFlie);
             }
             // This is set only after both sub-models have loaded. If either load throws, the head
             // stays unloaded.

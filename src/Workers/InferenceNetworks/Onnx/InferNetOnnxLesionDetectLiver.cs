@@ -67,8 +67,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             }
 
             // In both branches, the focal segmenter receives the larger blob and the diffuse
-            // classifier the smaller one. The local variable names in the else branch do not
-            // reflect this.
+            // classifier the smaller one.
             if ((_focalModelBiggerThanDiffuseModel && modelDatas[0].Length > modelDatas[1].Length) ||
                 (!_focalModelBiggerThanDiffuseModel && modelDatas[0].Length < modelDatas[1].Length))
             {
@@ -81,12 +80,12 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 _liverDiffuse.LoadNetwork(core, device, diffuseOnnxFlie);
             } else
             {
-                byte[] diffuseOnnxFlie = new byte[modelDatas[1].Length];
-                Buffer.BlockCopy(modelDatas[1], 0, diffuseOnnxFlie, 0, modelDatas[1].Length);
-                byte[] focalOnnxFlie = new byte[modelDatas[0].Length];
-                Buffer.BlockCopy(modelDatas[0], 0, focalOnnxFlie, 0, modelDatas[0].Length);
-                _liverFocal.LoadNetwork(core, device, diffuseOnnxFlie);
-                _liverDiffuse.LoadNetwork(core, device, focalOnnxFlie);
+                byte[] focalOnnxFlie = new byte[modelDatas[1].Length];
+                Buffer.BlockCopy(modelDatas[1], 0, focalOnnxFlie, 0, modelDatas[1].Length);
+                byte[] diffuseOnnxFlie = new byte[modelDatas[0].Length];
+                Buffer.BlockCopy(modelDatas[0], 0, diffuseOnnxFlie, 0, modelDatas[0].Length);
+                _liverFocal.LoadNetwork(core, device, focalOnnxFlie);
+                _liverDiffuse.LoadNetwork(core, device, diffuseOnnxFlie);
             }
             // This is set only after both sub-models have loaded. If either load throws, the head
             // stays unloaded.

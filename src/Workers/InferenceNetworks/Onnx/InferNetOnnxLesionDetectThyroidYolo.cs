@@ -107,29 +107,29 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 throw new ArgumentException("The subNet size should be diffrent from each other.", "modelSize");
             }
 
-            byte[] model1, model2;
+            byte[] focalModel, diffuseModel;
             // With the flag set, the larger sub-model goes to the focal detector and the smaller
             // one to the diffuse classifier. The buffers are copied so the sub-networks do not
             // share arrays with the deserialized list.
             if ((_focalModelBiggerThanDiffuseModel && models[0].Length > models[1].Length) ||
                 (!_focalModelBiggerThanDiffuseModel && models[0].Length < models[1].Length))
             {
-                model1 = new byte[models[0].Length];
-                Buffer.BlockCopy(models[0], 0, model1, 0, models[0].Length);
-                model2 = new byte[models[1].Length];
-                Buffer.BlockCopy(models[1], 0, model2, 0, models[1].Length);
+                focalModel = new byte[models[0].Length];
+                Buffer.BlockCopy(models[0], 0, focalModel, 0, models[0].Length);
+                diffuseModel = new byte[models[1].Length];
+                Buffer.BlockCopy(models[1], 0, diffuseModel, 0, models[1].Length);
             }
             else
             {
-                model1 = new byte[models[1].Length];
-                Buffer.BlockCopy(models[1], 0, model1, 0, models[1].Length);
-                model2 = new byte[models[0].Length];
-                Buffer.BlockCopy(models[0], 0, model2, 0, models[0].Length);
+                focalModel = new byte[models[1].Length];
+                Buffer.BlockCopy(models[1], 0, focalModel, 0, models[1].Length);
+                diffuseModel = new byte[models[0].Length];
+                Buffer.BlockCopy(models[0], 0, diffuseModel, 0, models[0].Length);
             }
             // Both sub-networks must load before the flag is set, so a failed load leaves this
             // instance reported as not loaded.
-            _thyroidFocal.LoadNetwork(core, device, model1);
-            _thyroidDiffuse.LoadNetwork(core, device, model2);
+            _thyroidFocal.LoadNetwork(core, device, focalModel);
+            _thyroidDiffuse.LoadNetwork(core, device, diffuseModel);
             _modelLoaded = true;
         }
 
@@ -331,22 +331,22 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                             }
 
                             // Pinning managed memory
-                            GCHandle gcHandlePFocal = GCHandle.Alloc(contourDiffuse, GCHandleType.Pinned);
-                            IntPtr intPtrFocal = gcHandlePFocal.AddrOfPinnedObject();
+                            GCHandle gcHandleDiffuse = GCHandle.Alloc(contourDiffuse, GCHandleType.Pinned);
+                            IntPtr intPtrDiffuse = gcHandleDiffuse.AddrOfPinnedObject();
 
-                            GCHandle gcHandlePDiffuse = GCHandle.Alloc(pFocal, GCHandleType.Pinned);
-                            IntPtr intPtrDiffuse = gcHandlePDiffuse.AddrOfPinnedObject();
+                            GCHandle gcHandleFocal = GCHandle.Alloc(pFocal, GCHandleType.Pinned);
+                            IntPtr intPtrFocal = gcHandleFocal.AddrOfPinnedObject();
 
                             var calRes = PostProcessContourShortestDistanceAndIouIos(numContourDiffuse,
-                                intPtrFocal, contourLenDiffuse, intPtrDiffuse, numContourPointFocal,
+                                intPtrDiffuse, contourLenDiffuse, intPtrFocal, numContourPointFocal,
                                 origWidth, origHeight, contours1AsGroup, contourIouIosDistanceInfos);
-                            if (gcHandlePFocal.IsAllocated)
+                            if (gcHandleDiffuse.IsAllocated)
                             {
-                                gcHandlePFocal.Free();
+                                gcHandleDiffuse.Free();
                             }
-                            if (gcHandlePDiffuse.IsAllocated)
+                            if (gcHandleFocal.IsAllocated)
                             {
-                                gcHandlePDiffuse.Free();
+                                gcHandleFocal.Free();
                             }
                             // The handles are freed before this throw, so a native failure does
                             // not leave arrays pinned.

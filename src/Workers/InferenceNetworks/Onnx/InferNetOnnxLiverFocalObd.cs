@@ -29,9 +29,9 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             var detectedObjects = new List<IDetectedObject>(base.PostProcess(image));
             // Boxes go through the out-of-range filter at 0.6 before mapping, so the default
             // result below can appear even when the detector found boxes.
-            var omittedObjects = InferenceNetworkUtils.PostProcessRemoveOutOfRangeContours(image, detectedObjects, _imageMetas, 0.6f);
+            var keptObjects = InferenceNetworkUtils.PostProcessRemoveOutOfRangeContours(image, detectedObjects, _imageMetas, 0.6f);
             var results = new List<IDetectedObject>();
-            foreach (var dobj in omittedObjects)
+            foreach (var dobj in keptObjects)
             {
                 var label       = dobj.Label;
                 // The raw detector confidence is remapped here, so the value stored on the lesion

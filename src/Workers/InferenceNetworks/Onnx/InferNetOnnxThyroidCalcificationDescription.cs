@@ -186,25 +186,25 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 var contours = detectedObject.Contours;
                 // This is a size-based priority factor: the square root of the box-area share of
                 // the whole image. A box covering 1/4 of the image gives 0.5.
-                float conf = (float)Math.Sqrt(detectedObject.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
+                float sizeFactor = (float)Math.Sqrt(detectedObject.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
 
                 if (_labelInfos.ContainsKey(labelClass))
                 {
                     var labelInfo = _labelInfos[labelClass];
-                    IDetectedObject ress;
+                    IDetectedObject result;
                     // ROI labels scale priority by size and keep the lesion box. Other labels
                     // scale priority by confidence and use the image ROI.
                     if (labelInfo.LabelType == EnumLabelType.RoiLabel)
                     {
-                        ress = new TaskResults.DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
-                               confidence, labelInfo.PriorityWeight * conf, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox, contours);
+                        result = new TaskResults.DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
+                               confidence, labelInfo.PriorityWeight * sizeFactor, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox, contours);
                     }
                     else
                     {
-                        ress = new TaskResults.DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
+                        result = new TaskResults.DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
                              confidence, labelInfo.PriorityWeight * confidence, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, image.ROI, contours);
                     }
-                    resList.Add(ress);
+                    resList.Add(result);
                 }
             }
 

@@ -39,22 +39,22 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 // factor below, not this confidence.
                 var confidence = _confidenceInfo.CalculateMappedConfidence(detectedObject.Confidence);
                 var bbox = detectedObject.BoundingBox;
-                float conf = (float)Math.Sqrt(detectedObject.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
+                float sizeFactor = (float)Math.Sqrt(detectedObject.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
                 if (_labelInfos.ContainsKey(labelClass))
                 {
                     var labelInfo = _labelInfos[labelClass];
-                    IDetectedObject resDefault;
+                    IDetectedObject result;
                     if (labelInfo.LabelType == EnumLabelType.RoiLabel)
                     {
-                        resDefault = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
-                         confidence, labelInfo.PriorityWeight * conf, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox);
+                        result = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
+                         confidence, labelInfo.PriorityWeight * sizeFactor, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox);
                     }
                     else
                     {
-                        resDefault = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
+                        result = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label,
                          confidence, labelInfo.PriorityWeight * confidence, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, image.ROI);
                     }
-                    resList.Add(resDefault);
+                    resList.Add(result);
                 }
             }
 
