@@ -129,10 +129,6 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 // floats that is 786432 bytes.
                 int memoryCopyScale = 4; //模型输入数据的类型为float。
                 System.Buffer.BlockCopy(_moldedImageRGB.DataBuffer, 0, _inputDataBuffer, 0, _moldedImageRGB.DataBuffer.Length * memoryCopyScale);
-                for (int i = 0; i < _inputDataBuffer.Length; ++i)
-                {
-                    _inputDataBuffer[i] = _inputDataBuffer[i];
-                }
             }
         }
 

@@ -40,8 +40,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 if (_labelInfos.ContainsKey(label))
                 {
                     LabelInfo labelInfo = _labelInfos[label];
-                    IDetectedObject result;
-                    result = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label, confidence,
+                    IDetectedObject result = new DetectedLesion(labelInfo.ScanPart, labelInfo.Organ, labelInfo.LesionType, labelInfo.Label, confidence,
                      labelInfo.PriorityWeight * detArea, labelInfo.PriorityLevelMin, labelInfo.PriorityLevelMax, bbox, contours);
                     results.Add(result);
                 }

@@ -56,7 +56,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 // The square root of the box area over the image area. For example, a box of 1/16
                 // of the image gives 0.25. Priority then grows with the linear size of the lesion,
                 // not its area.
-                float areaRatio = (float)Math.Sqrt((double)(det.BoundingBox.Area * 1f / (image.Image.Width * image.Image.Height)));
+                float areaRatio = (float)Math.Sqrt(det.BoundingBox.Area * 1f / (image.Image.Width * image.Image.Height));
 
                 // Labels without a table entry, including background 0, are dropped.
                 if (_labelInfos.ContainsKey(label))

@@ -79,33 +79,33 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
         private void ModelParamsAssign()
         {
             //神经网络输入
-            _inputVariableName = ("input.1");
+            _inputVariableName = "input.1";
             // The input is a 256x256 image with 3 channels in NCHW order. Changing these values
             // requires a model exported with the same input shape.
-            _inputAxisOrder = (EnumAxisOrder.NCHW);
-            _modelInputH = (256);
-            _modelInputW = (256);
-            _modelInputC = (3);
+            _inputAxisOrder = EnumAxisOrder.NCHW;
+            _modelInputH = 256;
+            _modelInputW = 256;
+            _modelInputC = 3;
 
             //神经网络输出
-            _outputVariableName = ("634");
-            _outputAxisOrder = (EnumAxisOrder.NCHW);
+            _outputVariableName = "634";
+            _outputAxisOrder = EnumAxisOrder.NCHW;
             // The two output channels hold per-pixel scores for label 0 and label 1, so the lesion
             // label 1 is the only key in _labelInfos.
-            _modelOutputC = (2);
-            _modelOutputH = (256);
-            _modelOutputW = (256);
+            _modelOutputC = 2;
+            _modelOutputH = 256;
+            _modelOutputW = 256;
 
             //输出后处理相关参数
-            _resizeMode = (EnumResizeMode.AffineMapping);
-            _meanValueType = (EnumMeanValueType.Zero);
-            _scaleType = (EnumScaleValueType.Single);
+            _resizeMode = EnumResizeMode.AffineMapping;
+            _meanValueType = EnumMeanValueType.Zero;
+            _scaleType = EnumScaleValueType.Single;
             // With a zero mean and a single scale of 255, each pixel maps to value/255. For
             // example, 128 becomes about 0.502, so inputs fall in the range 0 to 1.
             _scaleR = 255;
             _scaleG = 255;
             _scaleB = 255;
-            _normType = (EnumNormalizationType.None);
+            _normType = EnumNormalizationType.None;
             // The channel order is reversed before inference. The breast head does not do this.
             _reverseInputChannels = true;
             _useExtraBoundBoxAsRoi = false;

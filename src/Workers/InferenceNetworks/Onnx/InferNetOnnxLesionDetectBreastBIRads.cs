@@ -133,30 +133,30 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
         private void ModelParamsAssign()
         {
             //神经网络输入相关参数
-            _inputVariableName = ("images");
-            _inputAxisOrder = (EnumAxisOrder.NCHW);
-            _modelInputH = (320);
-            _modelInputW = (320);
-            _modelInputC = (3);
+            _inputVariableName = "images";
+            _inputAxisOrder = EnumAxisOrder.NCHW;
+            _modelInputH = 320;
+            _modelInputW = 320;
+            _modelInputC = 3;
 
             //神经网络输出相关参数
-            _outputVariableName = ("output");
-            _outputAxisOrder = (EnumAxisOrder.NCHW);
+            _outputVariableName = "output";
+            _outputAxisOrder = EnumAxisOrder.NCHW;
             // There are 6300 candidate boxes. _allBoxesNums and _modelOutputC must stay equal to
             // this.
-            _modelOutputC = (6300);
-            _modelOutputH = (12);
-            _modelOutputW = (0);
+            _modelOutputC = 6300;
+            _modelOutputH = 12;
+            _modelOutputW = 0;
 
 
             //输出后处理相关参数
-            _resizeMode = (EnumResizeMode.AffineMapping);
-            _meanValueType = (EnumMeanValueType.Zero);
-            _scaleType = (EnumScaleValueType.Single);
+            _resizeMode = EnumResizeMode.AffineMapping;
+            _meanValueType = EnumMeanValueType.Zero;
+            _scaleType = EnumScaleValueType.Single;
             _scaleR = 255f;
             _scaleG = 255f;
             _scaleB = 255f;
-            _normType = (EnumNormalizationType.None);
+            _normType = EnumNormalizationType.None;
             _reverseInputChannels = false;
             // _resultDataLength and _classesNums describe the per-box layout of the detector
             // output and must match the exported model.

@@ -307,13 +307,13 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                             if (d.Contours.Length == 0)
                             {
                                 numContourPointFocal = 4;
-                                pFocal = (new StructMyPoint[]
+                                pFocal = new StructMyPoint[]
                                 {
                                     new StructMyPoint{X=d.BoundingBox.Left,Y=d.BoundingBox.Top},
                                     new StructMyPoint{X=d.BoundingBox.Right,Y=d.BoundingBox.Top},
                                     new StructMyPoint{X=d.BoundingBox.Right,Y=d.BoundingBox.Bottom},
                                     new StructMyPoint{X=d.BoundingBox.Left,Y=d.BoundingBox.Bottom}
-                                });
+                                };
                             }
                             else
                             {

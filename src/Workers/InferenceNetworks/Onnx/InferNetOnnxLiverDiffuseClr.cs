@@ -402,7 +402,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             );
             // Always exactly one finding per image, which is either a diffuse label or no
             // abnormality.
-            return (new List<IDetectedObject> { detectedLesion }).ToArray();
+            return new IDetectedObject[] { detectedLesion };
         }
 
         #endregion

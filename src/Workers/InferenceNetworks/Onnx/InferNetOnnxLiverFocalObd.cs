@@ -40,7 +40,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 var bbox        = dobj.BoundingBox;
                 // Square root of the box's share of the image area, in 0..1 for a box inside the
                 // image; a box that covers a quarter of the image gives 0.5.
-                var factor      = (float)Math.Sqrt((double)(dobj.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height)));
+                var factor      = (float)Math.Sqrt(dobj.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
                 if (_labelInfos.ContainsKey(label))
                 {
                     var labelInfo = _labelInfos[label];

@@ -39,7 +39,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
                 var contours    = dobj.Contours;
                 // Square root of the bounding box's share of the image area; a box covering a
                 // sixteenth of the image gives 0.25.
-                var factor      = (float)Math.Sqrt((double)(dobj.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height)));
+                var factor      = (float)Math.Sqrt(dobj.BoundingBox.Area * 1.0f / (image.Image.Width * image.Image.Height));
                 // Labels missing from _labelInfos are dropped, so background or unknown classes
                 // never reach the results.
                 if (_labelInfos.ContainsKey(label))
