@@ -85,7 +85,7 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
 
             this._labelInfos = new Dictionary<int, LabelInfo>
             {
-                { 0, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck, EnumOrgans.CarotidArtery, 8, 0, 0.1f, 0.05f, 0.1f) },
+                { 0, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck, EnumOrgans.CarotidArtery, (int)EnumOrgans.CarotidArtery, 0, 0.1f, 0.05f, 0.1f) },
             };
             // Label 0 keeps regions by a ratio threshold of 500 and a second argument of 1.
             this._segPostProcessParam = new Dictionary<int, SemanticSegmentationPostProcessParams>

@@ -99,10 +99,10 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             // Labels 1..4 map to liver, cholecyst, kidney and spleen; label 0 has no entry and is
             // dropped.
             _labelInfos = new Dictionary<int, LabelInfo> {
-                {1, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Liver,   4, 0, 0.1f, 0.05f, 0.1f)},
-                {2, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Cholecyst,   5, 0, 0.1f, 0.05f, 0.1f)},
-                {3, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Kidney,   6, 0, 0.1f, 0.05f, 0.1f)},
-                {4, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Spleen,   7, 0, 0.1f, 0.05f, 0.1f)}                
+                {1, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Liver,   (int)EnumOrgans.Liver, 0, 0.1f, 0.05f, 0.1f)},
+                {2, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Cholecyst,   (int)EnumOrgans.Cholecyst, 0, 0.1f, 0.05f, 0.1f)},
+                {3, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Kidney,   (int)EnumOrgans.Kidney, 0, 0.1f, 0.05f, 0.1f)},
+                {4, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Abdomen,       EnumOrgans.Spleen,   (int)EnumOrgans.Spleen, 0, 0.1f, 0.05f, 0.1f)}                
             };
             // A region is kept only if it covers at least the listed share of the output;
             // 0.033333335 is about one thirtieth, about 2185 of 65536 pixels at 256x256.

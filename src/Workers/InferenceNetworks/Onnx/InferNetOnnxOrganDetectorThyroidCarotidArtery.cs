@@ -99,10 +99,10 @@ namespace AI.DiagSystem.Workers.InferenceNetworks.Onnx
             _reverseInputChannels = true;
             // Labels 1 and 2 both give Thyroid, and 3 and 4 both give CarotidArtery.
             _labelInfos = new Dictionary<int, LabelInfo> {
-                {1, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.Thyroid,        9, 0, 0.1f, 0.05f, 0.1f)},
-                {2, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.Thyroid,        9, 0, 0.1f, 0.05f, 0.1f)},
-                {3, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.CarotidArtery,  8, 0, 0.1f, 0.05f, 0.1f)},
-                {4, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.CarotidArtery,  8, 0, 0.1f, 0.05f, 0.1f)}                
+                {1, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.Thyroid,        (int)EnumOrgans.Thyroid, 0, 0.1f, 0.05f, 0.1f)},
+                {2, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.Thyroid,        (int)EnumOrgans.Thyroid, 0, 0.1f, 0.05f, 0.1f)},
+                {3, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.CarotidArtery,  (int)EnumOrgans.CarotidArtery, 0, 0.1f, 0.05f, 0.1f)},
+                {4, new LabelInfo(EnumLabelType.OrganLabel, EnumLesionType.NoObviousAbnormality, EnumScanParts.Neck,        EnumOrgans.CarotidArtery,  (int)EnumOrgans.CarotidArtery, 0, 0.1f, 0.05f, 0.1f)}                
             };
             // Thyroid regions must cover 4% of the 256x256 output (about 2621 pixels) and carotid
             // regions 1% (about 655).
