@@ -155,24 +155,24 @@ namespace AI.DiagSystem.Workers.Tasks
                 DetectedOrgan organ = imageInfo.Organ;
                 int lesion_index = imageInfo.LesionIndex;
                 /* 获取检测出的病灶信息: */
-                DetectedLesion lesion_tmp = taskInputTrans.Lesions[image_index][organ][lesion_index];
+                DetectedLesion detectedLesion = taskInputTrans.Lesions[image_index][organ][lesion_index];
 
                 IDescription[] descriptions = new IDescription[0];
                 Point2D[][] contours = new Point2D[0][];
-                if (lesion_tmp.Contours.Length != 0)
+                if (detectedLesion.Contours.Length != 0)
                 {
-                    contours = lesion_tmp.Contours;
+                    contours = detectedLesion.Contours;
                 }
-                if (lesion_tmp.LesionType == EnumLesionType.FocalLesion)
+                if (detectedLesion.LesionType == EnumLesionType.FocalLesion)
                 {
-                    Rect lesionRoi = lesion_tmp.BoundingBox;
+                    Rect lesionRoi = detectedLesion.BoundingBox;
                     Rect lesionRoiExtra = this.CorrectRoi(image.ExtraBoundingBox, lesionRoi);
                     // This stays null when no calcification network is mapped to the organ. The
                     // description methods treat null as zero calcification contours.
                     Point2D[][] calcificationContours = null;
                     if (this._netNames.ContainsKey(organ.Organ))
                     {
-                        InferenceNetworks.EnumInferenceNetworkNames calcNetName = this._netNames[organ.Organ];
+                        EnumInferenceNetworkNames calcNetName = this._netNames[organ.Organ];
                         IInferenceNetwork calcNet;
                         if (!this._inferNetworks.TryGetValue(calcNetName, out calcNet))
                         {
@@ -215,7 +215,7 @@ namespace AI.DiagSystem.Workers.Tasks
                         // Liver is described only when the lesion has contours. The other organs
                         // rely on their description methods to return empty output for empty
                         // contours.
-                        if (organ.Organ == EnumOrgans.Liver && lesion_tmp.Contours.Length != 0)
+                        if (organ.Organ == EnumOrgans.Liver && detectedLesion.Contours.Length != 0)
                         {
                             Point2D[][] liverContour = new Point2D[0][];
                             if (organ.Contours.Length != 0)
@@ -228,7 +228,7 @@ namespace AI.DiagSystem.Workers.Tasks
                         {
                             int labelChange = 0;
                             bool isLabelChange = false;
-                            this.BreastDescription(image.Image, lesion_tmp.Label, lesionRoiExtra, contours, calcificationContours, ref isLabelChange, ref labelChange, out descriptions);
+                            this.BreastDescription(image.Image, detectedLesion.Label, lesionRoiExtra, contours, calcificationContours, ref isLabelChange, ref labelChange, out descriptions);
                             if (isLabelChange)
                             {
                                 // labelChange is used as a key into the global label table. For
@@ -244,7 +244,7 @@ namespace AI.DiagSystem.Workers.Tasks
                                 if (labelChange == 0)
                                 {
                                     float priorityScore = priorityWeight * organ.Confidence;
-                                    lesion_tmp = new DetectedLesion(lesion_tmp.Scanpart, lesion_tmp.Organ, EnumLesionType.NoObviousAbnormality, labelChange, organ.Confidence, priorityScore, priorityLevelMin, priorityLevelMax, organ.BoundingBox);
+                                    detectedLesion = new DetectedLesion(detectedLesion.Scanpart, detectedLesion.Organ, EnumLesionType.NoObviousAbnormality, labelChange, organ.Confidence, priorityScore, priorityLevelMin, priorityLevelMax, organ.BoundingBox);
                                 }
                                 else
                                 {
@@ -254,19 +254,14 @@ namespace AI.DiagSystem.Workers.Tasks
                                     // whose square root is about 0.158, so the score is
                                     // priorityWeight * 0.158. The 1f factor forces float division
                                     // so small boxes do not truncate to 0.
-                                    float areaRatio = (float)Math.Sqrt(lesion_tmp.BoundingBox.Area * 1f / (image.Image.Width * image.Image.Height));
+                                    float areaRatio = (float)Math.Sqrt(detectedLesion.BoundingBox.Area * 1f / (image.Image.Width * image.Image.Height));
                                     float priorityScore = priorityWeight * areaRatio;
-                                    lesion_tmp = new DetectedLesion(lesion_tmp.Scanpart, lesion_tmp.Organ, lesion_tmp.LesionType, labelChange, lesion_tmp.Confidence, priorityScore, priorityLevelMin, priorityLevelMax, lesion_tmp.BoundingBox, lesion_tmp.Contours);
+                                    detectedLesion = new DetectedLesion(detectedLesion.Scanpart, detectedLesion.Organ, detectedLesion.LesionType, labelChange, detectedLesion.Confidence, priorityScore, priorityLevelMin, priorityLevelMax, detectedLesion.BoundingBox, detectedLesion.Contours);
                                 }
                             }
                         }
                         if (organ.Organ == EnumOrgans.Thyroid)
                         {
-                            IDescription[] descriptions_tmp = new IDescription[0];
-                            if (lesion_tmp.Contours.Length != 0)
-                            {
-                                contours = lesion_tmp.Contours;
-                            }
                             Point2D[][] thyroidContour = new Point2D[0][];
                             if (organ.Contours.Length != 0)
                             {
@@ -274,15 +269,13 @@ namespace AI.DiagSystem.Workers.Tasks
                             }
                             // The true argument enables the label-based adjustment of thyroid
                             // findings.
-                            this.ThyroidDescription(image.Image, lesionRoiExtra, thyroidContour, contours, calcificationContours, lesion_tmp.Label, true, out descriptions_tmp);
-                            descriptions = descriptions_tmp;
+                            this.ThyroidDescription(image.Image, lesionRoiExtra, thyroidContour, contours, calcificationContours, detectedLesion.Label, true, out descriptions);
                         }
                         if (organ.Organ == EnumOrgans.CarotidArtery)
                         {
                             // This is set only when description is enabled, so the stenosis pass
                             // runs only for described carotid lesions.
                             useCarotidAfterProcess = true;
-                            IDescription[] descriptions_tmp = new IDescription[0];
                             Point2D[][] carotidContour = new Point2D[0][];
                             if (organ.Contours.Length != 0)
                             {
@@ -291,12 +284,11 @@ namespace AI.DiagSystem.Workers.Tasks
                             CarotidList.Add(i);
                             // The stenosis rate produced here is a zero placeholder. It is
                             // replaced after the loop, once all carotid entries are known.
-                            this.CarotidQlaqueDescription(image.Image, lesionRoiExtra, carotidContour, contours, out descriptions_tmp);
-                            descriptions = descriptions_tmp;
+                            this.CarotidQlaqueDescription(image.Image, lesionRoiExtra, carotidContour, contours, out descriptions);
                         }
                     }
                 }
-                DetectedLesionWithDescription lesion = new DetectedLesionWithDescription(lesion_tmp, descriptions);
+                DetectedLesionWithDescription lesion = new DetectedLesionWithDescription(detectedLesion, descriptions);
                 results_all_bs[image_index][organ].Add(lesion);
             }
 
@@ -304,31 +296,30 @@ namespace AI.DiagSystem.Workers.Tasks
             {
                 // The native call writes measurement points into this pinned buffer of 50 entries.
                 // Only the first two entries, the start and end of the line, are read here.
-                AI.Common.InferenceNetworkUtils.StructMyPoint[] narrowRateMeasurementPoint = new AI.Common.InferenceNetworkUtils.StructMyPoint[50];
+                InferenceNetworkUtils.StructMyPoint[] narrowRateMeasurementPoint = new InferenceNetworkUtils.StructMyPoint[50];
                 float narrowRate = 0.0f;
                 this.ProcessCarotidQlaqueDescriptionData(taskInputTrans, CarotidList, narrowRateMeasurementPoint, ref narrowRate);/*计算颈动脉狭窄率、找到颈动脉狭窄率测量关键点*/
 
                 for (int i = 0; i < results_all_bs.Count; i++)
                 {
-                    Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> results_all_bs_count = results_all_bs[i];
-                    for (int j = 0; j < results_all_bs_count.Count;j++)
+                    Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> imageResults = results_all_bs[i];
+                    for (int j = 0; j < imageResults.Count;j++)
                     {
-                        KeyValuePair<DetectedOrgan, List<DetectedLesionWithDescription>> results_all_bs_count_ins = results_all_bs_count.ElementAt(j);
-                        List<DetectedLesionWithDescription> temp = results_all_bs_count[results_all_bs_count_ins.Key];
-                        DetectedOrgan key = results_all_bs_count_ins.Key;
-                        int count = temp.Count;
+                        KeyValuePair<DetectedOrgan, List<DetectedLesionWithDescription>> organEntry = imageResults.ElementAt(j);
+                        List<DetectedLesionWithDescription> organLesions = imageResults[organEntry.Key];
+                        int count = organLesions.Count;
                         for (int k = 0; k < count; k++)
                         {
-                            if (temp[k].Organ == EnumOrgans.CarotidArtery)
+                            if (organLesions[k].Organ == EnumOrgans.CarotidArtery)
                             {
                                 /*更新颈动脉狭窄率信息与关键测量点信息*/
-                                if (temp[k].Descriptions!=null&&temp[k].Descriptions.Length!=0)
+                                if (organLesions[k].Descriptions!=null&&organLesions[k].Descriptions.Length!=0)
                                 {
                                     // Indices 3 and 2 follow the order built in
                                     // CarotidQlaqueDescription: inner diameter at 3 and stenosis
                                     // rate at 2. The non-empty check skips plaques whose
                                     // description failed and returned an empty array.
-                                    DescriptionCarotidInnerDiameter innerDiameter = (DescriptionCarotidInnerDiameter)temp[k].Descriptions[3];
+                                    DescriptionCarotidInnerDiameter innerDiameter = (DescriptionCarotidInnerDiameter)organLesions[k].Descriptions[3];
                                     Point2D StartPoint = new Point2D();                                    
                                     Point2D EndPoint = new Point2D();                                   
                                     StartPoint.X = narrowRateMeasurementPoint[0].X;
@@ -342,20 +333,18 @@ namespace AI.DiagSystem.Workers.Tasks
                                     if (!(StartPoint.X==0&&StartPoint.Y==0&&EndPoint.X==0&&EndPoint.Y==0))
                                     {
                                         DescriptionCarotidInnerDiameter inDiameter = new DescriptionCarotidInnerDiameter(new MeasuringLine(StartPoint, EndPoint));
-                                        temp[k].Descriptions[3] = inDiameter;
+                                        organLesions[k].Descriptions[3] = inDiameter;
                                     }
                                     
                                     // The same batch-wide stenosis rate and measurement line are
                                     // written to every carotid plaque in every image.
                                     DescriptionCarotidRateOfStenosis rateNarrow = new DescriptionCarotidRateOfStenosis(narrowRate);                                    
-                                    temp[k].Descriptions[2] = rateNarrow;/*更新UI上的狭窄率计算数据*/
+                                    organLesions[k].Descriptions[2] = rateNarrow;/*更新UI上的狭窄率计算数据*/
                                 }
-                                results_all_bs[i][key] = temp;
                             }
                         }
                     }
                 }                
-                narrowRateMeasurementPoint = null;
             }
             /*处理index值为NULL的问题*/
             List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>> results_all_bs_need = new List<Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>>>();
@@ -372,11 +361,11 @@ namespace AI.DiagSystem.Workers.Tasks
         public ITask Clone(EnumCloneMethod cloneMethod)
         {
             ConcurrentDictionary<
-                InferenceNetworks.EnumInferenceNetworkNames,
+                EnumInferenceNetworkNames,
                 IInferenceNetwork> clonedNets = new ConcurrentDictionary<
-                    InferenceNetworks.EnumInferenceNetworkNames,
+                    EnumInferenceNetworkNames,
                     IInferenceNetwork>();
-            foreach (InferenceNetworks.EnumInferenceNetworkNames netName in this._inferNetworks.Keys)
+            foreach (EnumInferenceNetworkNames netName in this._inferNetworks.Keys)
             {
                 IInferenceNetwork net;
                 if (!this._inferNetworks.TryGetValue(netName, out net))
@@ -401,9 +390,9 @@ namespace AI.DiagSystem.Workers.Tasks
 
             Dictionary<
                 EnumOrgans, 
-                InferenceNetworks.EnumInferenceNetworkNames> netNames = new Dictionary<
+                EnumInferenceNetworkNames> netNames = new Dictionary<
                     EnumOrgans, 
-                    InferenceNetworks.EnumInferenceNetworkNames>();
+                    EnumInferenceNetworkNames>();
             foreach (EnumOrgans key in _netNames.Keys)
             {
                 netNames.Add(key, this._netNames[key]);
@@ -422,12 +411,12 @@ namespace AI.DiagSystem.Workers.Tasks
 
         public event EventHandler<LogEventArgs> NotifyLog;
 
-        public List<InferenceNetworks.EnumInferenceNetworkNames> InferNetNames
+        public List<EnumInferenceNetworkNames> InferNetNames
         {
             get
             {
-                List<InferenceNetworks.EnumInferenceNetworkNames> infers = new List<InferenceNetworks.EnumInferenceNetworkNames>();
-                foreach (InferenceNetworks.EnumInferenceNetworkNames key in _inferNetworks.Keys)
+                List<EnumInferenceNetworkNames> infers = new List<EnumInferenceNetworkNames>();
+                foreach (EnumInferenceNetworkNames key in _inferNetworks.Keys)
                 {
                     if (!infers.Contains(key))
                     {
@@ -440,7 +429,7 @@ namespace AI.DiagSystem.Workers.Tasks
 
         #region public function
 
-        public IInferenceNetwork GetInferNetFromName(InferenceNetworks.EnumInferenceNetworkNames netName)
+        public IInferenceNetwork GetInferNetFromName(EnumInferenceNetworkNames netName)
         {
             if (!_inferNetworks.ContainsKey(netName))
             {
@@ -452,7 +441,7 @@ namespace AI.DiagSystem.Workers.Tasks
             return _inferNetworks[netName];
         }
         public void SetInferNetAccordingToName(
-            InferenceNetworks.EnumInferenceNetworkNames netName,
+            EnumInferenceNetworkNames netName,
             bool disposeOldNet,
             IInferenceNetwork net)
         {
@@ -507,9 +496,9 @@ namespace AI.DiagSystem.Workers.Tasks
 
         private int _numThreads = 1;
 
-        ConcurrentDictionary<InferenceNetworks.EnumInferenceNetworkNames,
+        ConcurrentDictionary<EnumInferenceNetworkNames,
                 IInferenceNetwork> _inferNetworks;
-        Dictionary<EnumOrgans, InferenceNetworks.EnumInferenceNetworkNames> _netNames;
+        Dictionary<EnumOrgans, EnumInferenceNetworkNames> _netNames;
 
         private string _modelDir = string.Empty;
 
@@ -517,7 +506,7 @@ namespace AI.DiagSystem.Workers.Tasks
 
         #region private function
         public TaskLesionDescription(
-            Dictionary<EnumOrgans, InferenceNetworks.EnumInferenceNetworkNames> netNames,
+            Dictionary<EnumOrgans, EnumInferenceNetworkNames> netNames,
             int boundBoxOffsetMin,
             int boundBoxOffsetMax,
             double boundBoxOffsetRatio,
@@ -539,9 +528,9 @@ namespace AI.DiagSystem.Workers.Tasks
             }
             this._modelDir = modelDir;
             _inferNetworks = new ConcurrentDictionary<
-                    InferenceNetworks.EnumInferenceNetworkNames,
+                    EnumInferenceNetworkNames,
                     IInferenceNetwork>();
-            _netNames = new Dictionary<EnumOrgans, InferenceNetworks.EnumInferenceNetworkNames>();
+            _netNames = new Dictionary<EnumOrgans, EnumInferenceNetworkNames>();
             foreach (EnumOrgans key in netNames.Keys)
             {
                 EnumInferenceNetworkNames infNetName = netNames[key];
@@ -575,9 +564,9 @@ namespace AI.DiagSystem.Workers.Tasks
             }
         }
         public TaskLesionDescription(
-            Dictionary<EnumOrgans, InferenceNetworks.EnumInferenceNetworkNames> netNames,
+            Dictionary<EnumOrgans, EnumInferenceNetworkNames> netNames,
             ConcurrentDictionary<
-                InferenceNetworks.EnumInferenceNetworkNames,
+                EnumInferenceNetworkNames,
                 IInferenceNetwork> inferNets,
             int boundBoxOffsetMin,
             int boundBoxOffsetMax,
@@ -608,7 +597,7 @@ namespace AI.DiagSystem.Workers.Tasks
         {
             if (_inferNetworks != null)
             {
-                foreach (InferenceNetworks.EnumInferenceNetworkNames key in _inferNetworks.Keys)
+                foreach (EnumInferenceNetworkNames key in _inferNetworks.Keys)
                 {
                     IInferenceNetwork net;
                     if (this._inferNetworks.TryGetValue(key, out net))
@@ -911,15 +900,14 @@ namespace AI.DiagSystem.Workers.Tasks
                         break;
                 }
 
-                StructCppAxisPoint lesionSize = lesionSizeStruct;
-                Point2D horizonPt1 = new Point2D(lesionSize.horizonPt1.x, lesionSize.horizonPt1.y);
-                Point2D horizonPt2 = new Point2D(lesionSize.horizonPt2.x, lesionSize.horizonPt2.y);
-                Point2D verticalPt1 = new Point2D(lesionSize.verticalPt1.x, lesionSize.verticalPt1.y);
-                Point2D verticalPt2 = new Point2D(lesionSize.verticalPt2.x, lesionSize.verticalPt2.y);
-                DescriptionLesionSize lesionSizeTmp = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
+                Point2D horizonPt1 = new Point2D(lesionSizeStruct.horizonPt1.x, lesionSizeStruct.horizonPt1.y);
+                Point2D horizonPt2 = new Point2D(lesionSizeStruct.horizonPt2.x, lesionSizeStruct.horizonPt2.y);
+                Point2D verticalPt1 = new Point2D(lesionSizeStruct.verticalPt1.x, lesionSizeStruct.verticalPt1.y);
+                Point2D verticalPt2 = new Point2D(lesionSizeStruct.verticalPt2.x, lesionSizeStruct.verticalPt2.y);
+                DescriptionLesionSize desLesionSize = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
 
                 // produce description value
-                float ratio = (float)(lesionSizeTmp.Value.VerticalLengthInPixel) / (float)(lesionSizeTmp.Value.HorizontalLengthInPixel);
+                float ratio = (float)(desLesionSize.Value.VerticalLengthInPixel) / (float)(desLesionSize.Value.HorizontalLengthInPixel);
                 // lesionScore counts suspicious features, from 0 to 6: angular boundary, blurred
                 // margin, not antiparallel, irregular shape, tall ratio, and any calcification. It
                 // is computed from the native values before the label-based adjustments below, so
@@ -1140,7 +1128,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 descriptions[3] = desBoundary;
                 descriptions[4] = desMargin;
                 descriptions[5] = desCalcification;
-                descriptions[6] = lesionSizeTmp;
+                descriptions[6] = desLesionSize;
 
                 return true;
 
@@ -1354,12 +1342,11 @@ namespace AI.DiagSystem.Workers.Tasks
                 DescriptionLiverEchoTexture desEchoTexture = new DescriptionLiverEchoTexture(desEchoTextureValue);
 
                 /*更改计算尺寸的方法*/
-                StructCppAxisPoint lesionSize = lesionSizeStruct;
-                Point2D horizonPt1 = new Point2D(lesionSize.horizonPt1.x, lesionSize.horizonPt1.y);
-                Point2D horizonPt2 = new Point2D(lesionSize.horizonPt2.x, lesionSize.horizonPt2.y);
-                Point2D verticalPt1 = new Point2D(lesionSize.verticalPt1.x, lesionSize.verticalPt1.y);
-                Point2D verticalPt2 = new Point2D(lesionSize.verticalPt2.x, lesionSize.verticalPt2.y);
-                DescriptionLesionSize lesionSizeTmp = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
+                Point2D horizonPt1 = new Point2D(lesionSizeStruct.horizonPt1.x, lesionSizeStruct.horizonPt1.y);
+                Point2D horizonPt2 = new Point2D(lesionSizeStruct.horizonPt2.x, lesionSizeStruct.horizonPt2.y);
+                Point2D verticalPt1 = new Point2D(lesionSizeStruct.verticalPt1.x, lesionSizeStruct.verticalPt1.y);
+                Point2D verticalPt2 = new Point2D(lesionSizeStruct.verticalPt2.x, lesionSizeStruct.verticalPt2.y);
+                DescriptionLesionSize desLesionSize = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
 
                 // Liver order: echo, shape, boundary, echo texture, size.
                 descriptions = new IDescription[5];
@@ -1367,7 +1354,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 descriptions[1] = desShape;
                 descriptions[2] = desBoundary;
                 descriptions[3] = desEchoTexture;
-                descriptions[4] = lesionSizeTmp;
+                descriptions[4] = desLesionSize;
                 return true;
             }
             catch (Exception ex)
@@ -1405,10 +1392,10 @@ namespace AI.DiagSystem.Workers.Tasks
 
                 // Convert detected lesion Contours into pointer passed to DLL:
                 //   thyroid contours
-                int numOriLiverContour = thyroidContour.Length;
-                int[] ObjThyroidPointNums = new int[numOriLiverContour];
+                int numOriThyroidContour = thyroidContour.Length;
+                int[] ObjThyroidPointNums = new int[numOriThyroidContour];
                 int totalThyroidPointsNum = 0;
-                for (int i = 0; i < numOriLiverContour; ++i)
+                for (int i = 0; i < numOriThyroidContour; ++i)
                 {
                     int sum = thyroidContour[i].Length;
                     ObjThyroidPointNums[i] = sum;
@@ -1416,7 +1403,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
                 StructCppPoint[] thyroidPoints = new StructCppPoint[totalThyroidPointsNum];
                 int count1 = 0;
-                for (int i = 0; i < numOriLiverContour; ++i)
+                for (int i = 0; i < numOriThyroidContour; ++i)
                 {
                     for (int j = 0; j < ObjThyroidPointNums[i]; ++j)
                     {
@@ -1684,12 +1671,11 @@ namespace AI.DiagSystem.Workers.Tasks
                 DescriptionThyroidEchogenicFoci desEchogenicFoci = new DescriptionThyroidEchogenicFoci(desEchogenicFociValue);
 
                 /*更改计算尺寸的方法*/
-                StructCppAxisPoint lesionSize = lesionSizeStruct;
-                Point2D horizonPt1 = new Point2D(lesionSize.horizonPt1.x, lesionSize.horizonPt1.y);
-                Point2D horizonPt2 = new Point2D(lesionSize.horizonPt2.x, lesionSize.horizonPt2.y);
-                Point2D verticalPt1 = new Point2D(lesionSize.verticalPt1.x, lesionSize.verticalPt1.y);
-                Point2D verticalPt2 = new Point2D(lesionSize.verticalPt2.x, lesionSize.verticalPt2.y);
-                DescriptionLesionSize lesionSizeTmp = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
+                Point2D horizonPt1 = new Point2D(lesionSizeStruct.horizonPt1.x, lesionSizeStruct.horizonPt1.y);
+                Point2D horizonPt2 = new Point2D(lesionSizeStruct.horizonPt2.x, lesionSizeStruct.horizonPt2.y);
+                Point2D verticalPt1 = new Point2D(lesionSizeStruct.verticalPt1.x, lesionSizeStruct.verticalPt1.y);
+                Point2D verticalPt2 = new Point2D(lesionSizeStruct.verticalPt2.x, lesionSizeStruct.verticalPt2.y);
+                DescriptionLesionSize desLesionSize = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
 
                 // Thyroid order: echo, shape, margin, echogenic foci, size.
                 descriptions = new IDescription[5];
@@ -1697,7 +1683,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 descriptions[1] = desShape;
                 descriptions[2] = desMargin;
                 descriptions[3] = desEchogenicFoci;
-                descriptions[4] = lesionSizeTmp;
+                descriptions[4] = desLesionSize;
                 return true;
             }
             catch (Exception ex)
@@ -1878,12 +1864,11 @@ namespace AI.DiagSystem.Workers.Tasks
                 DescriptionCarotidRateOfStenosis desCarotidRateOfStenosis = new DescriptionCarotidRateOfStenosis(lesionDescr.carotidRateOfStenosis);
 
                 /*更改病灶尺寸的获取方法*/
-                StructCppAxisPoint lesionSize = lesionSizeStruct;
-                Point2D horizonPt1 = new Point2D(lesionSize.horizonPt1.x, lesionSize.horizonPt1.y);
-                Point2D horizonPt2 = new Point2D(lesionSize.horizonPt2.x, lesionSize.horizonPt2.y);
-                Point2D verticalPt1 = new Point2D(lesionSize.verticalPt1.x, lesionSize.verticalPt1.y);
-                Point2D verticalPt2 = new Point2D(lesionSize.verticalPt2.x, lesionSize.verticalPt2.y);
-                DescriptionLesionSize lesionSizeTmp = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
+                Point2D horizonPt1 = new Point2D(lesionSizeStruct.horizonPt1.x, lesionSizeStruct.horizonPt1.y);
+                Point2D horizonPt2 = new Point2D(lesionSizeStruct.horizonPt2.x, lesionSizeStruct.horizonPt2.y);
+                Point2D verticalPt1 = new Point2D(lesionSizeStruct.verticalPt1.x, lesionSizeStruct.verticalPt1.y);
+                Point2D verticalPt2 = new Point2D(lesionSizeStruct.verticalPt2.x, lesionSizeStruct.verticalPt2.y);
+                DescriptionLesionSize desLesionSize = new DescriptionLesionSize(new LesionSize(horizonPt1, horizonPt2, verticalPt1, verticalPt2));
                 DescriptionCarotidInnerDiameter innerDiameter = new DescriptionCarotidInnerDiameter(new MeasuringLine(new Point2D(lesionDescr.carotidInnerDiameterStartPoint.X, lesionDescr.carotidInnerDiameterStartPoint.Y), new Point2D(lesionDescr.carotidInnerDiameterEndPoint.X, lesionDescr.carotidInnerDiameterEndPoint.Y)));
                 DescriptionCarotidIntimaMediaThickness IntimaMediaThickness = new DescriptionCarotidIntimaMediaThickness(new MeasuringLine(new Point2D(lesionDescr.carotidIntimaMediaThicknessStartPoint.X, lesionDescr.carotidIntimaMediaThicknessStartPoint.Y), new Point2D(lesionDescr.carotidIntimaMediaThicknessEndPoint.X, lesionDescr.carotidIntimaMediaThicknessEndPoint.Y)));
 
@@ -1895,7 +1880,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 descriptions[2] = desCarotidRateOfStenosis;
                 descriptions[3] = innerDiameter;
                 descriptions[4] = IntimaMediaThickness;
-                descriptions[5] = lesionSizeTmp;
+                descriptions[5] = desLesionSize;
                 return true;
             }
             catch (Exception ex)
@@ -1911,7 +1896,7 @@ namespace AI.DiagSystem.Workers.Tasks
         private bool ProcessCarotidQlaqueDescriptionData(
             TaskInputLesionDescription taskInputTrans,
             List<int> index,
-            AI.Common.InferenceNetworkUtils.StructMyPoint[] narrowRateMeasurementPoint,
+            InferenceNetworkUtils.StructMyPoint[] narrowRateMeasurementPoint,
             ref float narrowRate
             )
         {
@@ -1925,15 +1910,15 @@ namespace AI.DiagSystem.Workers.Tasks
 
             for (int i = 0; i < imageInfos_count; i++)
             {
-                TaskLesionDescriptionInputImageExtraInfo temp = taskInputTrans.ImageInfos[i];
+                TaskLesionDescriptionInputImageExtraInfo imageInfo = taskInputTrans.ImageInfos[i];
                 // Organ label 8 selects carotid entries. This depends on the label numbering, not
                 // on the EnumOrgans value.
-                if (temp.Organ.Label == 8)//CarotidAteria
+                if (imageInfo.Organ.Label == 8)//CarotidAteria
                 {
                     // When any carotid organ has two or more vessel contours, each plaque is
                     // assigned to the vessel whose center is nearest. Otherwise all plaques are
                     // grouped under each carotid organ.
-                    if (temp.Organ.Contours.Length >= 2)/*可能会出现结节位置在两个血管之间的可能性*/
+                    if (imageInfo.Organ.Contours.Length >= 2)/*可能会出现结节位置在两个血管之间的可能性*/
                     {
                         ArteryContian = true;
                     }
@@ -1952,14 +1937,14 @@ namespace AI.DiagSystem.Workers.Tasks
                     if (taskInputTrans.ImageInfos[ii].Organ.Contours.Length >= 2)
                     {
 
-                        TaskLesionDescriptionInputImageExtraInfo temp = taskInputTrans.ImageInfos[ii];
-                        InferenceNetworkInputImage image = temp.Image;
+                        TaskLesionDescriptionInputImageExtraInfo imageInfo = taskInputTrans.ImageInfos[ii];
+                        InferenceNetworkInputImage image = imageInfo.Image;
                         imWidth = image.Image.Width;
                         imHeight = image.Image.Height;
-                        int image_index = temp.ImageIndex;
-                        DetectedOrgan organ = temp.Organ;
-                        int lesion_index = temp.LesionIndex;
-                        DetectedLesion lesion_tmp = taskInputTrans.Lesions[image_index][organ][lesion_index];
+                        int image_index = imageInfo.ImageIndex;
+                        DetectedOrgan organ = imageInfo.Organ;
+                        int lesion_index = imageInfo.LesionIndex;
+                        DetectedLesion detectedLesion = taskInputTrans.Lesions[image_index][organ][lesion_index];
                         Rect imageRect = new Rect(0, 0, image.Image.Width, image.Image.Height);
                         int cropLeft = imageRect.Left;
                         int cropRight = imageRect.Left + imageRect.Width;
@@ -1968,36 +1953,36 @@ namespace AI.DiagSystem.Workers.Tasks
                         if (!organCentersAdded)
                         {
                             organCentersAdded = true;
-                            for (int j = 0; j < temp.Organ.Contours.Length; j++)
+                            for (int j = 0; j < imageInfo.Organ.Contours.Length; j++)
                             {
                                 // Points whose X lies outside the image width are dropped. This
                                 // replaces the contour array inside the organ's Contours, so the
                                 // change is visible to later readers of the same organ.
-                                removePointOutofBBox(ref temp.Organ.Contours[j], cropLeft, cropRight);
-                                Point2D[] objContour = temp.Organ.Contours[j];
+                                removePointOutofBBox(ref imageInfo.Organ.Contours[j], cropLeft, cropRight);
+                                Point2D[] objContour = imageInfo.Organ.Contours[j];
                                 List<int> center_point = CalCenter(objContour);
                                 Point2D[][] objArray = new Point2D[][] { objContour };
                                 // Each vessel contour becomes its own organ entry with confidence
                                 // 1.0, so the native call receives one object per vessel.
-                                DetectedOrgan detectedOrgan = new DetectedOrgan(EnumScanParts.Neck, EnumOrgans.CarotidArtery, 1.0f, temp.Organ.BoundingBox, objArray);
+                                DetectedOrgan detectedOrgan = new DetectedOrgan(EnumScanParts.Neck, EnumOrgans.CarotidArtery, 1.0f, imageInfo.Organ.BoundingBox, objArray);
                                 center_point_map_organ[center_point] = detectedOrgan;
                             }
                         }
                         // Only plaques with label 1 and a contour take part in the stenosis
                         // computation.
-                        if (lesion_tmp.Label == 1 && lesion_tmp.Contours.Length != 0)
+                        if (detectedLesion.Label == 1 && detectedLesion.Contours.Length != 0)
                         {
-                            removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
+                            removePointOutofBBox(ref detectedLesion.Contours[0], cropLeft, cropRight);
                             List<int> lesionCenter = new List<int>();
                             // The plaque center is its bounding-box center, with integer halves.
                             // For example, Left=10 and Width=21 give X=20.
-                            lesionCenter.Add(lesion_tmp.BoundingBox.Left + lesion_tmp.BoundingBox.Width / 2);
-                            lesionCenter.Add(lesion_tmp.BoundingBox.Top + lesion_tmp.BoundingBox.Height / 2);
+                            lesionCenter.Add(detectedLesion.BoundingBox.Left + detectedLesion.BoundingBox.Width / 2);
+                            lesionCenter.Add(detectedLesion.BoundingBox.Top + detectedLesion.BoundingBox.Height / 2);
                             DetectedLesion plaqueLesion = new DetectedLesion(EnumScanParts.Neck, EnumOrgans.Neck,
-                                EnumLesionType.FocalLesion, lesion_tmp.Label,
-                                lesion_tmp.Confidence, 0.0f, 0.0f,
-                                0.0f, lesion_tmp.BoundingBox,
-                                lesion_tmp.Contours);
+                                EnumLesionType.FocalLesion, detectedLesion.Label,
+                                detectedLesion.Confidence, 0.0f, 0.0f,
+                                0.0f, detectedLesion.BoundingBox,
+                                detectedLesion.Contours);
                             center_point_map_lesion[lesionCenter] = plaqueLesion;
                         }
                         foreach (List<int> organCenter in center_point_map_organ.Keys)
@@ -2030,14 +2015,14 @@ namespace AI.DiagSystem.Workers.Tasks
                 for (int i = 0; i < carotid_index.Count; i++)
                 {
                     int ii = carotid_index[i];
-                    TaskLesionDescriptionInputImageExtraInfo temp = taskInputTrans.ImageInfos[ii];
-                    InferenceNetworkInputImage image = temp.Image;
+                    TaskLesionDescriptionInputImageExtraInfo imageInfo = taskInputTrans.ImageInfos[ii];
+                    InferenceNetworkInputImage image = imageInfo.Image;
                     imWidth = image.Image.Width;
                     imHeight = image.Image.Height;
-                    int image_index = temp.ImageIndex;
-                    DetectedOrgan organ = temp.Organ;
-                    int lesion_index = temp.LesionIndex;
-                    DetectedLesion lesion_tmp = taskInputTrans.Lesions[image_index][organ][lesion_index];
+                    int image_index = imageInfo.ImageIndex;
+                    DetectedOrgan organ = imageInfo.Organ;
+                    int lesion_index = imageInfo.LesionIndex;
+                    DetectedLesion detectedLesion = taskInputTrans.Lesions[image_index][organ][lesion_index];
                     Rect imageRect = new Rect(0, 0, image.Image.Width, image.Image.Height);
                     int cropLeft = imageRect.Left;
                     int cropRight = imageRect.Left + imageRect.Width;
@@ -2046,18 +2031,18 @@ namespace AI.DiagSystem.Workers.Tasks
                         // The lesion contour is filtered even when the plaque is not used.
                         // Filtering twice gives the same result. Entries without a contour have
                         // nothing to filter and are not used.
-                        if (lesion_tmp.Contours.Length != 0)
+                        if (detectedLesion.Contours.Length != 0)
                         {
-                            removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
+                            removePointOutofBBox(ref detectedLesion.Contours[0], cropLeft, cropRight);
                         }
-                        if (lesion_tmp.Label == 1 && lesion_tmp.Contours.Length != 0)
+                        if (detectedLesion.Label == 1 && detectedLesion.Contours.Length != 0)
                         {
-                            removePointOutofBBox(ref lesion_tmp.Contours[0], cropLeft, cropRight);
+                            removePointOutofBBox(ref detectedLesion.Contours[0], cropLeft, cropRight);
                             tempLesions.Add(new DetectedLesion(EnumScanParts.Neck, EnumOrgans.Neck,
-                                EnumLesionType.FocalLesion, lesion_tmp.Label,
-                                lesion_tmp.Confidence, 0.0f, 0.0f,
-                                0.0f, lesion_tmp.BoundingBox,
-                                lesion_tmp.Contours));
+                                EnumLesionType.FocalLesion, detectedLesion.Label,
+                                detectedLesion.Confidence, 0.0f, 0.0f,
+                                0.0f, detectedLesion.BoundingBox,
+                                detectedLesion.Contours));
                         }
                         // Every carotid organ key maps to the same list instance, which
                         // accumulates all label 1 plaques seen so far. An organ without a vessel
@@ -2097,7 +2082,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
             }
             // Calculate total number of coordinate points for contours in current image/*输入所有的点*/
-            AI.Common.InferenceNetworkUtils.StructMyPoint[] p_obj_contourPolyData = new AI.Common.InferenceNetworkUtils.StructMyPoint[total_num];
+            InferenceNetworkUtils.StructMyPoint[] p_obj_contourPolyData = new InferenceNetworkUtils.StructMyPoint[total_num];
             int len_count = 0;
             int total_num_count = 0;
             foreach (DetectedOrgan key in total_organ_lesion_map.Keys)
