@@ -145,7 +145,7 @@ namespace AI.DiagSystem.Workers.Tasks
         {
             DoDispose();
             GC.SuppressFinalize(this);
-            LogHelper.InfoLog(new string[] { "TaskFrameSimilarityBasedCorrect.Dispose", "" });
+            LogHelper.InfoLog("TaskFrameSimilarityBasedCorrect.Dispose", "");
         }
 
         /// <summary>
@@ -239,7 +239,7 @@ namespace AI.DiagSystem.Workers.Tasks
         public void SetCalCore(Int32 calCPU)
         {
             _numThreads = calCPU;
-            NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Log, new String[] { "Set number of thread:" + calCPU.ToString() + " at TaskDetectedPostProcess." }));
+            NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Log, "Set number of thread:" + calCPU.ToString() + " at TaskDetectedPostProcess."));
         }
         #endregion public methods
 
@@ -489,7 +489,7 @@ namespace AI.DiagSystem.Workers.Tasks
                     // output
                     iouRatio = contourIouIosDistanceInfos[0].ios1Ratio;
                     shortestDistance = contourIouIosDistanceInfos[0].shortestDistance;
-                    if (ret == true)
+                    if (ret)
                     {
                         return;
                     }
@@ -527,7 +527,7 @@ namespace AI.DiagSystem.Workers.Tasks
             {
                 iouRatio = 0.0f;
                 shortestDistance = float.MaxValue;
-                LogHelper.ErrorLog(new string[] { "CalcIouAndShortestDistence.Error:", ex.Message });
+                LogHelper.ErrorLog("CalcIouAndShortestDistence.Error:", ex.Message);
             }
         }
 
@@ -613,16 +613,16 @@ namespace AI.DiagSystem.Workers.Tasks
                 Int32 preLesionIndex = consecutiveLesionInfos[1].lesionIndex;
 
                 DetectedLesionWithDescription preProcessedResults = _dataBufferInfos[preFrameIndex].TaskResult[preDetectedOrgan][preLesionIndex];
-                Int32 preShapeIndex = Array.FindIndex(preProcessedResults.Descriptions, d => d.Type == EnumDescriptionType.LesionSize);
-                if (preShapeIndex == -1)
+                Int32 preLesionSizeIndex = Array.FindIndex(preProcessedResults.Descriptions, d => d.Type == EnumDescriptionType.LesionSize);
+                if (preLesionSizeIndex == -1)
                 {
                     return returnLesionSize;
                 }
 
-                LesionSize perLesionSize = ((DescriptionLesionSize)preProcessedResults.Descriptions[preShapeIndex]).Value;
+                LesionSize preLesionSize = ((DescriptionLesionSize)preProcessedResults.Descriptions[preLesionSizeIndex]).Value;
 
-                double angle_xy0 = CalcAngle(perLesionSize.HorizontalPoint1, perLesionSize.HorizontalPoint2);
-                double angle_uv0 = CalcAngle(perLesionSize.VerticalPoint1, perLesionSize.VerticalPoint2);
+                double angle_xy0 = CalcAngle(preLesionSize.HorizontalPoint1, preLesionSize.HorizontalPoint2);
+                double angle_uv0 = CalcAngle(preLesionSize.VerticalPoint1, preLesionSize.VerticalPoint2);
 
                 //if the _perOriginalResults HorizontalPoint1、HorizontalPoint2 and VerticalPoint1、VerticalPoint2 is not changed so had the correct,
                 //to fix the flicker made by the different angle
@@ -646,17 +646,17 @@ namespace AI.DiagSystem.Workers.Tasks
                         Int32 lesionPointNum = currentProcessedResults.Contours.Sum(c => c.Length);
                         StructCppPoint[] lesionPts = new StructCppPoint[lesionPointNum];
 
-                        Int32 numTmp = 0;
+                        Int32 pointIndex = 0;
                         for (Int32 i = 0; i < currentProcessedResults.Contours.Length; i++)
                         {
                             for (Int32 j = 0; j < currentProcessedResults.Contours[i].Length; j++)
                             {
-                                lesionPts[numTmp] = new StructCppPoint()
+                                lesionPts[pointIndex] = new StructCppPoint()
                                 {
                                     X = currentProcessedResults.Contours[i][j].X,
                                     Y = currentProcessedResults.Contours[i][j].Y
                                 };
-                                numTmp++;
+                                pointIndex++;
                             }
                         }
 
@@ -664,23 +664,23 @@ namespace AI.DiagSystem.Workers.Tasks
                         {
                             HorizonPt1 = new StructCppPoint()
                             {
-                                X = perLesionSize.HorizontalPoint1.X,
-                                Y = perLesionSize.HorizontalPoint1.Y,
+                                X = preLesionSize.HorizontalPoint1.X,
+                                Y = preLesionSize.HorizontalPoint1.Y,
                             },
                             HorizonPt2 = new StructCppPoint()
                             {
-                                X = perLesionSize.HorizontalPoint2.X,
-                                Y = perLesionSize.HorizontalPoint2.Y
+                                X = preLesionSize.HorizontalPoint2.X,
+                                Y = preLesionSize.HorizontalPoint2.Y
                             },
                             VerticalPt1 = new StructCppPoint()
                             {
-                                X = perLesionSize.VerticalPoint1.X,
-                                Y = perLesionSize.VerticalPoint1.Y
+                                X = preLesionSize.VerticalPoint1.X,
+                                Y = preLesionSize.VerticalPoint1.Y
                             },
                             VerticalPt2 = new StructCppPoint()
                             {
-                                X = perLesionSize.VerticalPoint2.X,
-                                Y = perLesionSize.VerticalPoint2.Y
+                                X = preLesionSize.VerticalPoint2.X,
+                                Y = preLesionSize.VerticalPoint2.Y
                             }
                         };
 
@@ -736,7 +736,7 @@ namespace AI.DiagSystem.Workers.Tasks
                     }
                     catch (Exception e)
                     {
-                        NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Error, new String[] { "Error at LesionSizeCorrect", e.Message }));
+                        NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Error, "Error at LesionSizeCorrect", e.Message));
                         // When correction fails, the uncorrected size is used, and it is still
                         // written back to the buffer below.
                         returnLesionSize = currentLesionSize;
@@ -776,18 +776,18 @@ namespace AI.DiagSystem.Workers.Tasks
                         a => a.Lesion.LesionType == EnumLesionType.DiffuseLesion) != null;
                     }
 
-                    if (flagFocalLesion && !(flagDiffuseLesion))
+                    if (flagFocalLesion && !flagDiffuseLesion)
                     {
-                        LabelInfoLesion boundingBoxConfig = GlobalLabelInfoLesionDict._globalLabelInfoLesionDict[detectedOrgan.Organ][0];
+                        LabelInfoLesion labelInfo = GlobalLabelInfoLesionDict._globalLabelInfoLesionDict[detectedOrgan.Organ][0];
                         DetectedLesionWithDescription addNoObviousAbnormalityLesion = new DetectedLesionWithDescription(
                             new DetectedLesion(detectedOrgan.Scanpart,
                                             detectedOrgan.Organ,
                                             EnumLesionType.NoObviousAbnormality,
                                             0,
                                             detectedOrgan.Confidence,
-                                            boundingBoxConfig.PriorityWeight * detectedOrgan.Confidence,
-                                            boundingBoxConfig.PriorityLevelMin,
-                                            boundingBoxConfig.PriorityLevelMax,
+                                            labelInfo.PriorityWeight * detectedOrgan.Confidence,
+                                            labelInfo.PriorityLevelMin,
+                                            labelInfo.PriorityLevelMax,
                                             detectedOrgan.BoundingBox,
                                             detectedOrgan.Contours),
                                              detectedOrgan.Descriptions);
@@ -1070,10 +1070,10 @@ namespace AI.DiagSystem.Workers.Tasks
         /// <summary>
         /// Picks the lesion in the previous frame that is the same physical lesion as
         /// currentFrameLesion. Focal lesions only ever match focal lesions. Diffuse and
-        /// no-abnormality entries may match each other. Boxes larger than aendSizeThresh (2000 px²,
+        /// no-abnormality entries may match each other. Boxes larger than areaThresh (2000 px²,
         /// for example 50x41) are matched by overlap: the ratio must be above 0.2, and the highest
         /// ratio wins. Smaller boxes are matched by contour distance, where the nearest one under
-        /// paramRatio wins. The output index is 0 whenever the return value is false, so callers
+        /// distanceThresh wins. The output index is 0 whenever the return value is false, so callers
         /// must check the return value first.
         /// </summary>
         private bool CalcWhetherTheSameLesionBasedSpatialPosition(
@@ -1086,7 +1086,7 @@ namespace AI.DiagSystem.Workers.Tasks
             double IouThresh = 0.2;
             Boolean existMatchedContour = false;
             double lastDistance = 10000.0;
-            Int32 aendSizeThresh = 2000;
+            Int32 areaThresh = 2000;
 
             EnumLesionType curLesionTypeValue = currentFrameLesion.Lesion.LesionType;
             Int32 curPredClassIndex = currentFrameLesion.Label;
@@ -1114,11 +1114,11 @@ namespace AI.DiagSystem.Workers.Tasks
                 float shortestDistance;
                 CalcIouAndShortestDistence(currentDetectedObject, preDetectedObject, out iouRadio, out shortestDistance);
 
-                // paramRatio is the larger of the two matched-side minimums. For example, a 30x40
+                // distanceThresh is the larger of the two matched-side minimums. For example, a 30x40
                 // current box and a 20x50 previous box give max(min(30,20), min(40,50)) = max(20,
                 // 40) = 40 px of allowed gap.
-                float paramRatio = Math.Max(Math.Min(curBBox.Width, preLesionBBox.Width), Math.Min(curBBox.Height, preLesionBBox.Height));
-                if (curBBox.Width * curBBox.Height > aendSizeThresh)
+                float distanceThresh = Math.Max(Math.Min(curBBox.Width, preLesionBBox.Width), Math.Min(curBBox.Height, preLesionBBox.Height));
+                if (curBBox.Width * curBBox.Height > areaThresh)
                 {
                     if (iouRadio > IouThresh && iouRadio > lastIouValue)
                     {
@@ -1133,7 +1133,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
                 else
                 {
-                    if (shortestDistance < paramRatio && shortestDistance < lastDistance)
+                    if (shortestDistance < distanceThresh && shortestDistance < lastDistance)
                     {
                         existMatchedContour = true;
                         lastDistance = shortestDistance;
@@ -1221,7 +1221,7 @@ namespace AI.DiagSystem.Workers.Tasks
         EnumLesionType modifyLesionType,
         LabelInfoLesion labelInfoLesion)
         {
-            DetectedLesion currentLies = currentLesion.Lesion;
+            DetectedLesion currentDetectedLesion = currentLesion.Lesion;
             float newPriorityLevel = labelInfoLesion.PriorityWeight * currentLesion.Confidence;
             if (modifyLabelType == EnumLabelType.RoiLabel)
             {
@@ -1230,8 +1230,8 @@ namespace AI.DiagSystem.Workers.Tasks
             }
 
             DetectedLesionWithDescription returnProcessedLesion = new DetectedLesionWithDescription(
-                new DetectedLesion(currentLies.Scanpart, currentLies.Organ, modifyLesionType, modifyLabel, currentLies.Confidence, newPriorityLevel,
-                labelInfoLesion.PriorityLevelMin, labelInfoLesion.PriorityLevelMax, currentLies.BoundingBox, currentLies.Contours),
+                new DetectedLesion(currentDetectedLesion.Scanpart, currentDetectedLesion.Organ, modifyLesionType, modifyLabel, currentDetectedLesion.Confidence, newPriorityLevel,
+                labelInfoLesion.PriorityLevelMin, labelInfoLesion.PriorityLevelMax, currentDetectedLesion.BoundingBox, currentDetectedLesion.Contours),
                 currentLesion.Descriptions);
             return returnProcessedLesion;
         }
@@ -1311,10 +1311,10 @@ namespace AI.DiagSystem.Workers.Tasks
                         List<Int32> labelList = new List<Int32>();
                         for (Int32 lesionInfoIndex = 0; lesionInfoIndex < consecutiveLesionNum; lesionInfoIndex++)
                         {
-                            Int32 imageInfo = consecutiveLesionInfos[lesionInfoIndex].imageIndex;
+                            Int32 frameIndex = consecutiveLesionInfos[lesionInfoIndex].imageIndex;
                             DetectedOrgan detectedOrg = consecutiveLesionInfos[lesionInfoIndex].detectedOrgan;
-                            Int32 lesionInfo = consecutiveLesionInfos[lesionInfoIndex].lesionIndex;
-                            Int32 curPredLabel = _dataBufferInfos[imageInfo].TaskResult[detectedOrg][lesionInfo].Label;
+                            Int32 chainLesionIndex = consecutiveLesionInfos[lesionInfoIndex].lesionIndex;
+                            Int32 curPredLabel = _dataBufferInfos[frameIndex].TaskResult[detectedOrg][chainLesionIndex].Label;
                             labelList.Add(curPredLabel);
                         }
 
@@ -1952,9 +1952,9 @@ namespace AI.DiagSystem.Workers.Tasks
                                         {
                                             Single priorityLevelMin = GlobalLabelInfoLesionDict._globalLabelInfoLesionDict[currentFirstFrameLesion.Lesion.Organ][labelChange].PriorityLevelMin;
                                             Single priorityLevelMax = GlobalLabelInfoLesionDict._globalLabelInfoLesionDict[currentFirstFrameLesion.Lesion.Organ][labelChange].PriorityLevelMax;
-                                            Single boundingBoxRatio = GlobalLabelInfoLesionDict._globalLabelInfoLesionDict[currentFirstFrameLesion.Lesion.Organ][labelChange].PriorityWeight;
+                                            Single priorityWeight = GlobalLabelInfoLesionDict._globalLabelInfoLesionDict[currentFirstFrameLesion.Lesion.Organ][labelChange].PriorityWeight;
                                             Single areaShare = (float)Math.Sqrt((currentFirstFrameLesion.Lesion.BoundingBox.Area * 1.0f / (perImage.Width * perImage.Height)));
-                                            Single newPriorityLevel = boundingBoxRatio * areaShare;
+                                            Single newPriorityLevel = priorityWeight * areaShare;
                                             processedLesion = new DetectedLesionWithDescription(new DetectedLesion(
                                                 currentFirstFrameLesion.Lesion.Scanpart,
                                                 currentFirstFrameLesion.Lesion.Organ,
@@ -2102,7 +2102,7 @@ namespace AI.DiagSystem.Workers.Tasks
             }
             catch (Exception e)
             {
-                LogHelper.ErrorLog(new String[] { "FrameSimilarityBasedCorrectLesionsWithDescription.Error:", e.Message });
+                LogHelper.ErrorLog("FrameSimilarityBasedCorrectLesionsWithDescription.Error:", e.Message);
                 return perImageLesionsWithDescription;
             }
         }
