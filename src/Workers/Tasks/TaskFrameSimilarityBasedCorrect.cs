@@ -392,8 +392,6 @@ namespace AI.DiagSystem.Workers.Tasks
                 int x22 = Math.Min(src1BboxMaxX, src2BboxMaxX);
                 int y22 = Math.Min(src1BboxMaxY, src2BboxMaxY);
 
-                int x1Min = Math.Min(src1BboxMinX, src2BboxMinX);
-                int y1Min = Math.Min(src1BboxMinY, src2BboxMinY);
                 int x1Max = Math.Max(src1BboxMaxX, src2BboxMaxX);
                 int y1Max = Math.Max(src1BboxMaxY, src2BboxMaxY);
                 // The canvas must cover the largest right and bottom edges of both boxes, or the
@@ -427,11 +425,10 @@ namespace AI.DiagSystem.Workers.Tasks
                         }
                     }
 
-                    Int32 numContourPoints2 = numContourSrc2;
-                    StructCppPoint[] contourPointsSrc2 = new StructCppPoint[numContourPoints2];
+                    StructCppPoint[] contourPointsSrc2 = new StructCppPoint[numContourSrc2];
                     Int32 offset_ContourPointsSrc2 = 0;
 
-                    for (Int32 j = 0; j < numContourPoints2; j++)
+                    for (Int32 j = 0; j < numContourSrc2; j++)
                     {
                         contourPointsSrc2[offset_ContourPointsSrc2].X = contours2[0][j].X;
                         contourPointsSrc2[offset_ContourPointsSrc2].Y = contours2[0][j].Y;
@@ -1168,7 +1165,6 @@ namespace AI.DiagSystem.Workers.Tasks
                 lesionIndex = lesionIndex
             });
 
-            List<ContinuousLesionInfo> returnCorresponsingFrameLesionInfo = corresponsingFrameLesionInfo;
             for (Int32 i = dataBufferNumber - 2; i >= 0; i--)
             {
                 Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> previousPerImageLesionsWithDescription = _dataBufferInfos[i].TaskResult;
@@ -1190,7 +1186,7 @@ namespace AI.DiagSystem.Workers.Tasks
                         Int32 outLesionIndex;
                         if (CalcWhetherTheSameLesionBasedSpatialPosition(currentFrameLesion, previousPerImageResults, out outLesionIndex))
                         {
-                            returnCorresponsingFrameLesionInfo.Add(new ContinuousLesionInfo
+                            corresponsingFrameLesionInfo.Add(new ContinuousLesionInfo
                             {
                                 imageIndex = i,
                                 detectedOrgan = previousDetectedOrgan,
@@ -1203,7 +1199,7 @@ namespace AI.DiagSystem.Workers.Tasks
                 }
             }
 
-            return returnCorresponsingFrameLesionInfo;
+            return corresponsingFrameLesionInfo;
         }
 
         /// <summary>
@@ -1250,9 +1246,6 @@ namespace AI.DiagSystem.Workers.Tasks
         EnumMethodBasedCorrect methodBasedCorrect)
         {
             DetectedLesionWithDescription returnProcessedLesion = null;
-
-            // The ordered copy is unused. The chain's own order, newest first, is what gets read.
-            List<ContinuousLesionInfo> orderedConsecutiveLesionInfo = consecutiveLesionInfos.OrderByDescending(it => it.imageIndex).ToList();
 
             // The first chain entry is always the newest frame, so its lesion is the one
             // corrected.
@@ -1400,9 +1393,6 @@ namespace AI.DiagSystem.Workers.Tasks
         DetectedLesionWithDescription currentProcessedResults,
         List<ContinuousLesionInfo> consecutiveLesionInfos)
         {
-            List<ContinuousLesionInfo> orderedConsecutiveLesionInfo = consecutiveLesionInfos.OrderByDescending(it => it.imageIndex).ToList();
-            Int32 consecutiveLesionNum = consecutiveLesionInfos.Count;
-
             List<IDescription> returnDescriptions = new List<IDescription>();
 
             IDescription[] currentDescriptions = currentProcessedResults.Descriptions;
@@ -1489,9 +1479,6 @@ namespace AI.DiagSystem.Workers.Tasks
         DetectedLesionWithDescription currentProcessedResults,
         List<ContinuousLesionInfo> consecutiveLesionInfos)
         {
-            List<ContinuousLesionInfo> orderedConsecutiveLesionInfo = consecutiveLesionInfos.OrderByDescending(it => it.imageIndex).ToList();
-            Int32 consecutiveLesionNum = consecutiveLesionInfos.Count;
-
             List<IDescription> returnDescriptions = new List<IDescription>();
 
             IDescription[] currentDescriptions = currentProcessedResults.Descriptions;
@@ -1561,16 +1548,13 @@ namespace AI.DiagSystem.Workers.Tasks
         /// label change to 2 or 3 through the ref arguments. The size ratio divides by the
         /// horizontal length, so a zero width gives infinity and adds a point.
         /// </summary>
-        private List<AI.Common.IDescription> BreastDescriptionsCorrect(
-            AI.Common.RawImage perImage,
+        private List<IDescription> BreastDescriptionsCorrect(
+            RawImage perImage,
             DetectedLesionWithDescription currentProcessedResults,
-            List<AI.DiagSystem.Workers.Tasks.ContinuousLesionInfo> consecutiveLesionInfos,
+            List<ContinuousLesionInfo> consecutiveLesionInfos,
             ref Boolean isLabelChange,
             ref Int32 labelChange)
         {
-            var orderedConsecutiveLesionInfo = consecutiveLesionInfos.OrderByDescending(it => it.imageIndex).ToList();
-            Int32 consecutiveLesionNum = consecutiveLesionInfos.Count;
-
             List<IDescription> returnDescriptions = new List<IDescription>();
 
             var currentDescriptions = currentProcessedResults.Descriptions;
@@ -1815,7 +1799,6 @@ namespace AI.DiagSystem.Workers.Tasks
             Int32 bufferInfoCount = _dataBufferInfos.Count;
             DataBufferInfo currentFirstFrameInfo = _dataBufferInfos.Last();
             Dictionary<DetectedOrgan, List<DetectedLesionWithDescription>> dicCurrentFirstFrameResults = currentFirstFrameInfo.TaskResult;
-            Single currentFirstFrameSimilarity = currentFirstFrameInfo.SimilarityWithPreFrame;
 
             foreach (DetectedOrgan detectedOrgan in dicCurrentFirstFrameResults.Keys)
             {
