@@ -1911,9 +1911,8 @@ namespace AI.DiagSystem.Workers.Tasks
             for (int i = 0; i < imageInfos_count; i++)
             {
                 TaskLesionDescriptionInputImageExtraInfo imageInfo = taskInputTrans.ImageInfos[i];
-                // Organ label 8 selects carotid entries. This depends on the label numbering, not
-                // on the EnumOrgans value.
-                if (imageInfo.Organ.Label == 8)//CarotidAteria
+                // An organ's label is its EnumOrgans value, so this selects carotid entries.
+                if (imageInfo.Organ.Label == (int)EnumOrgans.CarotidArtery)
                 {
                     // When any carotid organ has two or more vessel contours, each plaque is
                     // assigned to the vessel whose center is nearest. Otherwise all plaques are
