@@ -56,7 +56,7 @@ namespace AI.DiagSystem.Workers.Tasks
             }
         }
 
-        public void Run(int index, T input, int timeOutTicks)
+        public void Run(int index, T input, int timeOutMilliseconds)
         {
             // Created per run. Disposed once signalled; after a timeout the thread may still set
             // it, so it is left to finalization then.
@@ -94,9 +94,9 @@ namespace AI.DiagSystem.Workers.Tasks
             })
             { IsBackground = true };
             _currentRunThread.Start();
-            // The argument is milliseconds. On timeout the thread keeps running and may still
-            // raise its finish or error event after the overrun event.
-            if (wait.WaitOne(timeOutTicks))
+            // On timeout the thread keeps running and may still raise its finish or error event
+            // after the overrun event.
+            if (wait.WaitOne(timeOutMilliseconds))
             {
                 wait.Dispose();
             }

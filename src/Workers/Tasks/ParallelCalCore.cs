@@ -14,7 +14,7 @@ namespace AI.DiagSystem.Workers.Tasks {
 	/// </summary>
 	public class ParallelCalCore<T,TResult> where T: class {
 		private readonly int _numCalCore;
-		private readonly int _timeOutTicks;
+		private readonly int _timeOutMilliseconds;
 		private ConcurrentDictionary<int,CalCore<T,TResult>> _calCores = new ConcurrentDictionary<int, CalCore<T,TResult>>();
 		private volatile bool _busing;
 		public bool Busing { get { return _busing; } }
@@ -28,8 +28,8 @@ namespace AI.DiagSystem.Workers.Tasks {
 
 		public event EventHandler<ErrorEventArgs> NotifyError;
 
-		public ParallelCalCore( int numCore, Func<T,TResult> calFunc , int timeOutTicks ) {
-			_timeOutTicks = timeOutTicks;
+		public ParallelCalCore( int numCore, Func<T,TResult> calFunc , int timeOutMilliseconds ) {
+			_timeOutMilliseconds = timeOutMilliseconds;
 			_numCalCore = numCore;
 			for ( int i=0 ; i<numCore ; i++ ) {
 				CalCore<T,TResult> calCore = new CalCore<T,TResult>( calFunc );
@@ -159,7 +159,7 @@ namespace AI.DiagSystem.Workers.Tasks {
 					}
 
 					freeCalCore.ResetStatus();
-					freeCalCore.Run( currentInputIndex, input , _timeOutTicks );
+					freeCalCore.Run( currentInputIndex, input , _timeOutMilliseconds );
 
 					// Feeding goes on while indexes remain. _feedingStatus is set only when this
 					// loop stops, which lets the worker callbacks start a new feed.

@@ -27,7 +27,7 @@ namespace AI.DiagSystem.Workers.Tasks
         /// here, unless the input is already cropped.
         /// </summary>
         private ConcurrentDictionary<EnumScanParts, EnumCropMethodName> _cropMethodNames;
-        private readonly int _parallelTimeOutTicks = 500;
+        private readonly int _parallelTimeOutMilliseconds = 500;
         private ParallelCalCore<CropCoreInputInfo, Rect> _calCore;
         /// <summary>
         /// The first error of the pool in the current Process call, thrown there again.
@@ -59,7 +59,7 @@ namespace AI.DiagSystem.Workers.Tasks
             _cropMethodNames = conCropMethodNames;
             // The pool calls DoCropCalCore once for each queued input. Its errors go to
             // OnErrorOccur, which keeps them for Process.
-            _calCore = new ParallelCalCore<CropCoreInputInfo, Rect>(_numThreads, DoCropCalCore, _parallelTimeOutTicks);
+            _calCore = new ParallelCalCore<CropCoreInputInfo, Rect>(_numThreads, DoCropCalCore, _parallelTimeOutMilliseconds);
             _calCore.NotifyError += OnErrorOccur;
 
         }
@@ -193,7 +193,7 @@ namespace AI.DiagSystem.Workers.Tasks
         {
             _numThreads = calCPU;
             DoDispose();
-            _calCore = new ParallelCalCore<CropCoreInputInfo, Rect>(_numThreads, DoCropCalCore, _parallelTimeOutTicks);
+            _calCore = new ParallelCalCore<CropCoreInputInfo, Rect>(_numThreads, DoCropCalCore, _parallelTimeOutMilliseconds);
             _calCore.NotifyError += OnErrorOccur;
             NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.LogInfo, new string[]
             {
